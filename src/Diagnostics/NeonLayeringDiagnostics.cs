@@ -1,0 +1,143 @@
+using TORLARIA.Core.MidiX.Engine;
+using TORLARIA.Core.MidiX.Rendering;
+
+namespace TORLARIA.Core.MidiX.Diagnostics;
+
+internal static class NeonLayeringDiagnostics
+{
+    internal static void Run(MidiDiagnostics.Report report)
+    {
+        // The two events differ in track, note, time and sequence, so the checks below show which
+        // of these the layer key lets win.
+        var higherOrderBackgroundBlack = new MidiTimedEvent
+        {
+            TrackIndex = 0,
+            Note = 61,
+            TimeUs = 100,
+            Sequence = 5
+        };
+        var backgroundWhite = new MidiTimedEvent
+        {
+            TrackIndex = 1,
+            Note = 60,
+            TimeUs = 0,
+            Sequence = 1
+        };
+        ulong foregroundWhite = SynthesiaNeonRenderer.GetLayerKey(
+            in higherOrderBackgroundBlack,
+            trackZOrder: 1,
+            layerByTrackAndPriority: true);
+        ulong backgroundWhiteLayer = SynthesiaNeonRenderer.GetLayerKey(
+            in backgroundWhite,
+            trackZOrder: 0,
+            layerByTrackAndPriority: true);
+        // The key built with trackZOrder 0 must outrank the one built with trackZOrder 1, even
+        // though the latter has a later time and a higher sequence.
+        report.Check(
+            backgroundWhiteLayer > foregroundWhite,
+            "Synthesia Neon foreground-track white notes remain above background-track black notes");
+
+        var computedBlackNote = new MidiTimedEvent
+        {
+            TrackIndex = 0,
+            Note = 60,
+            TimeUs = 200,
+            Sequence = 8
+        };
+        ulong trackComputedBlack = SynthesiaNeonRenderer.GetLayerKey(
+            in computedBlackNote,
+            trackZOrder: 2,
+            layerByTrackAndPriority: true);
+        ulong authoredComputedBlack = SynthesiaNeonRenderer.GetLayerKey(
+            in computedBlackNote,
+            trackZOrder: 2,
+            layerByTrackAndPriority: false);
+        ulong authoredWhiteNote = SynthesiaNeonRenderer.GetLayerKey(
+            in higherOrderBackgroundBlack,
+            trackZOrder: 1,
+            layerByTrackAndPriority: false);
+        // With priority on, trackZOrder 1 outranks trackZOrder 2. With it off, the later,
+        // higher-sequence event wins instead. The source index read back from a key must equal the
+        // trackZOrder it was built with.
+        report.Check(foregroundWhite > trackComputedBlack &&
+                     authoredComputedBlack > authoredWhiteNote &&
+                     SynthesiaNeonRenderer.GetLayerSourceIndex(backgroundWhiteLayer) == 0 &&
+                     SynthesiaNeonRenderer.GetLayerSourceIndex(trackComputedBlack) == 2,
+            "Synthesia Neon applies black-note priority only within a track and preserves authored order when disabled");
+
+        var densityBins = new SynthesiaNeonLayerBins();
+        densityBins.Reset(laneCount: 2, viewportLaneWidth: 7);
+        // End is exclusive, so (2, 5) covers cells 2 to 4. Each cell keeps the largest key, e.g.
+        // cells 0-1 and 5-6 hold foregroundWhite, and cells 2-4 hold the larger
+        // backgroundWhiteLayer.
+        densityBins.Paint(0, 0, 7, foregroundWhite);
+        densityBins.Paint(0, 2, 5, backgroundWhiteLayer);
+        densityBins.Paint(0, 0, 7, trackComputedBlack);
+        ulong[] expectedDenseLane = [
+            foregroundWhite,
+            foregroundWhite,
+            backgroundWhiteLayer,
+            backgroundWhiteLayer,
+            backgroundWhiteLayer,
+            foregroundWhite,
+            foregroundWhite
+        ];
+        report.Check(densityBins.ResolveLane(0).SequenceEqual(expectedDenseLane) &&
+                     densityBins.ResolveLane(1).ToArray().All(layer => layer == 0),
+            "Synthesia Neon density bins retain the exact top authored layer without averaging or lane leakage");
+
+        densityBins.Reset(laneCount: 2, viewportLaneWidth: 7);
+        // These are the same paints in reverse order, so equal output shows a max per cell rather
+        // than last write wins.
+        densityBins.Paint(0, 0, 7, trackComputedBlack);
+        densityBins.Paint(0, 2, 5, backgroundWhiteLayer);
+        densityBins.Paint(0, 0, 7, foregroundWhite);
+        report.Check(densityBins.ResolveLane(0).SequenceEqual(expectedDenseLane),
+            "Synthesia Neon density layering is independent of note visitation order");
+
+        bool cacheThresholdForegroundStable = true;
+        // The counts sit on either side of 512 and 32768. ShouldUseDensity must switch between
+        // 32768 and 32769 at zero overdraw.
+        int[] cacheThresholdNoteCounts = [512, 513, 32768, 32769];
+        foreach (int noteCount in cacheThresholdNoteCounts)
+        {
+            densityBins.Reset(laneCount: 1, viewportLaneWidth: 64);
+            ulong expectedThresholdLayer = 0;
+            for (int noteIndex = 0; noteIndex < noteCount; noteIndex++)
+            {
+                // One middle note, e.g. index 256 of 512, uses the other event, and noteIndex
+                // serves as trackZOrder. The expected top key is tracked separately as a running
+                // max.
+                MidiTimedEvent note = noteIndex == noteCount / 2
+                    ? backgroundWhite
+                    : higherOrderBackgroundBlack;
+                ulong layer = SynthesiaNeonRenderer.GetLayerKey(
+                    in note,
+                    noteIndex,
+                    layerByTrackAndPriority: true);
+                expectedThresholdLayer = Math.Max(expectedThresholdLayer, layer);
+                densityBins.Paint(0, 0, 64, layer);
+            }
+
+            ReadOnlySpan<ulong> thresholdLane = densityBins.ResolveLane(0);
+            for (int lane = 0; lane < thresholdLane.Length; lane++)
+                cacheThresholdForegroundStable &= thresholdLane[lane] == expectedThresholdLayer;
+            // The winning key's bits from 33 up must be exactly 1.
+            cacheThresholdForegroundStable &= (expectedThresholdLayer >> 33) == 1;
+        }
+        report.Check(cacheThresholdForegroundStable &&
+                     !SynthesiaNeonRenderer.ShouldUseDensity(
+                         32768L,
+                         verticalOverdrawFactor: 0.0) &&
+                     SynthesiaNeonRenderer.ShouldUseDensity(
+                         32769L,
+                         verticalOverdrawFactor: 0.0),
+            "Synthesia Neon detailed and dense modes keep the same foreground across cache membership and density thresholds");
+
+        // Reused density storage must be cleared when the window or its lanes shrink.
+        densityBins.Reset(laneCount: 1, viewportLaneWidth: 3);
+        // Lane 0 was painted before this Reset, so any nonzero cell here is stale data.
+        report.Check(densityBins.ResolveLane(0).ToArray().All(layer => layer == 0),
+            "Synthesia Neon clears reused density storage after seeks and smaller windows");
+    }
+}
