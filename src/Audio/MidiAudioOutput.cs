@@ -189,7 +189,7 @@ internal sealed class MidiAudioOutput : IDisposable
         lock (_gate) _schedulingLatency = milliseconds;
     }
 
-    internal void DiscardLateEvents(int count)
+    internal void DiscardLateEvents(long count)
     {
         lock (_gate)
         {

@@ -152,10 +152,10 @@ internal static class MidiColourDiagnostics
         var colouredBeforePreview = renderer.GetNoteColors(note, engine.Colours.CaptureLookup());
         engine.Colours.ResetEdits();
         var reset = renderer.GetNoteColors(note, engine.Colours.CaptureLookup());
-        report.Check(before.left == reset.left && before.right == reset.right && colouredBeforePreview.left == colouredBeforePreview.right && colouredBeforePreview.left.A == 128f / 255f, "PFA reset preserves exact original palette values; custom colours are solid with RGBA alpha");
+        report.Check(before.Left == reset.Left && before.Right == reset.Right && colouredBeforePreview.Left == colouredBeforePreview.Right && colouredBeforePreview.Left.A == 128f / 255f, "PFA reset preserves exact original palette values; custom colours are solid with RGBA alpha");
         float velocity = 0.65f + note.Velocity / 127f * 0.35f;
         var gradient = MidiX.Settings.MidiXPalette.Load("Random").GetGradient(note.TrackIndex, note.Channel);
-        report.Check(before.left.R == Math.Clamp(gradient.Left.R / 255f * velocity, 0, 1) && before.left.G == Math.Clamp(gradient.Left.G / 255f * velocity, 0, 1) && before.left.B == Math.Clamp(gradient.Left.B / 255f * velocity, 0, 1), "Uncoloured PFA RGB follows the pre-existing palette and velocity formula exactly");
+        report.Check(before.Left.R == Math.Clamp(gradient.Left.R / 255f * velocity, 0, 1) && before.Left.G == Math.Clamp(gradient.Left.G / 255f * velocity, 0, 1) && before.Left.B == Math.Clamp(gradient.Left.B / 255f * velocity, 0, 1), "Uncoloured PFA RGB follows the pre-existing palette and velocity formula exactly");
     }
 
     private static void CheckDense(MidiDiagnostics.Report report, string directory)

@@ -25,12 +25,12 @@ internal static class NeonLayeringDiagnostics
         };
         ulong foregroundWhite = SynthesiaNeonRenderer.GetLayerKey(
             in higherOrderBackgroundBlack,
-            trackZOrder: 1,
-            layerByTrackAndPriority: true);
+            sourceIndex: 1,
+            blackNotesAbove: true);
         ulong backgroundWhiteLayer = SynthesiaNeonRenderer.GetLayerKey(
             in backgroundWhite,
-            trackZOrder: 0,
-            layerByTrackAndPriority: true);
+            sourceIndex: 0,
+            blackNotesAbove: true);
         // The key built with trackZOrder 0 must outrank the one built with trackZOrder 1, even
         // though the latter has a later time and a higher sequence.
         report.Check(
@@ -46,16 +46,16 @@ internal static class NeonLayeringDiagnostics
         };
         ulong trackComputedBlack = SynthesiaNeonRenderer.GetLayerKey(
             in computedBlackNote,
-            trackZOrder: 2,
-            layerByTrackAndPriority: true);
+            sourceIndex: 2,
+            blackNotesAbove: true);
         ulong authoredComputedBlack = SynthesiaNeonRenderer.GetLayerKey(
             in computedBlackNote,
-            trackZOrder: 2,
-            layerByTrackAndPriority: false);
+            sourceIndex: 2,
+            blackNotesAbove: false);
         ulong authoredWhiteNote = SynthesiaNeonRenderer.GetLayerKey(
             in higherOrderBackgroundBlack,
-            trackZOrder: 1,
-            layerByTrackAndPriority: false);
+            sourceIndex: 1,
+            blackNotesAbove: false);
         // With priority on, trackZOrder 1 outranks trackZOrder 2. With it off, the later,
         // higher-sequence event wins instead. The source index read back from a key must equal the
         // trackZOrder it was built with.
@@ -66,7 +66,7 @@ internal static class NeonLayeringDiagnostics
             "Synthesia Neon applies black-note priority only within a track and preserves authored order when disabled");
 
         var densityBins = new SynthesiaNeonLayerBins();
-        densityBins.Reset(laneCount: 2, viewportLaneWidth: 7);
+        densityBins.Reset(lanes: 2, bins: 7);
         // End is exclusive, so (2, 5) covers cells 2 to 4. Each cell keeps the largest key, e.g.
         // cells 0-1 and 5-6 hold foregroundWhite, and cells 2-4 hold the larger
         // backgroundWhiteLayer.
@@ -86,7 +86,7 @@ internal static class NeonLayeringDiagnostics
                      densityBins.ResolveLane(1).ToArray().All(layer => layer == 0),
             "Synthesia Neon density bins retain the exact top authored layer without averaging or lane leakage");
 
-        densityBins.Reset(laneCount: 2, viewportLaneWidth: 7);
+        densityBins.Reset(lanes: 2, bins: 7);
         // These are the same paints in reverse order, so equal output shows a max per cell rather
         // than last write wins.
         densityBins.Paint(0, 0, 7, trackComputedBlack);
@@ -101,7 +101,7 @@ internal static class NeonLayeringDiagnostics
         int[] cacheThresholdNoteCounts = [512, 513, 32768, 32769];
         foreach (int noteCount in cacheThresholdNoteCounts)
         {
-            densityBins.Reset(laneCount: 1, viewportLaneWidth: 64);
+            densityBins.Reset(lanes: 1, bins: 64);
             ulong expectedThresholdLayer = 0;
             for (int noteIndex = 0; noteIndex < noteCount; noteIndex++)
             {
@@ -114,7 +114,7 @@ internal static class NeonLayeringDiagnostics
                 ulong layer = SynthesiaNeonRenderer.GetLayerKey(
                     in note,
                     noteIndex,
-                    layerByTrackAndPriority: true);
+                    blackNotesAbove: true);
                 expectedThresholdLayer = Math.Max(expectedThresholdLayer, layer);
                 densityBins.Paint(0, 0, 64, layer);
             }
@@ -128,14 +128,14 @@ internal static class NeonLayeringDiagnostics
         report.Check(cacheThresholdForegroundStable &&
                      !SynthesiaNeonRenderer.ShouldUseDensity(
                          32768L,
-                         verticalOverdrawFactor: 0.0) &&
+                         projectedCoverage: 0.0) &&
                      SynthesiaNeonRenderer.ShouldUseDensity(
                          32769L,
-                         verticalOverdrawFactor: 0.0),
+                         projectedCoverage: 0.0),
             "Synthesia Neon detailed and dense modes keep the same foreground across cache membership and density thresholds");
 
         // Reused density storage must be cleared when the window or its lanes shrink.
-        densityBins.Reset(laneCount: 1, viewportLaneWidth: 3);
+        densityBins.Reset(lanes: 1, bins: 3);
         // Lane 0 was painted before this Reset, so any nonzero cell here is stale data.
         report.Check(densityBins.ResolveLane(0).ToArray().All(layer => layer == 0),
             "Synthesia Neon clears reused density storage after seeks and smaller windows");

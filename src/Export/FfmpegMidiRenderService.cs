@@ -51,3 +51,26 @@ internal readonly record struct FfmpegRenderProgress(int Frame, int TotalFrames,
 {
     public bool IsPreRoll => PreRollRemainingSeconds > 0;
 }
+/// <summary>Fills the buffer with one BGRA frame, top row first, for the requested position.</summary>
+internal delegate Task BgraFrameProvider(FfmpegCaptureFrameRequest request, byte[] target, CancellationToken cancellationToken);
+
+internal static class FfmpegMidiRenderService
+{
+    /// <summary>TORLARIA_FFMPEG_PATH when it names an existing file, else the first ffmpeg on PATH.</summary>
+    public static string? FindFfmpeg()
+    {
+        string? configured = Environment.GetEnvironmentVariable("TORLARIA_FFMPEG_PATH");
+        if (!string.IsNullOrWhiteSpace(configured) && File.Exists(configured)) return configured;
+        string name = OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
+        foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        {
+            string candidate = Path.Combine(folder.Trim('"'), name);
+            if (File.Exists(candidate)) return candidate;
+        }
+        return null;
+    }
+
+    public static Task RenderAsync(Engine.MidiEngine engine, FfmpegRenderSettings settings, BgraFrameProvider frameProvider,
+        IProgress<FfmpegRenderProgress>? progress, CancellationToken cancellationToken) =>
+        throw new NotImplementedException("Video export: render the visualiser to a video file with ffmpeg");
+}

@@ -281,7 +281,7 @@ sealed class MppSession : IAsyncDisposable
         if (!Connected) throw new InvalidOperationException("Join an MPP room first.");
         switch (settings.Mode)
         {
-        case MidiAudioMode.KDMAPI or MidiAudioMode.SystemMidi or MidiAudioMode.Silent:
+        case MidiAudioMode.Kdmapi or MidiAudioMode.SystemMidi or MidiAudioMode.Silent:
             break;
         default:
             throw new InvalidOperationException("MPP Live supports Silent, KDMAPI or System MIDI Output. Choose an available output in Audio Settings.");

@@ -1,9 +1,10 @@
 using System.Globalization;
 using TORLARIA.Core.MidiX.Engine;
-using TORLARIA.Core.MidiX.Engine.Rendering;
+using TORLARIA.Core.MidiX.Rendering;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;

@@ -19,7 +19,7 @@ public partial class MidiXStudioWindow : Window
         }
 
         if (settings.Mode is not
-            (MidiAudioMode.KdmapiVirtual or MidiAudioMode.Silent or MidiAudioMode.SystemOutput))
+            (MidiAudioMode.Kdmapi or MidiAudioMode.Silent or MidiAudioMode.SystemMidi))
         {
             throw new InvalidOperationException("MPP Live supports Silent, KDMAPI or System MIDI Output.");
         }

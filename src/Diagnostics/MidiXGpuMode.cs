@@ -1,0 +1,16 @@
+namespace TORLARIA.Core.MidiX.Diagnostics;
+
+public enum MidiXGpuMode
+{
+    Auto,
+    OpenGl,
+    Software
+}
+
+public enum MidiXGpuProbeStatus
+{
+    NotRun,
+    Passed,
+    Unavailable,
+    DriverFault
+}
