@@ -398,15 +398,17 @@ internal sealed class MidiAudioOutput : IDisposable
                         continue;
                     }
                 }
-                // Under DoNothing, a block is lifted once voices are cleared. Other policies stay
-                // blocked until Audio Settings are reapplied.
+                // An overload block is lifted once voices are cleared, except under DisableAudio,
+                // which stays blocked until Audio Settings are reapplied. A block set by a newer
+                // ConfigureAsync is left for its rebuild to lift.
                 if (panicVersion != panicSeen)
                 {
                     panicSeen = panicVersion; synth?.Panic(); limiter.Reset();
                     lock (_gate)
-                        if (_blocked && synth != null && settings.OverloadPolicy == AudioOverloadPolicy.DoNothing)
+                        if (_blocked && synth != null && configVersion == _configurationVersion
+                            && settings.OverloadPolicy != AudioOverloadPolicy.DisableAudio)
                             _blocked = false;
-                        else if (_blocked && synth != null)
+                        else if (_blocked && synth != null && configVersion == _configurationVersion)
                             _status = "Audio disabled after overload; reapply Audio Settings to recover";
                 }
 
