@@ -545,8 +545,9 @@ public class MidiEngine : IDisposable
         }
         Interlocked.Increment(ref _transportRevision);
     }
+    // The output dialog reads Success as KDMAPI being offered, which it never is off Windows.
     public static (bool Success, string Channel) DetectAudio()
-        => (_defaultAudioSettings.Mode == MidiAudioMode.Silent, GetAudioRoutingDescription()
+        => (IsKdmapiSupportedPlatform && _defaultAudioSettings.Mode == MidiAudioMode.Silent, GetAudioRoutingDescription()
             + " selected; native availability is checked asynchronously when initialized");
 
     public static IReadOnlyList<MidiOutputDeviceInfo> GetMidiOutputDevices()
