@@ -83,8 +83,11 @@ public sealed class MidiAudioSettings
         return this;
     }
 
+    // DoNotVerify: in a fresh home folder ~/.local/share does not exist yet, and the default
+    // option would then give "" and a path relative to the current directory.
     public static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.DoNotVerify),
         "TORLARIA", "MidiX", "audio-settings.json");
 
     static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
