@@ -375,8 +375,11 @@ internal sealed class MidiAudioOutput : IDisposable
                                 _ => settings.Mode + " ready"
                             };
                         }
-                        // Forces a panic pass for the new engine, which also resets the limiter.
+                        // Forces a panic pass for the new engine, which also resets the limiter,
+                        // and a transport pass, so the new engine gets the current volume and a
+                        // new file player the current position even when no Transport follows.
                         panicSeen = -1;
+                        transportSeen = -1;
                         configuration?.TrySetResult();
                     }
                     catch (Exception ex)
