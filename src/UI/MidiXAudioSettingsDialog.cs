@@ -9,4 +9,25 @@ internal static class MidiXAudioSettingsDialog
 {
     public static Task ShowAsync(Window owner, MidiAudioSettings current, Func<MidiAudioSettings, Task> apply, MidiEngine? engine, bool live) =>
         throw new NotImplementedException("Audio settings: choose how MidiX sounds, at start, in the studio and in the visualiser");
+
+    /// <summary>
+    /// The audio modes for a mode picker, each item's Tag its MidiAudioMode. MPP Live offers only
+    /// the modes its audio chain plays: Silent, KDMAPI and System MIDI.
+    /// </summary>
+    public static List<ComboBoxItem> CreateModeItems(bool live)
+    {
+        MidiAudioMode[] modes = live
+            ? [MidiAudioMode.Silent, MidiAudioMode.Kdmapi, MidiAudioMode.SystemMidi]
+            : [MidiAudioMode.Silent, MidiAudioMode.Kdmapi, MidiAudioMode.SystemMidi, MidiAudioMode.AudioFile, MidiAudioMode.MidiFile];
+        return modes.Select(mode => new ComboBoxItem { Content = DescribeMode(mode), Tag = mode }).ToList();
+    }
+
+    public static string DescribeMode(MidiAudioMode mode) => mode switch
+    {
+        MidiAudioMode.Kdmapi => "KDMAPI (OmniMIDI)",
+        MidiAudioMode.SystemMidi => "System MIDI Output",
+        MidiAudioMode.AudioFile => "Audio File",
+        MidiAudioMode.MidiFile => "MIDI File",
+        _ => "Silent"
+    };
 }

@@ -134,8 +134,44 @@ public partial class MidiXStudioWindow : Window
         }
     }
 
+    private async void StartPreviewButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        => await StartPreviewAsync();
+
     private void StopPreviewButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         => StopPreview();
+
+    private async void EditMidiColoursButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (_windowClosing || _isLoading || _isRendering || _startingPreview || _preparingRender || _updatingAudioSettings || _editingColours || _loadedEngine is null)
+            return;
+
+        // While the flag is set the studio's controls stay disabled and the window refuses to
+        // close; the dialog's own preview passes itself as the owner, which StartPreviewAsync
+        // accepts during colour editing.
+        _editingColours = true;
+        RefreshLoadedState();
+        try
+        {
+            await MidiXColourEditorDialog.ShowAsync(this, _loadedEngine, StartPreviewAsync, !MidiXAppHost.CompatibilityMode);
+        }
+        catch (Exception ex)
+        {
+            if (!_windowClosing)
+                await ShowErrorAsync("Could not edit MIDI colours", ex);
+        }
+        finally
+        {
+            _editingColours = false;
+            if (!_windowClosing)
+                RefreshLoadedState();
+        }
+    }
+
+    // Reads the selected palette's name, falling back to the saved one when nothing is selected.
+    private string SelectedPaletteName()
+        => PaletteCombo.SelectedItem is ComboBoxItem { Tag: string name }
+            ? name
+            : _visualSettings.PaletteName;
 
     // Reads the selected note-counter font, falling back to Arial when nothing is selected.
     private string SelectedNoteCounterFontFamily()
