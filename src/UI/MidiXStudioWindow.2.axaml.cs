@@ -360,7 +360,9 @@ public partial class MidiXStudioWindow : Window
             _loadedMidiPath = null;
             if (!_windowClosing)
             {
+                MidiTitleText.Text = "No MIDI loaded";
                 MidiStatusText.Text = "Load failed";
+                MidiStatsText.Text = string.Empty;
                 await MidiXDialogWindow.ShowAsync(this,
                     "MIDI Load Error",
                     "MidiX Studio could not prepare this MIDI file." + Environment.NewLine + Environment.NewLine + ex.Message);
