@@ -84,7 +84,7 @@ public sealed class MidiAudioSettings
     }
 
     public static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "TORLARIA", "MidiX", "audio-settings.json");
 
     static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()

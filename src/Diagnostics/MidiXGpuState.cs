@@ -50,7 +50,7 @@ internal sealed class MidiXGpuState
     }
 
     internal static string DirectoryPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORLARIA");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TORLARIA");
 
     internal static string FilePath => Path.Combine(DirectoryPath, "midix-gpu.json");
 

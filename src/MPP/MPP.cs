@@ -101,7 +101,7 @@ internal static class MppServerCatalog
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORLARIA", "MidiX", "mpp-servers.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TORLARIA", "MidiX", "mpp-servers.json");
 
     internal static bool TryCreateCustom(string? address, out MppServer? server, out string error)
     {

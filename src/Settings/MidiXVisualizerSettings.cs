@@ -187,7 +187,7 @@ public sealed class MidiXVisualizerSettings
     /// Stored beside audio-settings.json.
     /// </summary>
     public static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "TORLARIA", "MidiX", "visual-settings.json");
 
     static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
