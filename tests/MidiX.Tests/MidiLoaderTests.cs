@@ -1,0 +1,130 @@
+using TORLARIA.Core.MidiX.Engine;
+
+namespace TORLARIA.Core.MidiX.Tests;
+
+public class MidiLoaderTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("midix-loader-").FullName;
+
+    private static CancellationToken Token => TestContext.Current.CancellationToken;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void LoadFileYieldsTheNotesDurationsSustainAndTempoTheFileHolds()
+    {
+        // 480 PPQ. Conductor: 120 BPM, then 60 BPM at tick 960 (1 s). Piano: C4 held to tick 480
+        // under the pedal, which lifts at tick 960; E4 released by 9n kk 00. Bass: two notes.
+        byte[] conductor = [0, 0xFF, 0x03, 4, .. "Song"u8, 0, 0xFF, 0x51, 3, 0x07, 0xA1, 0x20,
+            0x87, 0x40, 0xFF, 0x51, 3, 0x0F, 0x42, 0x40, 0x87, 0x40, 0xFF, 0x2F, 0];
+        byte[] piano = [0, 0xB0, 64, 127, 0, 0x90, 60, 100, 0x83, 0x60, 0x80, 60, 0, 0, 0x90, 64, 90,
+            0x83, 0x60, 0x90, 64, 0, 0, 0xB0, 64, 0, 0, 0xFF, 0x2F, 0];
+        byte[] bass = [0, 0x91, 36, 100, 0x87, 0x40, 0x81, 36, 0, 0, 0x91, 43, 100, 0x87, 0x40, 0x81, 43, 0, 0, 0xFF, 0x2F, 0];
+        using var engine = new MidiEngine { SuppressMidiOutput = true };
+
+        Assert.True(engine.LoadFile(Write(conductor, piano, bass), null, Token), engine.LastLoadError);
+
+        Assert.Equal(3, engine.Info.TrackCount);
+        Assert.Equal(4, engine.Info.NoteCount);
+        Assert.Equal("Song", engine.Info.Metadata.Title);
+        Assert.Equal([(0L, 120.0), (1_000_000L, 60.0)], engine.ExportTempoPoints.Select(p => (p.TimeUs, p.Bpm)));
+        var notes = engine.ExportTimeline.Where(e => e.Type == MidiEventType.NoteOn)
+            .Select(e => (e.Note, e.TimeUs, e.DurationUs, e.KeyDurationUs));
+        Assert.Equal([(60, 0L, 1_000_000L, 500_000L), (36, 0L, 1_000_000L, 1_000_000L),
+            (64, 500_000L, 500_000L, 500_000L), (43, 1_000_000L, 2_000_000L, 2_000_000L)], notes);
+        Assert.Equal(0x80, engine.ExportTimeline.Single(e => e.Type == MidiEventType.NoteOff && e.Note == 64).Status);
+        Assert.Equal(3_000_000, engine.Info.DurationUs);
+    }
+
+    [Fact]
+    public void RepeatedKeyReleasesPairLatestFirstAndTerminationEndsHeldNotes()
+    {
+        // C4 at 0 and again at 120; releases at 240 and 360; All Notes Off at 480 ends D4, never released.
+        byte[] track = [0, 0x90, 60, 100, 0, 0x90, 62, 100, 0x78, 0x90, 60, 100, 0x78, 0x80, 60, 0,
+            0x78, 0x80, 60, 0, 0x78, 0xB0, 123, 0, 0x78, 0xFF, 0x2F, 0];
+
+        var result = KivaMidiLoader.Parse(Write(track), cancellationToken: Token);
+
+        Assert.Equal([(0L, 375_000L), (0L, 500_000L), (125_000L, 125_000L)], result.Events
+            .Where(e => e.Type == MidiEventType.NoteOn).Select(e => (e.TimeUs, e.DurationUs)));
+    }
+
+    [Fact]
+    public void DominoGatesPairCrossingNotesAndKeepVelocityZeroNotesSilent()
+    {
+        // Marked as a Domino conversion: C4 at 0 (gate 30) and at 12 (gate 5), a silent C4 at 14 (gate 8).
+        static byte[] Gate(int tick, int gate, byte velocity) =>
+            [(byte)tick, 0xFF, 0x7F, 18, .. KivaMidiLoader.DominoGatePrefix, 0, 0, 0, (byte)gate, 0, 0x90, 60, velocity];
+        byte[] track = [0, 0xFF, 0x7F, 16, .. KivaMidiLoader.DominoMarker, .. Gate(0, 30, 100), .. Gate(12, 5, 80),
+            .. Gate(2, 8, 0), 3, 0x80, 60, 0, 5, 0x80, 60, 0, 8, 0x80, 60, 0, 0, 0xFF, 0x2F, 0];
+
+        var events = KivaMidiLoader.Parse(Write(track), cancellationToken: Token).Events;
+
+        Assert.Equal([(0L, 31_250L), (12_500L, 5_208L), (14_583L, 8_333L)], events
+            .Where(e => e.Type == MidiEventType.NoteOn).Select(e => (e.TimeUs, e.DurationUs)));
+        Assert.Equal([0x80, 0x90, 0x80], events.Where(e => e.Type == MidiEventType.NoteOff).Select(e => e.Status));
+    }
+
+    [Fact]
+    public void MergerOrdersByTimePriorityTrackAndSequenceAndTakesTheTracksOver()
+    {
+        MidiTimedEvent At(long time, MidiEventType type, int track, int sequence) =>
+            new() { TimeUs = time, Type = type, TrackIndex = track, Sequence = sequence };
+        List<MidiTimedEvent>[] tracks =
+        [
+            [At(0, MidiEventType.NoteOn, 0, 0), At(10, MidiEventType.NoteOn, 0, 1)],
+            [],
+            [At(0, MidiEventType.NoteOff, 2, 5), At(0, MidiEventType.ControlChange, 2, 6), At(10, MidiEventType.NoteOn, 2, 0)]
+        ];
+        var progress = new List<int>();
+
+        var merged = MidiTimelineMerger.Merge(tracks, 5, Token, progress.Add);
+
+        Assert.Equal([(2, 5), (2, 6), (0, 0), (0, 1), (2, 0)], merged.Select(e => (e.TrackIndex, e.Sequence)));
+        Assert.All(tracks, Assert.Null);
+        Assert.Equal(5, progress[^1]);
+        List<MidiTimedEvent> sole = [At(0, MidiEventType.NoteOn, 0, 0)];
+        Assert.Same(sole, MidiTimelineMerger.Merge([[], sole], 1, Token));
+        Assert.Throws<ArgumentException>(() => MidiTimelineMerger.Merge([[], [At(0, MidiEventType.NoteOn, 0, 0)]], 2, Token));
+    }
+
+    [Fact]
+    public void NotMidiAndEmptyMidiFailToLoad()
+    {
+        string notMidi = Path.Combine(_folder, "not.mid");
+        File.WriteAllText(notMidi, "not a MIDI file");
+        using var engine = new MidiEngine { SuppressMidiOutput = true };
+
+        Assert.False(engine.LoadFile(notMidi, null, Token));
+        Assert.Contains("MThd", engine.LastLoadError);
+        Assert.False(engine.LoadFile(Write([0, 0xFF, 0x2F, 0]), null, Token));
+        Assert.Equal(0, engine.Info.TrackCount);
+    }
+
+    [Fact]
+    public void CancelledParseThrowsAndOutOfMemoryRetriesWithLowMemory()
+    {
+        string path = Write([0, 0x90, 60, 100, 0x60, 0x80, 60, 0, 0, 0xFF, 0x2F, 0]);
+
+        Assert.ThrowsAny<OperationCanceledException>(() => KivaMidiLoader.Parse(path, cancellationToken: new CancellationToken(true)));
+        var modes = new List<bool>();
+        var result = KivaMidiLoader.ParseWithMemoryRecovery(lowMemory =>
+        {
+            modes.Add(lowMemory);
+            return lowMemory ? KivaMidiLoader.Parse(path, null, true, cancellationToken: Token) : throw new AggregateException(new OutOfMemoryException());
+        });
+        Assert.Equal([false, true], modes);
+        Assert.Equal(1, result.NoteCount);
+    }
+
+    private string Write(params byte[][] tracks)
+    {
+        var bytes = new List<byte>();
+        bytes.AddRange([.. "MThd"u8, 0, 0, 0, 6, 0, 1, 0, (byte)tracks.Length, 0x01, 0xE0]);
+        foreach (byte[] track in tracks)
+            bytes.AddRange([.. "MTrk"u8, 0, 0, (byte)(track.Length >> 8), (byte)track.Length, .. track]);
+        string path = Path.Combine(_folder, Guid.NewGuid().ToString("N") + ".mid");
+        File.WriteAllBytes(path, bytes.ToArray());
+        return path;
+    }
+}
