@@ -15,7 +15,7 @@ public static class MidiEventPriority
 
 public static class MidiControl
 {
-    /// <summary>All sound off (120), reset all controllers (121) and all notes off (123) end sounding notes.</summary>
+    /// <summary>All sound off (120) and all notes off (123) end sounding notes.</summary>
     public static bool TerminatesNotes(int controller) => controller is 120 or 123;
 }
 
