@@ -58,13 +58,10 @@ internal static partial class MidiXAudioSettingsDialog
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Background = new SolidColorBrush(Color.Parse("#11131D")); Foreground = Brushes.White;
 
-            // MPP Live drives the game's audio chain, which takes Silent, KDMAPI and System MIDI
-            // only.
-            MidiAudioMode[] modes = live
-                ? [MidiAudioMode.Silent, MidiAudioMode.Kdmapi, MidiAudioMode.SystemMidi]
-                : Enum.GetValues<MidiAudioMode>();
-            _mode.ItemsSource = modes.Select(mode => new ComboBoxItem { Content = ModeLabel(mode), Tag = mode }).ToArray();
-            _mode.SelectedIndex = Math.Max(0, Array.IndexOf(modes, _settings.Mode));
+            // Under MPP Live a mode the game's audio chain cannot play is shown as Silent.
+            List<ComboBoxItem> modes = CreateModeItems(live);
+            _mode.ItemsSource = modes;
+            _mode.SelectedItem = modes.FirstOrDefault(item => Equals(item.Tag, _settings.Mode)) ?? modes[0];
             _mode.SelectionChanged += (_, _) => RefreshSections();
 
             _policy.ItemsSource = Enum.GetValues<AudioOverloadPolicy>()
@@ -230,7 +227,7 @@ internal static partial class MidiXAudioSettingsDialog
             settings.Normalize();
 
             SetBusy(true);
-            _error.Text = "Applying " + ModeLabel(settings.Mode) + "…";
+            _error.Text = "Applying " + DescribeMode(settings.Mode) + "…";
             try
             {
                 await _apply(settings);
@@ -252,15 +249,6 @@ internal static partial class MidiXAudioSettingsDialog
         {
             _busy = busy; _body.IsEnabled = !busy; Cursor = busy ? new Cursor(StandardCursorType.Wait) : Cursor.Default;
         }
-
-        private static string ModeLabel(MidiAudioMode mode) => mode switch
-        {
-            MidiAudioMode.Kdmapi => "KDMAPI (OmniMIDI)",
-            MidiAudioMode.SystemMidi => "MIDI output device",
-            MidiAudioMode.AudioFile => "Audio file",
-            MidiAudioMode.MidiFile => "MIDI file",
-            _ => "Silent (visual only)"
-        };
 
         private static string PolicyLabel(AudioOverloadPolicy policy) => policy switch
         {
