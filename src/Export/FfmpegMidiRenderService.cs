@@ -1,5 +1,7 @@
 using TORLARIA.Core.MidiX.Settings;
 using System;
+using System.Diagnostics;
+using System.Globalization;
 
 namespace TORLARIA.Core.MidiX.Export;
 internal sealed class FfmpegRenderSettings
@@ -70,7 +72,231 @@ internal static class FfmpegMidiRenderService
         return null;
     }
 
-    public static Task RenderAsync(Engine.MidiEngine engine, FfmpegRenderSettings settings, BgraFrameProvider frameProvider,
-        IProgress<FfmpegRenderProgress>? progress, CancellationToken cancellationToken) =>
-        throw new NotImplementedException("Video export: render the visualiser to a video file with ffmpeg");
+    /// <summary>
+    /// The capture plays the visualiser window's 3 s count-in first: positions run from
+    /// -3,000,000 µs up to 0 in real time (MidiXWindow's pre-roll), then the song at the tempo
+    /// multiplier.
+    /// </summary>
+    private const long LeadInUs = 3_000_000L;
+    private const int ErrorTailLines = 20;
+
+    /// <summary>
+    /// Asks the provider for every frame in turn and pipes it to ffmpeg, which encodes into a
+    /// temporary file beside the output; the file is moved to OutputPath once ffmpeg has finished.
+    /// On cancellation or failure ffmpeg is stopped and the temporary file deleted; a failure of
+    /// ffmpeg itself throws with the end of its error output.
+    /// </summary>
+    public static async Task RenderAsync(Engine.MidiEngine engine, FfmpegRenderSettings settings, BgraFrameProvider frameProvider,
+        IProgress<FfmpegRenderProgress>? progress, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(engine);
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(frameProvider);
+        if (string.IsNullOrWhiteSpace(settings.FfmpegPath))
+            throw new InvalidOperationException("FFmpeg was not found. Add it to PATH or set TORLARIA_FFMPEG_PATH.");
+        if (string.IsNullOrWhiteSpace(settings.OutputPath))
+            throw new ArgumentException("The render settings name no output file.", nameof(settings));
+        if (settings.Width <= 0 || settings.Height <= 0 || settings.FramesPerSecond <= 0
+            || !double.IsFinite(settings.TempoMultiplier) || settings.TempoMultiplier <= 0)
+            throw new ArgumentOutOfRangeException(nameof(settings),
+                "The render size, frame rate and tempo multiplier must be positive.");
+        cancellationToken.ThrowIfCancellationRequested();
+
+        int fps = settings.FramesPerSecond;
+        double tempo = settings.TempoMultiplier;
+        long durationUs = Math.Max(0, engine.DurationUs);
+        // At 30 fps the lead-in is 90 frames, and a 10 s song at speed 2 adds 150 more.
+        int leadInFrames = (int)Math.Round(LeadInUs / 1_000_000.0 * fps);
+        int totalFrames = checked(leadInFrames + (int)Math.Ceiling(durationUs / 1_000_000.0 / tempo * fps));
+
+        string outputPath = Path.GetFullPath(settings.OutputPath);
+        string temporaryPath = Path.Combine(Path.GetDirectoryName(outputPath)!,
+            Path.GetFileNameWithoutExtension(outputPath) + ".partial-" + Guid.NewGuid().ToString("N")[..8]
+            + Path.GetExtension(outputPath));
+
+        using var process = new Process
+        {
+            StartInfo = new ProcessStartInfo(settings.FfmpegPath)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            }
+        };
+        foreach (string argument in BuildArguments(settings, temporaryPath, totalFrames))
+            process.StartInfo.ArgumentList.Add(argument);
+
+        var errorTail = new Queue<string>();
+        process.ErrorDataReceived += (_, e) =>
+        {
+            if (e.Data is null)
+                return;
+            lock (errorTail)
+            {
+                errorTail.Enqueue(e.Data);
+                if (errorTail.Count > ErrorTailLines)
+                    errorTail.Dequeue();
+            }
+        };
+
+        try
+        {
+            process.Start();
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or FileNotFoundException)
+        {
+            throw new InvalidOperationException($"FFmpeg could not be started from '{settings.FfmpegPath}': {ex.Message}", ex);
+        }
+        process.BeginErrorReadLine();
+
+        bool moved = false;
+        try
+        {
+            var frame = new byte[checked(settings.Width * settings.Height * 4)];
+            Stream input = process.StandardInput.BaseStream;
+            for (int index = 0; index < totalFrames; index++)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                long positionUs;
+                double preRollRemainingSeconds;
+                if (index < leadInFrames)
+                {
+                    preRollRemainingSeconds = (leadInFrames - index) / (double)fps;
+                    positionUs = -(long)Math.Round(preRollRemainingSeconds * 1_000_000.0);
+                }
+                else
+                {
+                    preRollRemainingSeconds = 0;
+                    positionUs = Math.Min(durationUs, (long)Math.Round((index - leadInFrames) * 1_000_000.0 / fps * tempo));
+                }
+
+                await frameProvider(new FfmpegCaptureFrameRequest(positionUs, index, totalFrames, preRollRemainingSeconds),
+                    frame, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await input.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
+                }
+                catch (IOException ex)
+                {
+                    // ffmpeg closed its input, which it only does when it stops early.
+                    throw await CreateFailureAsync(process, errorTail, ex).ConfigureAwait(false);
+                }
+
+                int written = index + 1;
+                progress?.Report(new FfmpegRenderProgress(written, totalFrames, written * 100.0 / totalFrames,
+                    TimeSpan.FromSeconds(written / (double)fps), positionUs, preRollRemainingSeconds));
+            }
+
+            try
+            {
+                // End of input lets ffmpeg finish the file.
+                process.StandardInput.Close();
+            }
+            catch (IOException ex)
+            {
+                throw await CreateFailureAsync(process, errorTail, ex).ConfigureAwait(false);
+            }
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+            if (process.ExitCode != 0)
+                throw await CreateFailureAsync(process, errorTail, null).ConfigureAwait(false);
+
+            File.Move(temporaryPath, outputPath, overwrite: true);
+            moved = true;
+        }
+        finally
+        {
+            if (!moved)
+            {
+                StopProcess(process);
+                try
+                {
+                    File.Delete(temporaryPath);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+    }
+
+    private static List<string> BuildArguments(FfmpegRenderSettings settings, string temporaryPath, int totalFrames)
+    {
+        string crf = settings.Crf.ToString(CultureInfo.InvariantCulture);
+        var arguments = new List<string>
+        {
+            "-hide_banner", "-nostats", "-loglevel", "error", "-y",
+            "-f", "rawvideo", "-pixel_format", "bgra",
+            "-video_size", $"{settings.Width}x{settings.Height}",
+            "-framerate", settings.FramesPerSecond.ToString(CultureInfo.InvariantCulture),
+            "-i", "pipe:0"
+        };
+        bool withAudio = !string.IsNullOrWhiteSpace(settings.AudioPath);
+        if (withAudio)
+            arguments.AddRange(["-i", settings.AudioPath!]);
+
+        arguments.AddRange(["-map", "0:v:0"]);
+        if (withAudio)
+        {
+            // The audio starts with the song, after the lead-in, and is cut where the video ends.
+            // The container's default audio codec is used.
+            arguments.AddRange([
+                "-map", "1:a:0",
+                "-af", $"adelay={LeadInUs / 1000}:all=1",
+                "-t", (totalFrames / (double)settings.FramesPerSecond).ToString("0.######", CultureInfo.InvariantCulture)
+            ]);
+        }
+
+        arguments.AddRange(["-c:v", settings.Encoder]);
+        if (!string.IsNullOrWhiteSpace(settings.Preset))
+            arguments.AddRange(["-preset", settings.Preset]);
+        // NVENC takes its constant quality as -cq under variable bit rate; the software encoders
+        // take -crf.
+        if (settings.Encoder.Contains("nvenc", StringComparison.OrdinalIgnoreCase))
+            arguments.AddRange(["-rc", "vbr", "-cq", crf]);
+        else
+            arguments.AddRange(["-crf", crf]);
+        arguments.AddRange(["-pix_fmt", settings.PixelFormat, temporaryPath]);
+        return arguments;
+    }
+
+    /// <summary>
+    /// Waits briefly for ffmpeg to exit, so its error output is complete, and builds the exception
+    /// from the last lines of it.
+    /// </summary>
+    private static async Task<Exception> CreateFailureAsync(Process process, Queue<string> errorTail, Exception? inner)
+    {
+        using (var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
+        {
+            try
+            {
+                await process.WaitForExitAsync(wait.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        string exit = process.HasExited ? $"exit code {process.ExitCode}" : "still running";
+        string tail;
+        lock (errorTail)
+            tail = errorTail.Count == 0 ? "(FFmpeg wrote no error output.)" : string.Join(Environment.NewLine, errorTail);
+        return new InvalidOperationException($"FFmpeg failed ({exit}):{Environment.NewLine}{tail}", inner);
+    }
+
+    private static void StopProcess(Process process)
+    {
+        try
+        {
+            if (!process.HasExited)
+                process.Kill(entireProcessTree: true);
+            process.WaitForExit(5000);
+        }
+        catch (InvalidOperationException)
+        {
+        }
+    }
 }

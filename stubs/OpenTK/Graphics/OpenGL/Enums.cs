@@ -98,6 +98,7 @@ public enum GetPName
     MaxTextureSize = 0x0D33,
     TextureBinding2D = 0x8069,
     MaxRenderbufferSize = 0x84E8,
+    VertexArrayBinding = 0x85B5,
     FramebufferBinding = 0x8CA6,
     DrawFramebufferBinding = 0x8CA6,
     RenderbufferBinding = 0x8CA7,
