@@ -203,7 +203,6 @@ public sealed class PfaOpenGlCaptureSurface : IDisposable
 
             GL.Disable(EnableCap.ScissorTest);
             GL.ColorMask(true, true, true, true);
-            GL.Viewport(0, 0, presentWidth, presentHeight);
             GL.ClearColor(0f, 0f, 0f, 1f);
             GL.Clear(ClearBufferMask.ColorBufferBit);
             GL.BlitFramebuffer(
