@@ -121,29 +121,37 @@ public static class MidiColourFileWriter
         long pending = 0;
         int runningStatus = 0;
         int events = 0;
+        List<byte> stray = [];
         while (reader.Remaining > 0)
         {
             if ((++events & 0xFFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
             int deltaLength = reader.ReadVariable(delta, out long ticks);
             int first = reader.ReadByte();
+            // As in the loader, data bytes with no running status to continue are stray: they are
+            // kept in front of the next status byte, which starts the event at the same tick.
+            while (first < 0x80 && runningStatus == 0)
+            {
+                stray.Add((byte)first);
+                first = reader.ReadByte();
+            }
             if (first < 0x80)
             {
                 // Running status: the byte read is already the first data byte.
-                if (runningStatus == 0) throw new InvalidDataException("A MIDI event uses running status before any status byte.");
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
                 output.WriteByte((byte)first);
                 if (!HasOneDataByte(runningStatus)) output.WriteByte(reader.ReadByte());
             }
             else if (first < 0xF0)
             {
                 runningStatus = first;
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
                 output.WriteByte((byte)first);
                 output.WriteByte(reader.ReadByte());
                 if (!HasOneDataByte(first)) output.WriteByte(reader.ReadByte());
             }
             else if (first == 0xFF)
             {
+                // Meta events leave running status unchanged.
                 int type = reader.ReadByte();
                 int lengthLength = reader.ReadVariable(lengthBytes, out long dataLength);
                 if (type == MidiColourEventFormat.MetaType && dataLength == MidiColourEventFormat.PayloadLength)
@@ -151,17 +159,17 @@ public static class MidiColourFileWriter
                     reader.Read(payload);
                     if (MidiColourEventFormat.TryDecodePayload(payload, out int channel, out MidiColour colour))
                     {
-                        WriteSourceColour(output, delta[..deltaLength], ticks, ref pending, channel, colour, payload, edit);
+                        WriteSourceColour(output, delta[..deltaLength], ticks, ref pending, stray, channel, payload, edit);
                         continue;
                     }
-                    WriteDelta(output, delta[..deltaLength], ticks, ref pending);
+                    WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
                     output.WriteByte(0xFF);
                     output.WriteByte((byte)type);
                     output.Write(lengthBytes[..lengthLength]);
                     output.Write(payload);
                     continue;
                 }
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
                 output.WriteByte(0xFF);
                 output.WriteByte((byte)type);
                 output.Write(lengthBytes[..lengthLength]);
@@ -169,14 +177,23 @@ public static class MidiColourFileWriter
             }
             else if (first is 0xF0 or 0xF7)
             {
+                runningStatus = 0;
                 int lengthLength = reader.ReadVariable(lengthBytes, out long dataLength);
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
                 output.WriteByte((byte)first);
                 output.Write(lengthBytes[..lengthLength]);
                 reader.CopyTo(output, dataLength, cancellationToken);
             }
             else
-                throw new InvalidDataException($"Unexpected MIDI status byte 0x{first:X2} in a track.");
+            {
+                // System common messages clear running status; real-time messages (F8 and above)
+                // leave it. F1 and F3 carry one data byte, F2 two.
+                if (first < 0xF8) runningStatus = 0;
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                output.WriteByte((byte)first);
+                if (first is 0xF1 or 0xF2 or 0xF3) output.WriteByte(reader.ReadByte());
+                if (first == 0xF2) output.WriteByte(reader.ReadByte());
+            }
         }
 
         long written = output.Position - start;
@@ -223,21 +240,26 @@ public static class MidiColourFileWriter
     /// those lanes keep their colour.
     /// </summary>
     private static void WriteSourceColour(Stream output, ReadOnlySpan<byte> delta, long ticks, ref long pending,
-        int channel, MidiColour colour, Span<byte> payload, TrackEdit edit)
+        List<byte> stray, int channel, Span<byte> payload, TrackEdit edit)
     {
+        // A removed event takes its stray bytes with it.
+        if (channel == MidiColourEventFormat.AllChannels ? edit.AllEdited : edit.Edited[channel])
+        {
+            pending += ticks;
+            stray.Clear();
+            return;
+        }
         if (channel != MidiColourEventFormat.AllChannels)
         {
-            if (edit.Edited[channel]) { pending += ticks; return; }
-            WriteDelta(output, delta, ticks, ref pending);
+            WriteDelta(output, delta, ticks, ref pending, stray);
             WriteColourMeta(output, payload);
             return;
         }
-        if (edit.AllEdited) { pending += ticks; return; }
         bool first = true;
         for (int lane = 0; lane < 16; lane++)
         {
             if (edit.Edited[lane]) continue;
-            if (first) WriteDelta(output, delta, ticks, ref pending);
+            if (first) WriteDelta(output, delta, ticks, ref pending, stray);
             else output.WriteByte(0);
             first = false;
             payload[2] = (byte)lane;
@@ -248,24 +270,26 @@ public static class MidiColourFileWriter
     /// <summary>
     /// Writes the original delta bytes when nothing was removed before the event. Otherwise the
     /// removed deltas are added in, and empty FF 7F 00 events carry whatever exceeds a four-byte
-    /// quantity.
+    /// quantity. Any stray bytes read before the event follow its delta.
     /// </summary>
-    private static void WriteDelta(Stream output, ReadOnlySpan<byte> original, long ticks, ref long pending)
+    private static void WriteDelta(Stream output, ReadOnlySpan<byte> original, long ticks, ref long pending, List<byte> stray)
     {
         if (pending == 0)
-        {
             output.Write(original);
-            return;
-        }
-        long total = pending + ticks;
-        pending = 0;
-        while (total > MaxDelta)
+        else
         {
-            WriteVariable(output, MaxDelta);
-            output.Write([0xFF, 0x7F, 0x00]);
-            total -= MaxDelta;
+            long total = pending + ticks;
+            pending = 0;
+            while (total > MaxDelta)
+            {
+                WriteVariable(output, MaxDelta);
+                output.Write([0xFF, 0x7F, 0x00]);
+                total -= MaxDelta;
+            }
+            WriteVariable(output, total);
         }
-        WriteVariable(output, total);
+        foreach (byte value in stray) output.WriteByte(value);
+        stray.Clear();
     }
 
     private static void WriteVariable(Stream output, long value)
