@@ -72,16 +72,20 @@ internal static class MidiXColourEditorDialog
                 _channel.Items.Add(new ComboBoxItem { Content = $"Channel {channel + 1} (MIDI {channel})", Tag = channel });
             _track.SelectionChanged += (_, _) => RefreshAssignment();
             _channel.SelectionChanged += (_, _) => RefreshAssignment();
+            // Avalonia raises TextChanged after the change, once _syncingColour is already clear,
+            // so each box also ignores text that already matches the other side.
             _hex.TextChanged += (_, _) =>
             {
                 // Typing in the hex box updates only the components. Rewriting the hex here would
                 // turn a six-digit entry into eight digits while the user is still editing.
-                if (!_syncingColour && TryReadHex(_hex.Text, out var parsed)) DisplayColour(parsed, false);
+                if (!_syncingColour && TryReadHex(_hex.Text, out var parsed)
+                    && !(TryReadComponents(out var shown) && shown.Equals(parsed))) DisplayColour(parsed, false);
             };
             foreach (var colourBox in _rgba)
                 colourBox.TextChanged += (_, _) =>
                 {
-                    if (!_syncingColour && TryReadComponents(out var parsed)) DisplayColour(parsed, true);
+                    if (!_syncingColour && TryReadComponents(out var parsed)
+                        && !(TryReadHex(_hex.Text, out var shown) && shown.Equals(parsed))) DisplayColour(parsed, true);
                 };
             // This matches the initial hex text, so the boxes start consistent.
             DisplayColour(new MidiColour(192, 132, 252, 255));
