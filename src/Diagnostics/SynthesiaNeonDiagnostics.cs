@@ -112,7 +112,7 @@ internal static class SynthesiaNeonDiagnostics
                 if (!SynthesiaNeonKeyLayout.IsBlack(pitch) || openings.Count != 5) continue;
                 // Black pitch classes 1, 3, 6, 8 and 10 map to cutouts 0 to 4. Only black keys
                 // reach here, so the default arm is pitch class 10.
-                int opening = pitch % 12 switch { 1 => 0, 3 => 1, 6 => 2, 8 => 3, _ => 4 };
+                int opening = (pitch % 12) switch { 1 => 0, 3 => 1, 6 => 2, 8 => 3, _ => 4 };
                 int owner = pitch - (pitch % 12);
                 // Converts the black key's center to atlas pixels relative to the octave's C, in
                 // units of one white key of expectedWhite pixels. It must land within one pixel of

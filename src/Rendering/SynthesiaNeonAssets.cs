@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using TORLARIA.Core.MidiX.Settings;
 using OpenTK.Graphics.OpenGL;
@@ -23,14 +22,8 @@ internal sealed class SynthesiaNeonAssets : IDisposable
     private int _texture;
     private readonly Dictionary<(int, float, float), int> _slices = new();
 
-    internal int Texture
-    {
-        get
-        {
-            Debug.Assert(_texture != 0, "Synthesia Neon atlas texture is not initialized.");
-            return _texture;
-        }
-    }
+    /// <summary>Zero until Initialize has uploaded the atlas.</summary>
+    internal int Texture => _texture;
     internal Vector2 AtlasSize { get; }
     internal int DescriptorCount { get; private set; }
     internal int WhiteWhole { get; }

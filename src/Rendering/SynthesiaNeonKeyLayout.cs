@@ -46,7 +46,7 @@ internal sealed class SynthesiaNeonKeyLayout
             if (black && blackKeyOffsets.Length == 5)
             {
                 double basePosition = x;
-                int offsetIndex = pitch % 12 switch { 1 => 0, 3 => 1, 6 => 2, 8 => 3, _ => 4 };
+                int offsetIndex = (pitch % 12) switch { 1 => 0, 3 => 1, 6 => 2, 8 => 3, _ => 4 };
                 x = basePosition + blackKeyOffsets[offsetIndex];
             }
             if (!black) white++;
