@@ -363,7 +363,7 @@ public sealed class PfaRenderer : IDisposable
         if (linked == 0) throw new InvalidOperationException("PFA shader link failed: " + error);
     }
 
-    private static int CompileShader(ShaderType type, string source)
+    internal static int CompileShader(ShaderType type, string source)
     {
         var shader = GL.CreateShader(type);
         GL.ShaderSource(shader, source);
@@ -812,24 +812,27 @@ public sealed class PfaRenderer : IDisposable
 
     // A positive-length note is active over [TimeUs, TimeUs + DurationUs);
     // an overflowing end clamps to long.MaxValue.
-    private static long NoteEnd(MidiTimedEvent note) =>
+    internal static long NoteEnd(MidiTimedEvent note) =>
         note.DurationUs <= 0 ? note.TimeUs :
             long.MaxValue - note.TimeUs < note.DurationUs ? long.MaxValue :
             note.TimeUs + note.DurationUs;
 
-    internal (Color4 Left, Color4 Right) GetNoteColors(MidiTimedEvent note, MidiColourLookup colours)
+    internal (Color4 Left, Color4 Right) GetNoteColors(MidiTimedEvent note, MidiColourLookup colours) =>
+        GetNoteColors(_engine, _palette, note, colours);
+
+    internal static (Color4 Left, Color4 Right) GetNoteColors(MidiEngine engine, MidiXPalette palette, MidiTimedEvent note, MidiColourLookup colours)
     {
         // Velocity scales brightness from 0.65 to 1.0. For example, velocity 64 gives 0.65 + (64 /
         // 127) × 0.35 ≈ 0.826.
         var factor = 0.65f + ((float)Math.Clamp(note.Velocity, 0, 127) / 127f) * 0.35f;
 
         // Live colours are consulted first, then the captured lookup, then the palette gradient.
-        if (_engine.TryGetLiveColour(in note, out var colour) || colours.TryGetColour(in note, out colour))
+        if (engine.TryGetLiveColour(in note, out var colour) || colours.TryGetColour(in note, out colour))
         {
             var liveColour = Shade(new Color4(colour.R / 255f, colour.G / 255f, colour.B / 255f, colour.A / 255f), factor);
             return (liveColour, liveColour);
         }
-        var gradient = _palette.GetGradient(note.TrackIndex, note.Channel);
+        var gradient = palette.GetGradient(note.TrackIndex, note.Channel);
         var left = Shade(ToColor4(gradient.Left), factor);
         var right = Shade(ToColor4(gradient.Right), factor);
         return (left, right);
@@ -846,7 +849,7 @@ public sealed class PfaRenderer : IDisposable
         return (Blend(baseColor, _keyColorsLeft[note]), Blend(baseColor, _keyColorsRight[note]));
     }
 
-    private static bool IsBlackNote(int note)
+    internal static bool IsBlackNote(int note)
     {
         return ((note % 12 + 12) % 12) switch
         {
@@ -855,7 +858,7 @@ public sealed class PfaRenderer : IDisposable
         };
     }
 
-    private static Color4 Blend(Color4 baseColor, Color4 overlay)
+    internal static Color4 Blend(Color4 baseColor, Color4 overlay)
     {
         var alpha = Math.Clamp(overlay.A, 0f, 1f);
         return new Color4(
@@ -870,7 +873,7 @@ public sealed class PfaRenderer : IDisposable
         return new Color4((first.R + second.R) * 0.5f, (first.G + second.G) * 0.5f, (first.B + second.B) * 0.5f, 1f);
     }
 
-    private static Color4 Shade(Color4 color, float factor)
+    internal static Color4 Shade(Color4 color, float factor)
     {
         return new Color4(
             Math.Clamp(color.R * factor, 0f, 1f),
@@ -879,7 +882,7 @@ public sealed class PfaRenderer : IDisposable
             color.A);
     }
 
-    private static Color4 Gray(float value) => new(value, value, value, 1f);
+    internal static Color4 Gray(float value) => new(value, value, value, 1f);
 
     /// <summary>
     /// Previous and Next are indices into _stagedNotes, with -1 meaning none.
