@@ -361,7 +361,7 @@ public sealed class MidiTrailRenderer : IDisposable
                 }
                 else if (black)
                 {
-                    left = right = PfaRenderer.Gray(0.09f);
+                    left = right = PfaRenderer.Gray(0.2f);
                 }
                 float inset = _laneWidth * (black ? LaneInset * 1.5f : LaneInset * 0.5f);
                 float x1 = LaneX(lane) + inset, x2 = LaneX(lane + 1) - inset;
