@@ -15,7 +15,7 @@ public sealed class MidiTrailRenderer : IDisposable
 {
     private const float FieldDepth = 14f;
     /// <summary>Note boxes are this many lane widths high and inset by this fraction of a lane on each side.</summary>
-    private const float NoteHeightLanes = 0.6f;
+    private const float NoteHeightLanes = 1f;
     private const float LaneInset = 0.08f;
     /// <summary>A cached note window reaches this far past the fall and is rebuilt once playback moves this far.</summary>
     private const long CacheAdvanceUs = 250_000;
