@@ -104,9 +104,12 @@ internal sealed class MidiXLauncher
         };
         if (!engine.LoadFile(settings.FilePath))
         {
+            // The engine's reason (an importer's refusal, a parse error) is shown when there is one.
+            error = string.IsNullOrWhiteSpace(engine.LastLoadError)
+                ? "Failed to load the MIDI file. It may be corrupted or empty."
+                : "Failed to load the file: " + engine.LastLoadError;
             // No window will own the engine on this path, so it is disposed here.
             engine.Dispose();
-            error = "Failed to load the MIDI file. It may be corrupted or empty.";
             return false;
         }
 
