@@ -498,7 +498,7 @@ internal static class DominoDiagnostics
             Require(bytes.AsSpan(position, 4).SequenceEqual("MTrk"u8), "Expected a MIDI track chunk.");
             position += 4;
             // checked makes an oversized length throw instead of wrapping.
-            var trackEnd = checked(position + BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(position, 4)));
+            var trackEnd = checked(position + 4 + BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(position, 4)));
             position += 4;
             var time = 0L;
             byte running = 0;
