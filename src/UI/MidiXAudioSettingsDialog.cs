@@ -5,11 +5,8 @@ using TORLARIA.Core.MidiX.Engine;
 namespace TORLARIA.Core.MidiX.UI;
 
 /// <summary>The Audio Settings dialog of the studio and the visualiser.</summary>
-internal static class MidiXAudioSettingsDialog
+internal static partial class MidiXAudioSettingsDialog
 {
-    public static Task ShowAsync(Window owner, MidiAudioSettings current, Func<MidiAudioSettings, Task> apply, MidiEngine? engine, bool live) =>
-        throw new NotImplementedException("Audio settings: choose how MidiX sounds, at start, in the studio and in the visualiser");
-
     /// <summary>
     /// The audio modes for a mode picker, each item's Tag its MidiAudioMode. MPP Live offers only
     /// the modes its audio chain plays: Silent, KDMAPI and System MIDI.
