@@ -194,7 +194,7 @@ internal static class MidiColourDiagnostics
         Colour(meta, 0, 1, new MidiColour(0, 255, 0, 128));
         foreach (byte[] malformed in new[] { new byte[] { 0, 14, 0, 0, 1, 2, 3, 4 }, new byte[] { 0, 15, 0, 1, 1, 2, 3, 4 }, new byte[] { 0, 15, 16, 0, 1, 2, 3, 4 }, new byte[] { 0, 15, 0 }, new byte[] { 0, 15, 0, 0, 1, 2, 3, 4, 5, 6, 7, 8 } })
         { meta.AddRange([0, 0xFF, 10, (byte)malformed.Length]); meta.AddRange(malformed); }
-        meta.AddRange([ 0, 0xFF, 126, 3, 1, 2, 3, 0 ]); // unrelated meta event
+        meta.AddRange([ 0, 0xFF, 126, 3, 1, 2, 3 ]); // unrelated meta event
         meta.AddRange([ 0, 0xF0, 3, 0x7D, 1, 0xF7 ]); // third-party SysEx
         meta.AddRange([ 0, 0xB0, 7, 100, 0, 0xC0, 2, 0, 0xE0, 0, 0x40 ]); // audio after metadata
 

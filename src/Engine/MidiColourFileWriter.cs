@@ -121,30 +121,25 @@ public static class MidiColourFileWriter
         long pending = 0;
         int runningStatus = 0;
         int events = 0;
-        List<byte> stray = [];
         while (reader.Remaining > 0)
         {
             if ((++events & 0xFFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
             int deltaLength = reader.ReadVariable(delta, out long ticks);
             int first = reader.ReadByte();
-            // As in the loader, data bytes with no running status to continue are stray: they are
-            // kept in front of the next status byte, which starts the event at the same tick.
-            while (first < 0x80 && runningStatus == 0)
-            {
-                stray.Add((byte)first);
-                first = reader.ReadByte();
-            }
+            // As in the loader, a data byte needs a running status to continue.
+            if (first < 0x80 && runningStatus == 0)
+                throw new InvalidDataException("MIDI running status has no preceding channel status.");
             if (first < 0x80)
             {
                 // Running status: the byte read is already the first data byte.
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
                 output.WriteByte((byte)first);
                 if (!HasOneDataByte(runningStatus)) output.WriteByte(reader.ReadByte());
             }
             else if (first < 0xF0)
             {
                 runningStatus = first;
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
                 output.WriteByte((byte)first);
                 output.WriteByte(reader.ReadByte());
                 if (!HasOneDataByte(first)) output.WriteByte(reader.ReadByte());
@@ -159,17 +154,17 @@ public static class MidiColourFileWriter
                     reader.Read(payload);
                     if (MidiColourEventFormat.TryDecodePayload(payload, out int channel, out MidiColour colour))
                     {
-                        WriteSourceColour(output, delta[..deltaLength], ticks, ref pending, stray, channel, payload, edit);
+                        WriteSourceColour(output, delta[..deltaLength], ticks, ref pending, channel, payload, edit);
                         continue;
                     }
-                    WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                    WriteDelta(output, delta[..deltaLength], ticks, ref pending);
                     output.WriteByte(0xFF);
                     output.WriteByte((byte)type);
                     output.Write(lengthBytes[..lengthLength]);
                     output.Write(payload);
                     continue;
                 }
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
                 output.WriteByte(0xFF);
                 output.WriteByte((byte)type);
                 output.Write(lengthBytes[..lengthLength]);
@@ -179,7 +174,7 @@ public static class MidiColourFileWriter
             {
                 runningStatus = 0;
                 int lengthLength = reader.ReadVariable(lengthBytes, out long dataLength);
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
                 output.WriteByte((byte)first);
                 output.Write(lengthBytes[..lengthLength]);
                 reader.CopyTo(output, dataLength, cancellationToken);
@@ -189,7 +184,7 @@ public static class MidiColourFileWriter
                 // System common messages clear running status; real-time messages (F8 and above)
                 // leave it. F1 and F3 carry one data byte, F2 two.
                 if (first < 0xF8) runningStatus = 0;
-                WriteDelta(output, delta[..deltaLength], ticks, ref pending, stray);
+                WriteDelta(output, delta[..deltaLength], ticks, ref pending);
                 output.WriteByte((byte)first);
                 if (first is 0xF1 or 0xF2 or 0xF3) output.WriteByte(reader.ReadByte());
                 if (first == 0xF2) output.WriteByte(reader.ReadByte());
@@ -240,18 +235,16 @@ public static class MidiColourFileWriter
     /// those lanes keep their colour.
     /// </summary>
     private static void WriteSourceColour(Stream output, ReadOnlySpan<byte> delta, long ticks, ref long pending,
-        List<byte> stray, int channel, Span<byte> payload, TrackEdit edit)
+        int channel, Span<byte> payload, TrackEdit edit)
     {
-        // A removed event takes its stray bytes with it.
         if (channel == MidiColourEventFormat.AllChannels ? edit.AllEdited : edit.Edited[channel])
         {
             pending += ticks;
-            stray.Clear();
             return;
         }
         if (channel != MidiColourEventFormat.AllChannels)
         {
-            WriteDelta(output, delta, ticks, ref pending, stray);
+            WriteDelta(output, delta, ticks, ref pending);
             WriteColourMeta(output, payload);
             return;
         }
@@ -259,7 +252,7 @@ public static class MidiColourFileWriter
         for (int lane = 0; lane < 16; lane++)
         {
             if (edit.Edited[lane]) continue;
-            if (first) WriteDelta(output, delta, ticks, ref pending, stray);
+            if (first) WriteDelta(output, delta, ticks, ref pending);
             else output.WriteByte(0);
             first = false;
             payload[2] = (byte)lane;
@@ -270,9 +263,9 @@ public static class MidiColourFileWriter
     /// <summary>
     /// Writes the original delta bytes when nothing was removed before the event. Otherwise the
     /// removed deltas are added in, and empty FF 7F 00 events carry whatever exceeds a four-byte
-    /// quantity. Any stray bytes read before the event follow its delta.
+    /// quantity.
     /// </summary>
-    private static void WriteDelta(Stream output, ReadOnlySpan<byte> original, long ticks, ref long pending, List<byte> stray)
+    private static void WriteDelta(Stream output, ReadOnlySpan<byte> original, long ticks, ref long pending)
     {
         if (pending == 0)
             output.Write(original);
@@ -288,8 +281,6 @@ public static class MidiColourFileWriter
             }
             WriteVariable(output, total);
         }
-        foreach (byte value in stray) output.WriteByte(value);
-        stray.Clear();
     }
 
     private static void WriteVariable(Stream output, long value)

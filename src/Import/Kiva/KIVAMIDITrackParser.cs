@@ -92,18 +92,12 @@ internal sealed class MIDITrackParser : IDisposable
         var explicitStatus = -1;
         // A byte below 0x80 is running status: it is the first data byte of the previous channel
         // message.
-        if (status < 0x80 && _runningStatus == 0)
+        if (status < 0x80)
         {
-            // A data byte with no running status to continue is stray: it is skipped, and the
-            // event is the next status byte at the same tick.
-            do
+            if (_runningStatus == 0)
             {
-                status = _reader.ReadFast();
+                throw new InvalidDataException("MIDI running status has no preceding channel status.");
             }
-            while (status < 0x80);
-        }
-        else if (status < 0x80)
-        {
             explicitStatus = status;
             status = _runningStatus;
         }
