@@ -442,8 +442,9 @@ public partial class MidiXStudioWindow : Window
     }
 
     /// <summary>
-    /// Closes the preview and disposes the loaded engine, as Window_Closing does. The engine is
-    /// stopped directly only when no preview was open.
+    /// Closes the preview and disposes the loaded engine (Unload and Window_Closing). Whether a
+    /// preview was open is read before StopPreview clears it; the engine is stopped directly only
+    /// when none was.
     /// </summary>
     private void UnloadMidi()
     {

@@ -515,18 +515,7 @@ public partial class MidiXStudioWindow : Window
         SaveVisualSettingsOnClose();
         SavePerformanceAudioSettingsOnClose();
 
-        // Whether a preview was open is read before StopPreview clears it. The engine is stopped
-        // directly only when none was.
-        var preview = _previewWindow != null;
-        var engine = _loadedEngine;
-        StopPreview();
-        if (!preview)
-        {
-            engine?.Stop();
-        }
-
-        engine?.Dispose();
-        _loadedEngine = null;
+        UnloadMidi();
         _modulePreviewBitmap?.Dispose();
         _modulePreviewBitmap = null;
         _palettePreviewBitmap?.Dispose();
