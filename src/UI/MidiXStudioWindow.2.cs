@@ -634,7 +634,8 @@ public partial class MidiXStudioWindow : Window
                     : "MPP: " + _mpp.Status;
             }
             RoomsButton.IsVisible = _mpp.Connected;
-            ResyncMidiOutputDeviceBox();
+            // Also resyncs the mode box; the status line follows the restored settings.
+            UpdateAudioOutputStatus();
             RefreshLoadedState();
         });
     }
