@@ -34,11 +34,12 @@ public class MppLiveTests
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         using var server = StartStandIn("serve", port.ToString());
-        using var player = StartStandIn("play", $"ws://127.0.0.1:{port}/", "jam", "Alice");
+        Process? player = null;
         await using var session = new MppSession();
         try
         {
             Assert.StartsWith("[mpp] listening", await server.StandardOutput.ReadLineAsync(TestContext.Current.CancellationToken));
+            player = StartStandIn("play", $"ws://127.0.0.1:{port}/", "jam", "Alice");
             Assert.StartsWith("[play] joined jam", await player.StandardOutput.ReadLineAsync(TestContext.Current.CancellationToken));
 
             Assert.True(MppServerCatalog.TryCreateCustom($"ws://127.0.0.1:{port}/", out var custom, out _));
@@ -67,7 +68,8 @@ public class MppLiveTests
         }
         finally
         {
-            player.Kill();
+            player?.Kill();
+            player?.Dispose();
             server.Kill();
         }
     }
