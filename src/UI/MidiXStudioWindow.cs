@@ -608,8 +608,34 @@ public partial class MidiXStudioWindow : Window
                 return false;
             }
 
-            // A match only means this ffmpeg build lists the h264_nvenc encoder in its output.
-            return output.Contains("h264_nvenc", StringComparison.OrdinalIgnoreCase);
+            // A match only means this ffmpeg build lists the h264_nvenc encoder in its output
+            // (Debian's ffmpeg lists it everywhere), so a one-frame encode checks that an NVIDIA
+            // GPU and driver are there to run it.
+            if (!output.Contains("h264_nvenc", StringComparison.OrdinalIgnoreCase))
+                return false;
+
+            using Process probe = new()
+            {
+                StartInfo = new ProcessStartInfo
+                {
+                    FileName = ffmpegPath,
+                    Arguments = "-hide_banner -loglevel error -f lavfi -i color=c=black:s=256x256:d=0.1 -frames:v 1 -c:v h264_nvenc -f null -",
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                }
+            };
+            probe.Start();
+            _ = probe.StandardOutput.ReadToEndAsync();
+            _ = probe.StandardError.ReadToEndAsync();
+            if (!probe.WaitForExit(10000))
+            {
+                try { probe.Kill(); } catch { }
+                return false;
+            }
+
+            return probe.ExitCode == 0;
         }
         catch
         {
