@@ -8,6 +8,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TORLARIA.Core.MidiX.Audio;
 using TORLARIA.Core.MidiX.Engine;
+using static TORLARIA.Core.MidiX.UI.MidiXColourEditorDialog.Dialog;
 
 namespace TORLARIA.Core.MidiX.UI;
 
@@ -263,21 +264,6 @@ internal static partial class MidiXAudioSettingsDialog
             Minimum = minimum, Maximum = maximum, Increment = increment, FormatString = "0",
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        private static TextBlock Text() => new() { TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.Parse("#D7D4E2")), LineHeight = 19 };
-        private static TextBlock Hint(string value) => new() { Text = value, TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = new SolidColorBrush(Color.Parse("#A8A9BD")), LineHeight = 18 };
-        private static StackPanel Section(string title, params Control[] controls)
-        {
-            var panel = new StackPanel { Spacing = 10 };
-            panel.Children.Add(new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeight.SemiBold });
-            foreach (var control in controls) panel.Children.Add(control);
-            return panel;
-        }
-        private static Grid Row(string label, Control control)
-        {
-            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("140,*"), ColumnSpacing = 14 };
-            grid.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush(Color.Parse("#B7AFC3")) });
-            Grid.SetColumn(control, 1); grid.Children.Add(control); return grid;
-        }
         private static Grid WithButton(Control control, Button button)
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
@@ -291,18 +277,5 @@ internal static partial class MidiXAudioSettingsDialog
             grid.Children.Add(control);
             Grid.SetColumn(label, 1); grid.Children.Add(label); return grid;
         }
-        private static StackPanel Buttons(params Button[] buttons)
-        {
-            var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
-            foreach (var button in buttons) panel.Children.Add(button);
-            return panel;
-        }
-        private static Button Button(string label, bool accent = false) => new()
-        {
-            Content = label, Padding = new Thickness(12, 7), Foreground = Brushes.White,
-            Background = new SolidColorBrush(Color.Parse(accent ? "#7457E8" : "#252938")),
-            BorderBrush = new SolidColorBrush(Color.Parse(accent ? "#A38AFF" : "#555B77")),
-            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4)
-        };
     }
 }

@@ -25,7 +25,7 @@ internal static class MidiXColourEditorDialog
             ? $"Track {Index + 1}" : $"Track {Index + 1} — {Name}";
     }
 
-    private sealed class Dialog : Window
+    internal sealed class Dialog : Window
     {
         /// <summary>
         /// Sentinel tag for "all channels". MIDI channels are 0–15, so 127 never collides with a
@@ -346,28 +346,28 @@ internal static class MidiXColourEditorDialog
         /// </summary>
         private static SolidColorBrush Brush(MidiColour colour) => new(Color.FromArgb(colour.A, colour.R, colour.G, colour.B));
         private static string ChannelLabel(int channel) => channel == AllChannels ? "all channels" : $"channel {channel + 1}";
-        private static TextBlock Text(string value = "") => new() { Text = value, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.Parse("#D7D4E2")), LineHeight = 19 };
-        private static TextBlock Hint(string value) => new() { Text = value, TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = new SolidColorBrush(Color.Parse("#A8A9BD")), LineHeight = 18 };
-        private static StackPanel Section(string title, params Control[] controls)
+        internal static TextBlock Text(string value = "") => new() { Text = value, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.Parse("#D7D4E2")), LineHeight = 19 };
+        internal static TextBlock Hint(string value) => new() { Text = value, TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = new SolidColorBrush(Color.Parse("#A8A9BD")), LineHeight = 18 };
+        internal static StackPanel Section(string title, params Control[] controls)
         {
             var panel = new StackPanel { Spacing = 10 };
             panel.Children.Add(new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeight.SemiBold });
             foreach (var control in controls) panel.Children.Add(control);
             return panel;
         }
-        private static Grid Row(string label, Control control)
+        internal static Grid Row(string label, Control control)
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("140,*"), ColumnSpacing = 14 };
             grid.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush(Color.Parse("#B7AFC3")) });
             Grid.SetColumn(control, 1); grid.Children.Add(control); return grid;
         }
-        private static StackPanel Buttons(params Button[] buttons)
+        internal static StackPanel Buttons(params Button[] buttons)
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
             foreach (var button in buttons) panel.Children.Add(button);
             return panel;
         }
-        private static Button Button(string label, bool accent = false) => new()
+        internal static Button Button(string label, bool accent = false) => new()
         {
             Content = label, Padding = new Thickness(12, 7), Foreground = Brushes.White,
             Background = new SolidColorBrush(Color.Parse(accent ? "#7457E8" : "#252938")),
