@@ -87,7 +87,7 @@ public sealed class MidiAudioSettings
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "TORLARIA", "MidiX", "audio-settings.json");
 
-    static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
+    internal static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         Converters =

@@ -172,7 +172,7 @@ internal sealed class MidiXWatermark : IDisposable
         {
             // Vertices 0..3 give the corners (0,0), (1,0), (0,1), (1,1) of a triangle strip. Bitmap
             // row 0 is the top of the text, so V runs from 1 at the bottom to 0 at the top.
-            vertexShader = CompileShader(ShaderType.VertexShader, """
+            vertexShader = PfaRenderer.CompileShader(ShaderType.VertexShader, """
                 #version 330 core
                 uniform vec4 uRect;
                 out vec2 vUv;
@@ -185,7 +185,7 @@ internal sealed class MidiXWatermark : IDisposable
                 """);
             // The text is white, so the premultiplied texel's alpha alone carries the glyph
             // coverage, and straight alpha blending draws it exactly.
-            fragmentShader = CompileShader(ShaderType.FragmentShader, """
+            fragmentShader = PfaRenderer.CompileShader(ShaderType.FragmentShader, """
                 #version 330 core
                 in vec2 vUv;
                 uniform sampler2D uText;
@@ -216,19 +216,5 @@ internal sealed class MidiXWatermark : IDisposable
             if (fragmentShader != 0)
                 GL.DeleteShader(fragmentShader);
         }
-    }
-
-    private static int CompileShader(ShaderType type, string source)
-    {
-        var shader = GL.CreateShader(type);
-        GL.ShaderSource(shader, source);
-        GL.CompileShader(shader);
-        GL.GetShader(shader, ShaderParameter.CompileStatus, out var compileStatus);
-        if (compileStatus != 0)
-            return shader;
-
-        var log = GL.GetShaderInfoLog(shader);
-        GL.DeleteShader(shader);
-        throw new InvalidOperationException($"Watermark shader compilation failed: {log}");
     }
 }

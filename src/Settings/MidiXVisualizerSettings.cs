@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Serialization;
+using TORLARIA.Core.MidiX.Audio;
 
 namespace TORLARIA.Core.MidiX.Settings;
 
@@ -187,17 +188,10 @@ public sealed class MidiXVisualizerSettings
     /// Stored beside audio-settings.json.
     /// </summary>
     public static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-        "TORLARIA", "MidiX", "visual-settings.json");
+        Path.GetDirectoryName(MidiAudioSettings.SettingsPath)!, "visual-settings.json");
 
-    static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
-    {
-        WriteIndented = true,
-        Converters =
-        {
-            new System.Text.Json.Serialization.JsonStringEnumConverter()
-        }
-    };
+    /// <summary>The same JSON form as the audio settings: indented, enums by name.</summary>
+    static System.Text.Json.JsonSerializerOptions JsonOptions => MidiAudioSettings.JsonOptions;
 
     public static MidiXVisualizerSettings Load()
     {
