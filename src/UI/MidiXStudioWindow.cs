@@ -216,9 +216,13 @@ public partial class MidiXStudioWindow : Window
             // The engine's audio settings are copied back before the preview goes away, just as
             // when it is closed directly.
             if (_loadedEngine is not null)
+            {
                 _audioSettings = _loadedEngine.AudioSettings;
+                MidiStatusText.Text = "MIDI loaded";
+            }
             previewWindow.Closed -= PreviewWindow_Closed;
             previewWindow.Close();
+            UpdateAudioOutputStatus();
         }
         StopPreviewButton.IsEnabled = false;
         RefreshLoadedState();

@@ -2,7 +2,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using System.Reflection;
 using TORLARIA.Core.MidiX.Audio;
+using TORLARIA.Core.MidiX.Engine;
 using TORLARIA.Core.MidiX.Hosting;
 using TORLARIA.Core.MidiX.Settings;
 using TORLARIA.Core.MidiX.UI;
@@ -17,7 +23,8 @@ public static class HeadlessStudioApp
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MidiXApp>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-        .WithInterFont();
+        .WithInterFont()
+        .With<IStorageProviderFactory>(new StudioWindowTests.PickerFactory());
 }
 
 public class StudioWindowTests
@@ -75,5 +82,54 @@ public class StudioWindowTests
         Assert.Equal(3_000_000, saved.NoteFallUs);
         Assert.Equal(MidiXRendererKind.SynthesiaNeon, saved.Renderer);
         Assert.True(saved.ShowNoteCounterOverlay);
+    }
+
+    [AvaloniaFact]
+    public void StopPreviewLeavesTheLoadedStatus()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("midix-studio-").FullName, "song.mid");
+        File.WriteAllBytes(path, [.. "MThd"u8, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,
+            .. "MTrk"u8, 0, 0, 0, 13, 0, 0x90, 60, 100, 0x83, 0x60, 0x80, 60, 0, 0, 0xFF, 0x2F, 0]);
+        // The studio's Open dialog picks that file.
+        Picker.Picked = path;
+        var studio = new MidiXStudioWindow();
+        studio.Show();
+
+        Click(studio.LoadMidiButton, () => studio.MidiStatusText.Text == "MIDI loaded");
+        Click(studio.StartPreviewButton, () => studio.StopPreviewButton.IsEnabled);
+        Assert.EndsWith("preview running", studio.MidiStatusText.Text);
+        Click(studio.StopPreviewButton, () => !studio.StopPreviewButton.IsEnabled);
+
+        Assert.Equal("MIDI loaded", studio.MidiStatusText.Text);
+        Assert.Equal(MidiXAudioSettingsDialog.DescribeMode(MidiEngine.DefaultAudioSettings.Mode), studio.AudioStatusText.Text);
+        studio.Close();
+    }
+
+    private static void Click(Button button, Func<bool> done)
+    {
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            Dispatcher.UIThread.RunJobs();
+            return done();
+        }, 10_000));
+    }
+
+    internal sealed class PickerFactory : IStorageProviderFactory
+    {
+        public IStorageProvider CreateProvider(TopLevel topLevel) => DispatchProxy.Create<IStorageProvider, Picker>();
+    }
+
+    /// <summary>A file picker that answers with <see cref="Picked"/>, and that file.</summary>
+    public class Picker : DispatchProxy
+    {
+        internal static string Picked = "";
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method?.Name switch
+        {
+            nameof(IStorageProvider.OpenFilePickerAsync) => Task.FromResult<IReadOnlyList<IStorageFile>>([Create<IStorageFile, Picker>()]),
+            "get_" + nameof(IStorageFile.Path) => new Uri(Picked),
+            _ => throw new NotSupportedException(method?.Name)
+        };
     }
 }
