@@ -2,7 +2,6 @@
 // Row-major with row vectors, as in OpenTK: a point transforms as v' = v * M, translation sits in
 // Row3, and A * B applies A first, then B. The 16 floats lie in memory Row0 first, which is what
 // GL.UniformMatrix4 uploads.
-using System;
 using System.Runtime.InteropServices;
 
 namespace OpenTK.Mathematics;
@@ -22,12 +21,6 @@ public struct Matrix4
         Row2 = row2;
         Row3 = row3;
     }
-
-    public static Matrix4 Identity => new(
-        new Vector4(1f, 0f, 0f, 0f),
-        new Vector4(0f, 1f, 0f, 0f),
-        new Vector4(0f, 0f, 1f, 0f),
-        new Vector4(0f, 0f, 0f, 1f));
 
     public readonly float Determinant
     {
@@ -52,94 +45,6 @@ public struct Matrix4
         Vector4.TransformRow(left.Row1, right),
         Vector4.TransformRow(left.Row2, right),
         Vector4.TransformRow(left.Row3, right));
-
-    public static Matrix4 CreateTranslation(float x, float y, float z)
-    {
-        Matrix4 result = Identity;
-        result.Row3 = new Vector4(x, y, z, 1f);
-        return result;
-    }
-
-    public static Matrix4 CreateTranslation(Vector3 vector) => CreateTranslation(vector.X, vector.Y, vector.Z);
-
-    public static Matrix4 CreateScale(float scale) => CreateScale(scale, scale, scale);
-
-    public static Matrix4 CreateScale(float x, float y, float z) => new(
-        new Vector4(x, 0f, 0f, 0f),
-        new Vector4(0f, y, 0f, 0f),
-        new Vector4(0f, 0f, z, 0f),
-        new Vector4(0f, 0f, 0f, 1f));
-
-    public static Matrix4 CreateScale(Vector3 scale) => CreateScale(scale.X, scale.Y, scale.Z);
-
-    /// <summary>Counter-clockwise rotation about +X by <paramref name="angle"/> radians (right-handed).</summary>
-    public static Matrix4 CreateRotationX(float angle)
-    {
-        float cos = MathF.Cos(angle), sin = MathF.Sin(angle);
-        Matrix4 result = Identity;
-        result.Row1 = new Vector4(0f, cos, sin, 0f);
-        result.Row2 = new Vector4(0f, -sin, cos, 0f);
-        return result;
-    }
-
-    /// <summary>Counter-clockwise rotation about +Y by <paramref name="angle"/> radians (right-handed).</summary>
-    public static Matrix4 CreateRotationY(float angle)
-    {
-        float cos = MathF.Cos(angle), sin = MathF.Sin(angle);
-        Matrix4 result = Identity;
-        result.Row0 = new Vector4(cos, 0f, -sin, 0f);
-        result.Row2 = new Vector4(sin, 0f, cos, 0f);
-        return result;
-    }
-
-    /// <summary>Counter-clockwise rotation about +Z by <paramref name="angle"/> radians (right-handed).</summary>
-    public static Matrix4 CreateRotationZ(float angle)
-    {
-        float cos = MathF.Cos(angle), sin = MathF.Sin(angle);
-        Matrix4 result = Identity;
-        result.Row0 = new Vector4(cos, sin, 0f, 0f);
-        result.Row1 = new Vector4(-sin, cos, 0f, 0f);
-        return result;
-    }
-
-    /// <summary>Maps the box [left, right] x [bottom, top] x [-depthNear, -depthFar] to GL clip space.</summary>
-    public static Matrix4 CreateOrthographicOffCenter(float left, float right, float bottom, float top, float depthNear, float depthFar)
-    {
-        float invRL = 1f / (right - left);
-        float invTB = 1f / (top - bottom);
-        float invFN = 1f / (depthFar - depthNear);
-        return new Matrix4(
-            new Vector4(2f * invRL, 0f, 0f, 0f),
-            new Vector4(0f, 2f * invTB, 0f, 0f),
-            new Vector4(0f, 0f, -2f * invFN, 0f),
-            new Vector4(-(right + left) * invRL, -(top + bottom) * invTB, -(depthFar + depthNear) * invFN, 1f));
-    }
-
-    /// <summary>
-    /// A right-handed perspective projection looking down -Z, like gluPerspective, with
-    /// <paramref name="fovy"/> the vertical field of view in radians and
-    /// <paramref name="aspect"/> width / height.
-    /// </summary>
-    public static Matrix4 CreatePerspectiveFieldOfView(float fovy, float aspect, float depthNear, float depthFar)
-    {
-        if (fovy <= 0f || fovy > MathF.PI)
-            throw new ArgumentOutOfRangeException(nameof(fovy));
-        if (depthNear <= 0f)
-            throw new ArgumentOutOfRangeException(nameof(depthNear));
-        if (depthFar <= 0f)
-            throw new ArgumentOutOfRangeException(nameof(depthFar));
-        if (depthNear >= depthFar)
-            throw new ArgumentOutOfRangeException(nameof(depthNear));
-
-        float yScale = 1f / MathF.Tan(0.5f * fovy);
-        float xScale = yScale / aspect;
-        float invFN = 1f / (depthFar - depthNear);
-        return new Matrix4(
-            new Vector4(xScale, 0f, 0f, 0f),
-            new Vector4(0f, yScale, 0f, 0f),
-            new Vector4(0f, 0f, -(depthFar + depthNear) * invFN, -1f),
-            new Vector4(0f, 0f, -2f * depthFar * depthNear * invFN, 0f));
-    }
 
     /// <summary>A right-handed view matrix: the camera at <paramref name="eye"/> looks at <paramref name="target"/>.</summary>
     public static Matrix4 LookAt(Vector3 eye, Vector3 target, Vector3 up)

@@ -1,6 +1,7 @@
 // Stand-in for OpenTK 4's OpenTK.Graphics.OpenGL enums, written from MidiX's callers. Only the
-// members MidiX uses (plus those an offscreen capture surface needs) are present, each at the
-// numeric value the OpenGL specification gives it.
+// members MidiX uses are present, each at the numeric value the OpenGL specification gives it;
+// FramebufferErrorCode keeps all its statuses, as the capture surface's error message prints the
+// status by name.
 using System;
 
 namespace OpenTK.Graphics.OpenGL;
@@ -94,21 +95,17 @@ public enum ClearBufferMask
 public enum GetPName
 {
     UnpackAlignment = 0x0CF5,
-    PackAlignment = 0x0D05,
     MaxTextureSize = 0x0D33,
     TextureBinding2D = 0x8069,
     MaxRenderbufferSize = 0x84E8,
     VertexArrayBinding = 0x85B5,
     FramebufferBinding = 0x8CA6,
-    DrawFramebufferBinding = 0x8CA6,
     RenderbufferBinding = 0x8CA7,
-    ReadFramebufferBinding = 0x8CAA,
 }
 
 public enum PixelStoreParameter
 {
     UnpackAlignment = 0x0CF5,
-    PackAlignment = 0x0D05,
 }
 
 public enum TextureTarget
@@ -147,7 +144,6 @@ public enum TextureWrapMode
 public enum PixelInternalFormat
 {
     Rgba = 0x1908,
-    Rgba8 = 0x8058,
 }
 
 public enum PixelFormat
@@ -172,8 +168,6 @@ public enum FramebufferAttachment
 {
     DepthStencilAttachment = 0x821A,
     ColorAttachment0 = 0x8CE0,
-    DepthAttachment = 0x8D00,
-    StencilAttachment = 0x8D20,
 }
 
 public enum FramebufferErrorCode
@@ -196,28 +190,15 @@ public enum RenderbufferTarget
 public enum RenderbufferStorage
 {
     Rgba8 = 0x8058,
-    DepthComponent24 = 0x81A6,
     Depth24Stencil8 = 0x88F0,
 }
 
 public enum BlitFramebufferFilter
 {
-    Nearest = 0x2600,
     Linear = 0x2601,
 }
 
 public enum ReadBufferMode
 {
-    None = 0,
-    Front = 0x0404,
-    Back = 0x0405,
-    ColorAttachment0 = 0x8CE0,
-}
-
-public enum DrawBufferMode
-{
-    None = 0,
-    Front = 0x0404,
-    Back = 0x0405,
     ColorAttachment0 = 0x8CE0,
 }

@@ -1,6 +1,5 @@
-// Stand-in for OpenTK 4's OpenTK.Graphics.OpenGL.GL, written from MidiX's callers. It holds the
-// overloads src/ calls plus the framebuffer, renderbuffer, blit and read-back calls an offscreen
-// capture surface needs. Every entry point is resolved by name through the IBindingsContext given
+// Stand-in for OpenTK 4's OpenTK.Graphics.OpenGL.GL, written from MidiX's callers. It holds only the
+// overloads src/ calls. Every entry point is resolved by name through the IBindingsContext given
 // to LoadBindings, on its first call after LoadBindings, and called through an unmanaged function
 // pointer. Object names are passed as int, as OpenTK does.
 using System;
@@ -396,37 +395,23 @@ public static unsafe class GL
 
     // Framebuffers, renderbuffers and read-back (offscreen capture)
 
-    private static Entry s_genFramebuffers, s_deleteFramebuffers, s_bindFramebuffer, s_framebufferTexture2D;
+    private static Entry s_genFramebuffers, s_deleteFramebuffers, s_bindFramebuffer;
     private static Entry s_framebufferRenderbuffer, s_checkFramebufferStatus, s_blitFramebuffer;
     private static Entry s_genRenderbuffers, s_deleteRenderbuffers, s_bindRenderbuffer, s_renderbufferStorage;
-    private static Entry s_readBuffer, s_drawBuffer, s_readPixels;
+    private static Entry s_readBuffer, s_readPixels;
 
     public static int GenFramebuffer()
     {
-        GenFramebuffers(1, out int framebuffer);
+        int framebuffer;
+        ((delegate* unmanaged<int, int*, void>)Get(ref s_genFramebuffers, "glGenFramebuffers"))(1, &framebuffer);
         return framebuffer;
     }
 
-    public static void GenFramebuffers(int n, out int framebuffers)
-    {
-        fixed (int* pointer = &framebuffers)
-            ((delegate* unmanaged<int, int*, void>)Get(ref s_genFramebuffers, "glGenFramebuffers"))(n, pointer);
-    }
-
-    public static void DeleteFramebuffer(int framebuffer) => DeleteFramebuffers(1, ref framebuffer);
-
-    public static void DeleteFramebuffers(int n, ref int framebuffers)
-    {
-        fixed (int* pointer = &framebuffers)
-            ((delegate* unmanaged<int, int*, void>)Get(ref s_deleteFramebuffers, "glDeleteFramebuffers"))(n, pointer);
-    }
+    public static void DeleteFramebuffer(int framebuffer) =>
+        ((delegate* unmanaged<int, int*, void>)Get(ref s_deleteFramebuffers, "glDeleteFramebuffers"))(1, &framebuffer);
 
     public static void BindFramebuffer(FramebufferTarget target, int framebuffer) =>
         ((delegate* unmanaged<int, int, void>)Get(ref s_bindFramebuffer, "glBindFramebuffer"))((int)target, framebuffer);
-
-    public static void FramebufferTexture2D(FramebufferTarget target, FramebufferAttachment attachment, TextureTarget textarget, int texture, int level) =>
-        ((delegate* unmanaged<int, int, int, int, int, void>)Get(ref s_framebufferTexture2D, "glFramebufferTexture2D"))(
-            (int)target, (int)attachment, (int)textarget, texture, level);
 
     public static void FramebufferRenderbuffer(FramebufferTarget target, FramebufferAttachment attachment, RenderbufferTarget renderbuffertarget, int renderbuffer) =>
         ((delegate* unmanaged<int, int, int, int, void>)Get(ref s_framebufferRenderbuffer, "glFramebufferRenderbuffer"))(
@@ -442,23 +427,13 @@ public static unsafe class GL
 
     public static int GenRenderbuffer()
     {
-        GenRenderbuffers(1, out int renderbuffer);
+        int renderbuffer;
+        ((delegate* unmanaged<int, int*, void>)Get(ref s_genRenderbuffers, "glGenRenderbuffers"))(1, &renderbuffer);
         return renderbuffer;
     }
 
-    public static void GenRenderbuffers(int n, out int renderbuffers)
-    {
-        fixed (int* pointer = &renderbuffers)
-            ((delegate* unmanaged<int, int*, void>)Get(ref s_genRenderbuffers, "glGenRenderbuffers"))(n, pointer);
-    }
-
-    public static void DeleteRenderbuffer(int renderbuffer) => DeleteRenderbuffers(1, ref renderbuffer);
-
-    public static void DeleteRenderbuffers(int n, ref int renderbuffers)
-    {
-        fixed (int* pointer = &renderbuffers)
-            ((delegate* unmanaged<int, int*, void>)Get(ref s_deleteRenderbuffers, "glDeleteRenderbuffers"))(n, pointer);
-    }
+    public static void DeleteRenderbuffer(int renderbuffer) =>
+        ((delegate* unmanaged<int, int*, void>)Get(ref s_deleteRenderbuffers, "glDeleteRenderbuffers"))(1, &renderbuffer);
 
     public static void BindRenderbuffer(RenderbufferTarget target, int renderbuffer) =>
         ((delegate* unmanaged<int, int, void>)Get(ref s_bindRenderbuffer, "glBindRenderbuffer"))((int)target, renderbuffer);
@@ -470,18 +445,11 @@ public static unsafe class GL
     public static void ReadBuffer(ReadBufferMode src) =>
         ((delegate* unmanaged<int, void>)Get(ref s_readBuffer, "glReadBuffer"))((int)src);
 
-    /// <summary>Desktop GL only; OpenGL ES has no glDrawBuffer.</summary>
-    public static void DrawBuffer(DrawBufferMode buf) =>
-        ((delegate* unmanaged<int, void>)Get(ref s_drawBuffer, "glDrawBuffer"))((int)buf);
-
-    public static void ReadPixels(int x, int y, int width, int height, PixelFormat format, PixelType type, IntPtr pixels) =>
-        ((delegate* unmanaged<int, int, int, int, int, int, void*, void>)Get(ref s_readPixels, "glReadPixels"))(
-            x, y, width, height, (int)format, (int)type, (void*)pixels);
-
     public static void ReadPixels<T>(int x, int y, int width, int height, PixelFormat format, PixelType type, T[] pixels)
         where T : unmanaged
     {
         fixed (T* pointer = pixels)
-            ReadPixels(x, y, width, height, format, type, (IntPtr)pointer);
+            ((delegate* unmanaged<int, int, int, int, int, int, void*, void>)Get(ref s_readPixels, "glReadPixels"))(
+                x, y, width, height, (int)format, (int)type, pointer);
     }
 }
