@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -35,9 +34,6 @@ public static class KivaMidiLoader
     private const long OpenNote = -1, GatedNote = -2, ClosedNote = 0;
     private const int FastBufferSize = 1 << 20, LowMemoryBufferSize = 64 << 10;
     private static readonly Encoding StrictUtf8 = new UTF8Encoding(false, true);
-    // Set by ParseWithMemoryRecovery, so the low-memory retry continues the progress of the failed
-    // attempt instead of starting again from zero.
-    private static readonly AsyncLocal<StrongBox<int>?> ProgressFloor = new();
 
     public sealed class Result
     {
@@ -289,7 +285,6 @@ public static class KivaMidiLoader
     public static Result ParseWithMemoryRecovery(Func<bool, Result> parse)
     {
         ArgumentNullException.ThrowIfNull(parse);
-        ProgressFloor.Value = new StrongBox<int>(-1);
         try
         {
             return parse(false);
@@ -299,10 +294,6 @@ public static class KivaMidiLoader
             Console.WriteLine("[KivaMidiLoader] Out of memory; loading again in low-memory mode.");
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, true, true);
             return parse(true);
-        }
-        finally
-        {
-            ProgressFloor.Value = null;
         }
     }
 
@@ -331,9 +322,9 @@ public static class KivaMidiLoader
         }
         catch (AggregateException ex)
         {
-            var inner = ex.Flatten().InnerExceptions;
             cancellationToken.ThrowIfCancellationRequested();
-            ExceptionDispatchInfo.Throw(inner.FirstOrDefault(IsOutOfMemory) ?? inner[0]);
+            // Unwrapped, so a failed load reports the track's own message.
+            ExceptionDispatchInfo.Throw(ex.InnerExceptions[0]);
         }
     }
 
@@ -789,9 +780,7 @@ public static class KivaMidiLoader
         private long At(long tick, int segment) =>
             _startUs[segment] + Scale(tick - _ticks[segment], _numerators[segment], _denominator);
 
-        private static long Scale(long ticks, long numerator, long denominator) =>
-            ticks <= long.MaxValue / numerator ? ticks * numerator / denominator
-                : (long)Int128.Min((Int128)ticks * numerator / denominator, long.MaxValue);
+        private static long Scale(long ticks, long numerator, long denominator) => ticks * numerator / denominator;
     }
 
     /// <summary>
@@ -801,9 +790,8 @@ public static class KivaMidiLoader
     {
         private readonly Stopwatch _watch = Stopwatch.StartNew();
         private readonly object _gate = new();
-        private readonly StrongBox<int>? _floor = ProgressFloor.Value;
         private string _phase = string.Empty;
-        private int _percent = ProgressFloor.Value?.Value ?? -1, _tracksCompleted;
+        private int _percent = -1, _tracksCompleted;
         private long _bytes, _notes, _events;
 
         public void Parsed(long bytes, long notes, long events, bool trackDone)
@@ -826,7 +814,6 @@ public static class KivaMidiLoader
                 if (!force && percent == _percent && phase == _phase) return;
                 _percent = percent;
                 _phase = phase;
-                if (_floor is not null) _floor.Value = percent;
                 callback(new MidiLoadProgress(phase, percent, _tracksCompleted, trackCount, _notes, _events,
                     _watch.ElapsedMilliseconds));
             }

@@ -13,9 +13,6 @@ public static class MidiColourFileWriter
 
     public static void Write(string sourcePath, string outputPath, IReadOnlyList<MidiColourEdit> edits, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(sourcePath);
-        ArgumentNullException.ThrowIfNull(outputPath);
-        ArgumentNullException.ThrowIfNull(edits);
         string source = Path.GetFullPath(sourcePath);
         string output = Path.GetFullPath(outputPath);
         // Ignoring case matches the colour editor's own check, so a differently written path to
@@ -57,9 +54,6 @@ public static class MidiColourFileWriter
         var tracks = new Dictionary<int, TrackEdit>();
         foreach (MidiColourEdit edit in edits)
         {
-            if (edit.TrackIndex < 0) throw new ArgumentOutOfRangeException(nameof(edits), "A colour edit names a negative track.");
-            if (!(edit.Channel is >= 0 and <= 15 or MidiColourEventFormat.AllChannels))
-                throw new ArgumentOutOfRangeException(nameof(edits), "A colour edit names a channel outside 0–15 and 127.");
             if (!tracks.TryGetValue(edit.TrackIndex, out TrackEdit? track)) tracks[edit.TrackIndex] = track = new TrackEdit();
             for (int lane = 0; lane < 16; lane++)
             {
@@ -273,23 +267,15 @@ public static class MidiColourFileWriter
         {
             long total = pending + ticks;
             pending = 0;
+            Span<byte> scratch = stackalloc byte[5];
             while (total > MaxDelta)
             {
-                WriteVariable(output, MaxDelta);
+                output.Write(MidiFileWriter.VariableLength(MaxDelta, scratch));
                 output.Write([0xFF, 0x7F, 0x00]);
                 total -= MaxDelta;
             }
-            WriteVariable(output, total);
+            output.Write(MidiFileWriter.VariableLength(total, scratch));
         }
-    }
-
-    private static void WriteVariable(Stream output, long value)
-    {
-        Span<byte> bytes = stackalloc byte[4];
-        int used = 0;
-        bytes[used++] = (byte)(value & 0x7F);
-        while ((value >>= 7) > 0) bytes[used++] = (byte)((value & 0x7F) | 0x80);
-        for (int i = used - 1; i >= 0; i--) output.WriteByte(bytes[i]);
     }
 
     private static bool HasOneDataByte(int status) => (status & 0xF0) is 0xC0 or 0xD0;

@@ -288,26 +288,32 @@ namespace TORLARIA.Core.MidiX.Engine
             return 2;
         }
 
+        static void WriteVariableLength(TrackBuffer buffer, long value)
+        {
+            foreach (byte data in VariableLength(value, stackalloc byte[5]))
+                buffer.Write(data);
+        }
+
         /// <summary>
         /// Encodes 7 bits per byte, most significant group first, with the high bit set on every
-        /// byte but the last. For example, 480 becomes 83 60.
+        /// byte but the last. For example, 480 becomes 83 60. The bytes are placed at the end of
+        /// <paramref name="scratch"/>, whose five bytes hold any 35-bit value, and the part used is
+        /// returned. A negative value counts as 0.
         /// </summary>
-        static void WriteVariableLength(TrackBuffer buffer, long value)
+        internal static ReadOnlySpan<byte> VariableLength(long value, Span<byte> scratch)
         {
             if (value < 0)
                 value = 0;
 
-            Span<byte> scratch = stackalloc byte[5];
-            int used = 0;
-            scratch[used++] = (byte)(value & 0x7f);
+            int start = scratch.Length;
+            scratch[--start] = (byte)(value & 0x7f);
             value >>= 7;
             while (value > 0)
             {
-                scratch[used++] = (byte)((value & 0x7f) | 0x80);
+                scratch[--start] = (byte)((value & 0x7f) | 0x80);
                 value >>= 7;
             }
-            for (int i = used - 1; i >= 0; i--)
-                buffer.Write(scratch[i]);
+            return scratch[start..];
         }
 
         /// <summary>

@@ -89,17 +89,6 @@ internal static class FfmpegMidiRenderService
     public static async Task RenderAsync(Engine.MidiEngine engine, FfmpegRenderSettings settings, BgraFrameProvider frameProvider,
         IProgress<FfmpegRenderProgress>? progress, CancellationToken cancellationToken)
     {
-        ArgumentNullException.ThrowIfNull(engine);
-        ArgumentNullException.ThrowIfNull(settings);
-        ArgumentNullException.ThrowIfNull(frameProvider);
-        if (string.IsNullOrWhiteSpace(settings.FfmpegPath))
-            throw new InvalidOperationException("FFmpeg was not found. Add it to PATH or set TORLARIA_FFMPEG_PATH.");
-        if (string.IsNullOrWhiteSpace(settings.OutputPath))
-            throw new ArgumentException("The render settings name no output file.", nameof(settings));
-        if (settings.Width <= 0 || settings.Height <= 0 || settings.FramesPerSecond <= 0
-            || !double.IsFinite(settings.TempoMultiplier) || settings.TempoMultiplier <= 0)
-            throw new ArgumentOutOfRangeException(nameof(settings),
-                "The render size, frame rate and tempo multiplier must be positive.");
         cancellationToken.ThrowIfCancellationRequested();
 
         int fps = settings.FramesPerSecond;

@@ -20,8 +20,6 @@ public sealed class PfaOpenGlCaptureSurface : IDisposable
     /// </summary>
     public PfaOpenGlCaptureSurface(int width, int height)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
         Width = width;
         Height = height;
 
@@ -130,12 +128,7 @@ public sealed class PfaOpenGlCaptureSurface : IDisposable
     private void RenderReadAndPresent(Action<int, int> resize, Action<long> render, long positionUs,
         byte[] target, int presentWidth, int presentHeight, int framebuffer)
     {
-        ArgumentNullException.ThrowIfNull(target);
         var stride = Width * 4;
-        if (target.Length < stride * Height)
-            throw new ArgumentException(
-                $"The capture buffer holds {target.Length} bytes; a {Width}x{Height} BGRA frame needs {stride * Height}.",
-                nameof(target));
 
         Draw(resize, render, positionUs);
 
