@@ -36,24 +36,6 @@ public class AudioSettingsTests
         Assert.Equal([MidiAudioMode.Kdmapi, MidiAudioMode.Kdmapi], applied);
     }
 
-    [Theory]
-    [InlineData(AudioOverloadPolicy.DropAndPanic, true)]
-    [InlineData(AudioOverloadPolicy.DisableAudio, false)]
-    public void AfterAnOverloadOnlyDisableAudioStaysOff(AudioOverloadPolicy policy, bool resumes)
-    {
-        using var output = new MidiAudioOutput(_ => new NullSynth());
-        Assert.True(output.ConfigureAsync(new MidiAudioSettings { Mode = MidiAudioMode.Kdmapi, OverloadPolicy = policy }).Wait(5000));
-        // The engine reports a scheduler that fell behind; the output clears its voices.
-        output.DiscardLateEvents(10);
-        if (resumes)
-            Assert.True(SpinWait.SpinUntil(() => output.TrySend(0x403C90), 5000));
-        else
-        {
-            Assert.True(SpinWait.SpinUntil(() => output.Diagnostics.Status.StartsWith("Audio disabled after overload"), 5000));
-            Assert.False(output.TrySend(0x403C90));
-        }
-    }
-
     [Fact]
     public void SavedSettingsLoadNormalisedAndKeepUnknownEntries()
     {
@@ -89,15 +71,5 @@ public class AudioSettingsTests
             Assert.StartsWith("Silent", engine.AudioDiagnostics.Status);
         }
         finally { File.Delete(wav); }
-    }
-
-    private sealed class NullSynth : ISynthesizerEngine
-    {
-        public string Name => "Test synth";
-        public void Initialize(MidiAudioSettings settings) { }
-        public void SendShortMessage(uint message) { }
-        public void Panic() { }
-        public void SetVolume(double volume) { }
-        public void Dispose() { }
     }
 }

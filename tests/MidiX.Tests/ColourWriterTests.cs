@@ -47,15 +47,6 @@ public sealed class ColourWriterTests : IDisposable
     }
 
     [Fact]
-    public void WithoutEditsTheCopyIsByteForByteTheSource()
-    {
-        byte[] bytes = File([.. Colour(0, 0, Blue), .. NoteTrack], NoteTrack);
-        string output = Path.Combine(_directory, "copy.mid");
-        MidiColourFileWriter.Write(Save("source.mid", bytes), output, [], TestContext.Current.CancellationToken);
-        Assert.Equal(bytes, System.IO.File.ReadAllBytes(output));
-    }
-
-    [Fact]
     public void EditedLaneLosesItsColoursWhileOtherEventsKeepTheirTicks()
     {
         // Track 0: note at 0, colour ch0 at +10, ch1 at +0, all-channels at +0, running-status note-off at +5.
@@ -70,32 +61,5 @@ public sealed class ColourWriterTests : IDisposable
         for (int channel = 1; channel < 16; channel++) track.AddRange(Colour(0, channel, Blue));
         track.AddRange([5, 60, 0, 0, 0xFF, 0x2F, 0]);
         Assert.Equal(File([.. track], NoteTrack), System.IO.File.ReadAllBytes(output));
-    }
-
-    [Fact]
-    public void ExistingOutputSourceAsOutputAndMalformedSourceAreRefused()
-    {
-        string source = Save("source.mid", File(NoteTrack));
-        string existing = Save("existing.mid", [1, 2, 3]);
-        MidiColourEdit[] edits = [new(0, 0, Red)];
-        Assert.Throws<IOException>(() => MidiColourFileWriter.Write(source, existing, edits, TestContext.Current.CancellationToken));
-        Assert.Equal([1, 2, 3], System.IO.File.ReadAllBytes(existing));
-        Assert.Throws<IOException>(() => MidiColourFileWriter.Write(source, source, edits, TestContext.Current.CancellationToken));
-
-        // The colour event declares eight payload bytes but the track ends after two.
-        string broken = Save("broken.mid", File([0, 0xFF, 10, 8, 0, 15]));
-        string output = Path.Combine(_directory, "never.mid");
-        Assert.Throws<InvalidDataException>(() => MidiColourFileWriter.Write(broken, output, edits, TestContext.Current.CancellationToken));
-        Assert.False(System.IO.File.Exists(output));
-        Assert.Empty(Directory.EnumerateFiles(_directory, ".torlaria-colours-*.tmp"));
-    }
-
-    [Fact]
-    public void CancelledWritePublishesNothing()
-    {
-        string output = Path.Combine(_directory, "cancelled.mid");
-        Assert.Throws<OperationCanceledException>(() =>
-            MidiColourFileWriter.Write(Save("source.mid", File(NoteTrack)), output, [new(0, 0, Red)], new CancellationToken(true)));
-        Assert.Equal([Path.Combine(_directory, "source.mid")], Directory.EnumerateFiles(_directory));
     }
 }

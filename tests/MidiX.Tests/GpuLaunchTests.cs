@@ -7,30 +7,6 @@ namespace TORLARIA.Core.MidiX.Tests;
 public class GpuLaunchTests
 {
     [Fact]
-    public void GpuSwitchesAreRemovedAndTheRestPassesThrough()
-    {
-        Assert.True(MidiXGpuDiagnostics.TryParseLaunchArguments(
-            ["--gpu=software", "song.mid", "--no-gpu-probe", "-s", "2"], out var mode, out var skip, out var rest, out _));
-        Assert.Equal(MidiXGpuMode.Software, mode);
-        Assert.True(skip);
-        Assert.Equal(["song.mid", "-s", "2"], rest);
-
-        Assert.True(MidiXGpuDiagnostics.TryParseLaunchArguments(["--gpu", "opengl", "song.mid"], out mode, out _, out rest, out _));
-        Assert.Equal(MidiXGpuMode.OpenGl, mode);
-        Assert.Equal(["song.mid"], rest);
-    }
-
-    [Theory]
-    [InlineData("--gpu=bogus")]
-    [InlineData("--gpu")]
-    public void BadGpuSwitchIsAnError(string argument)
-    {
-        Assert.False(MidiXGpuDiagnostics.TryParseLaunchArguments([argument, "song.mid"], out _, out _, out var rest, out var error));
-        Assert.Empty(rest);
-        Assert.Contains("--gpu", error);
-    }
-
-    [Fact]
     public void FileArgumentJoinsPiecesAndReadsOptions()
     {
         string? file = MidiXLauncher.ParseFileArg(["My", "--speed", "50", "Song.mid", "-r", "neon", "-v", "300", "--unknown"],

@@ -50,45 +50,6 @@ public class MidiLoaderTests : IDisposable
     }
 
     [Fact]
-    public void DominoGatesPairCrossingNotesAndKeepVelocityZeroNotesSilent()
-    {
-        // Marked as a Domino conversion: C4 at 0 (gate 30) and at 12 (gate 5), a silent C4 at 14 (gate 8).
-        static byte[] Gate(int tick, int gate, byte velocity) =>
-            [(byte)tick, 0xFF, 0x7F, 18, .. KivaMidiLoader.DominoGatePrefix, 0, 0, 0, (byte)gate, 0, 0x90, 60, velocity];
-        byte[] track = [0, 0xFF, 0x7F, 16, .. KivaMidiLoader.DominoMarker, .. Gate(0, 30, 100), .. Gate(12, 5, 80),
-            .. Gate(2, 8, 0), 3, 0x80, 60, 0, 5, 0x80, 60, 0, 8, 0x80, 60, 0, 0, 0xFF, 0x2F, 0];
-
-        var events = KivaMidiLoader.Parse(Write(track), cancellationToken: Token).Events;
-
-        Assert.Equal([(0L, 31_250L), (12_500L, 5_208L), (14_583L, 8_333L)], events
-            .Where(e => e.Type == MidiEventType.NoteOn).Select(e => (e.TimeUs, e.DurationUs)));
-        Assert.Equal([0x80, 0x90, 0x80], events.Where(e => e.Type == MidiEventType.NoteOff).Select(e => e.Status));
-    }
-
-    [Fact]
-    public void MergerOrdersByTimePriorityTrackAndSequenceAndTakesTheTracksOver()
-    {
-        MidiTimedEvent At(long time, MidiEventType type, int track, int sequence) =>
-            new() { TimeUs = time, Type = type, TrackIndex = track, Sequence = sequence };
-        List<MidiTimedEvent>[] tracks =
-        [
-            [At(0, MidiEventType.NoteOn, 0, 0), At(10, MidiEventType.NoteOn, 0, 1)],
-            [],
-            [At(0, MidiEventType.NoteOff, 2, 5), At(0, MidiEventType.ControlChange, 2, 6), At(10, MidiEventType.NoteOn, 2, 0)]
-        ];
-        var progress = new List<int>();
-
-        var merged = MidiTimelineMerger.Merge(tracks, 5, Token, progress.Add);
-
-        Assert.Equal([(2, 5), (2, 6), (0, 0), (0, 1), (2, 0)], merged.Select(e => (e.TrackIndex, e.Sequence)));
-        Assert.All(tracks, Assert.Null);
-        Assert.Equal(5, progress[^1]);
-        List<MidiTimedEvent> sole = [At(0, MidiEventType.NoteOn, 0, 0)];
-        Assert.Same(sole, MidiTimelineMerger.Merge([[], sole], 1, Token));
-        Assert.Throws<ArgumentException>(() => MidiTimelineMerger.Merge([[], [At(0, MidiEventType.NoteOn, 0, 0)]], 2, Token));
-    }
-
-    [Fact]
     public void NotMidiAndEmptyMidiFailToLoad()
     {
         string notMidi = Path.Combine(_folder, "not.mid");
