@@ -40,7 +40,7 @@ public sealed class MidiXApp : Application
             }
             else
             {
-                desktop.MainWindow = CreateOutputSelectionWindow(desktop, startupArguments);
+                desktop.MainWindow = CreateStartupWindow(desktop, startupArguments);
             }
         }
 
@@ -62,7 +62,7 @@ public sealed class MidiXApp : Application
         Window mainWindow;
         try
         {
-            mainWindow = CreateOutputSelectionWindow(desktop, startupArguments);
+            mainWindow = CreateStartupWindow(desktop, startupArguments);
             // MainWindow is reassigned before the splash closes, so closing the splash does not
             // trigger OnMainWindowClose shutdown.
             desktop.MainWindow = mainWindow;
@@ -80,6 +80,13 @@ public sealed class MidiXApp : Application
 
         // Runs after both success and failure, once the replacement window is already MainWindow.
         splashWindow.Close();
+    }
+
+    private static Window CreateStartupWindow(
+        IClassicDesktopStyleApplicationLifetime desktop,
+        string[] startupArguments)
+    {
+        return CreateOutputSelectionWindow(desktop, startupArguments);
     }
 
     /// <summary>
