@@ -100,7 +100,7 @@ internal static partial class MidiXAudioSettingsDialog
                 new FilePickerFileType("Audio files") { Patterns = ["*.wav", "*.mp3", "*.flac"], MimeTypes = ["audio/wav", "audio/mpeg", "audio/flac"] });
             var browseMidi = Button("Browse…");
             browseMidi.Click += async (_, _) => await BrowseAsync(_midiFile, "Select MIDI file for audio playback",
-                new FilePickerFileType("MIDI files") { Patterns = ["*.mid", "*.midi", "*.kar", "*.rmi", "*.dms"], MimeTypes = ["audio/midi", "audio/x-midi"] });
+                MidiXStudioWindow.MidiFileType);
             var cancel = Button("Cancel");
             cancel.Click += (_, _) => Close();
             var applyButton = Button("Apply", true);

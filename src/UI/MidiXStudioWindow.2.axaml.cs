@@ -391,7 +391,7 @@ public partial class MidiXStudioWindow : Window
             AllowMultiple = false,
             FileTypeFilter =
             [
-                new FilePickerFileType("MIDI files") { Patterns = ["*.mid", "*.midi", "*.kar", "*.rmi", "*.dms"], MimeTypes = ["audio/midi", "audio/x-midi"] },
+                MidiFileType,
                 FilePickerFileTypes.All
             ]
         });

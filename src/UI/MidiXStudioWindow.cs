@@ -15,6 +15,9 @@ namespace TORLARIA.Core.MidiX.UI;
 
 public partial class MidiXStudioWindow : Window
 {
+    /// <summary>The picker filter of every MIDI file prompt: the studio's and the audio settings'.</summary>
+    internal static readonly FilePickerFileType MidiFileType = new FilePickerFileType("MIDI files") { Patterns = ["*.mid", "*.midi", "*.kar", "*.rmi", "*.dms"], MimeTypes = ["audio/midi", "audio/x-midi"] };
+
     private async Task StartPreviewAsync(Window? previewOwner = null)
     {
         // && binds tighter than ||, so colour editing blocks the preview only when no owner window
@@ -328,7 +331,7 @@ public partial class MidiXStudioWindow : Window
                 AllowMultiple = false,
                 FileTypeFilter =
                 [
-                    new FilePickerFileType("MIDI files") { Patterns = ["*.mid", "*.midi", "*.kar", "*.rmi", "*.dms"], MimeTypes = ["audio/midi", "audio/x-midi"] },
+                    MidiFileType,
                     FilePickerFileTypes.All
                 ]
             });
