@@ -31,7 +31,7 @@ internal static class NeonLayeringDiagnostics
             in backgroundWhite,
             sourceIndex: 0,
             blackNotesAbove: true);
-        // The key built with trackZOrder 0 must outrank the one built with trackZOrder 1, even
+        // The key built with sourceIndex 0 must outrank the one built with sourceIndex 1, even
         // though the latter has a later time and a higher sequence.
         report.Check(
             backgroundWhiteLayer > foregroundWhite,
@@ -56,9 +56,9 @@ internal static class NeonLayeringDiagnostics
             in higherOrderBackgroundBlack,
             sourceIndex: 1,
             blackNotesAbove: false);
-        // With priority on, trackZOrder 1 outranks trackZOrder 2. With it off, the later,
+        // With blackNotesAbove on, sourceIndex 1 outranks sourceIndex 2. With it off, the later,
         // higher-sequence event wins instead. The source index read back from a key must equal the
-        // trackZOrder it was built with.
+        // sourceIndex it was built with.
         report.Check(foregroundWhite > trackComputedBlack &&
                      authoredComputedBlack > authoredWhiteNote &&
                      SynthesiaNeonRenderer.GetLayerSourceIndex(backgroundWhiteLayer) == 0 &&
@@ -97,7 +97,7 @@ internal static class NeonLayeringDiagnostics
 
         bool cacheThresholdForegroundStable = true;
         // The counts sit on either side of 512 and 32768. ShouldUseDensity must switch between
-        // 32768 and 32769 at zero overdraw.
+        // 32768 and 32769 at zero projected coverage.
         int[] cacheThresholdNoteCounts = [512, 513, 32768, 32769];
         foreach (int noteCount in cacheThresholdNoteCounts)
         {
@@ -106,7 +106,7 @@ internal static class NeonLayeringDiagnostics
             for (int noteIndex = 0; noteIndex < noteCount; noteIndex++)
             {
                 // One middle note, e.g. index 256 of 512, uses the other event, and noteIndex
-                // serves as trackZOrder. The expected top key is tracked separately as a running
+                // serves as sourceIndex. The expected top key is tracked separately as a running
                 // max.
                 MidiTimedEvent note = noteIndex == noteCount / 2
                     ? backgroundWhite
