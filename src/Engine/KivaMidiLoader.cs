@@ -195,7 +195,7 @@ public static class KivaMidiLoader
         reporter.Publish("Resolving sustain", 93);
         long durationUs = ResolveSoundingDurations(timeline, fileEndUs, cancellationToken);
         reporter.Publish("Reading metadata", 95);
-        Encoding? textEncoding = dominoText ? DominoEncoding() : null;
+        Encoding? textEncoding = dominoText ? DominoMidiImporter.Japanese : null;
         var trackNames = new string[trackCount];
         var timeSignatures = new List<(long Tick, int Track, int Sequence, MidiTimeSignature Value)>();
         var keySignatures = new List<(long Tick, int Track, int Sequence, MidiKeySignature Value)>();
@@ -646,12 +646,6 @@ public static class KivaMidiLoader
         var result = new T[items.Count];
         for (int i = 0; i < result.Length; i++) result[i] = items[i].Value;
         return result;
-    }
-
-    private static Encoding DominoEncoding()
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return Encoding.GetEncoding(932);
     }
 
     /// <summary>Domino text is CP932; other text is UTF-8 when valid, else Latin-1. Trailing NULs are dropped.</summary>
