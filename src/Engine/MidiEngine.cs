@@ -399,8 +399,8 @@ public class MidiEngine : IDisposable
         UpdateTrackAudible();
         long at = Math.Max(0, positionUs);
         // Counts audible notes starting in (at - 1 s, at]. At 2,500,000 this covers starts after
-        // 1,500,000 up to 2,500,000. Near the start the window is clipped at 0.
-        long since = Math.Max(0, at - 1_000_000);
+        // 1,500,000 up to 2,500,000. Near the start the window reaches below 0, so notes at 0 count.
+        long since = at - 1_000_000;
         var index = GetNoteStatisticsIndex();
         return index.Starts is null
             ? index.Source.UpperBoundStart(at) - index.Source.UpperBoundStart(since)
@@ -778,27 +778,33 @@ public class MidiEngine : IDisposable
             Info.KeySignatureCount = loaded.KeySignatures.Length;
             Info.LyricCount = loaded.Lyrics.Length;
             Info.MarkerCount = loaded.Markers.Length;
-            _timeline = loaded.Events;
-            _tempoPoints = [.. loaded.TempoPoints.Select(point => new TempoPoint(point.TimeUs, point.Bpm))];
-            _timeSignatures = loaded.TimeSignatures;
-            _keySignatures = loaded.KeySignatures;
-            _lyrics = loaded.Lyrics;
-            _markers = loaded.Markers;
-            _visibleNoteBuffer.Clear();
-            // Notify before the renderer indexes are built from the loaded timeline.
-            long preparationStartTimestamp = Stopwatch.GetTimestamp();
-            LoadProgressChanged?.Invoke(new MidiLoadProgress("Preparing playback indexes", 97,
-                loaded.TrackCount, loaded.TrackCount, loaded.NoteCount, loaded.Events.Count,
-                watch.ElapsedMilliseconds));
-            // This is the only index construction performed while loading or
-            // replacing a file. It publishes a fresh timing snapshot after all
-            // random-access tables are complete.
-            BuildTimelineIndexes(
-                loaded.NoteCount,
-                loaded.ControlChangeCount + loaded.ProgramChangeCount
-                    + loaded.PitchBendCount + loaded.ChannelPressureCount
-                    + loaded.PolyPressureCount,
-                cancellationToken);
+            // The timeline and its indexes are published under _lock, so the readers that take it
+            // never pair the new timeline with indexes still being built.
+            long preparationStartTimestamp;
+            lock (_lock)
+            {
+                _timeline = loaded.Events;
+                _tempoPoints = [.. loaded.TempoPoints.Select(point => new TempoPoint(point.TimeUs, point.Bpm))];
+                _timeSignatures = loaded.TimeSignatures;
+                _keySignatures = loaded.KeySignatures;
+                _lyrics = loaded.Lyrics;
+                _markers = loaded.Markers;
+                _visibleNoteBuffer.Clear();
+                // Notify before the renderer indexes are built from the loaded timeline.
+                preparationStartTimestamp = Stopwatch.GetTimestamp();
+                LoadProgressChanged?.Invoke(new MidiLoadProgress("Preparing playback indexes", 97,
+                    loaded.TrackCount, loaded.TrackCount, loaded.NoteCount, loaded.Events.Count,
+                    watch.ElapsedMilliseconds));
+                // This is the only index construction performed while loading or
+                // replacing a file. It publishes a fresh timing snapshot after all
+                // random-access tables are complete.
+                BuildTimelineIndexes(
+                    loaded.NoteCount,
+                    loaded.ControlChangeCount + loaded.ProgramChangeCount
+                        + loaded.PitchBendCount + loaded.ChannelPressureCount
+                        + loaded.PolyPressureCount,
+                    cancellationToken);
+            }
             cancellationToken.ThrowIfCancellationRequested();
             BuildControllerCurves();
             ResetChannelState();

@@ -78,6 +78,25 @@ public class MidiLoaderTests : IDisposable
         Assert.Equal(1, result.NoteCount);
     }
 
+    [Fact]
+    public void ReaderDuringALoadGetsTheNotesOfTheNewFile()
+    {
+        byte[] track = [0, 0x90, 60, 100, 0x60, 0x80, 60, 0, 0, 0x90, 62, 100, 0x60, 0x80, 62, 0, 0, 0xFF, 0x2F, 0];
+        using var engine = new MidiEngine { SuppressMidiOutput = true };
+        Task<int>? reader = null;
+        // Another thread asks for the notes while the new timeline is published and its indexes
+        // are about to be built.
+        engine.LoadProgressChanged += progress =>
+        {
+            if (progress.Percent != 97) return;
+            reader = Task.Run(() => engine.GetVisibleNotes(0, long.MaxValue).Count);
+            reader.Wait(500);
+        };
+
+        Assert.True(engine.LoadFile(Write(track), null, Token), engine.LastLoadError);
+        Assert.Equal(2, reader!.Result);
+    }
+
     private string Write(params byte[][] tracks)
     {
         var bytes = new List<byte>();
