@@ -723,8 +723,9 @@ public sealed class PfaRenderer : IDisposable
             _blackKeys[note] = IsBlackNote(note);
             _keyNumbers[note] = _blackKeys[note] ? blackCount++ : whiteCount++;
         }
-        // The edge sentinel is exactly one key past the visible range.
-        _keyNumbers[renderedKeys] = _blackKeys[renderedKeys - 1] ? blackCount : whiteCount;
+        // The edge sentinel is the white key one past the visible range, which a trailing black
+        // key is placed against.
+        _keyNumbers[renderedKeys] = whiteCount;
 
         var first = (double)_keyNumbers[0];
         var last = (double)_keyNumbers[renderedKeys - 1];
@@ -773,9 +774,9 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 1; copy < _duplicateCount; copy++)
             {
                 var offset = copy * laneWidth;
-                for (var note = 0; note < renderedKeys; note++)
+                for (var note = 0; note < renderedKeys && copy * _sourceNoteCount + note < _lastNote; note++)
                 {
-                    var index = copy * renderedKeys + note;
+                    var index = copy * _sourceNoteCount + note;
                     _blackKeys[index] = _blackKeys[note];
                     _keyX[index] = _keyX[note] + offset;
                     _keyWidth[index] = _keyWidth[note];

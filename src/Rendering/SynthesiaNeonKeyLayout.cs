@@ -79,9 +79,8 @@ internal sealed class SynthesiaNeonKeyLayout
     internal int SourcePitch(int displayPitch)
     {
         if ((uint)displayPitch >= (uint)DisplayKeyCount) return -1;
-        int pitch = _duplicateSourceLayout ? displayPitch % _sourceNoteCount : displayPitch;
-        // Display pitches with no source note give -1, including those past the block size when
-        // duplicating.
+        int pitch = GeometryPitch(displayPitch);
+        // Display pitches with no source note give -1.
         return pitch >= _sourceNoteCount || (_duplicateSourceLayout && pitch >= _sourceBlockSize)
             ? -1
             : pitch;
