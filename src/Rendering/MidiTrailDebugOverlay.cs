@@ -70,7 +70,10 @@ internal sealed class MidiTrailDebugOverlay : IDisposable
             }
             """);
 
-        int fragmentShader = CompileShader(ShaderType.FragmentShader, """
+        int fragmentShader;
+        try
+        {
+            fragmentShader = CompileShader(ShaderType.FragmentShader, """
             #version 330 core
             in vec2 vTexCoord;
             uniform sampler2D debugTexture;
@@ -80,6 +83,13 @@ internal sealed class MidiTrailDebugOverlay : IDisposable
                 fragColor = texture(debugTexture, vTexCoord);
             }
             """);
+        }
+        catch
+        {
+            // The vertex shader already compiled; nothing else would delete it.
+            GL.DeleteShader(vertexShader);
+            throw;
+        }
 
         try
         {

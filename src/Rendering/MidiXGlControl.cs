@@ -48,7 +48,8 @@ internal sealed class MidiXGlControl : OpenGlControlBase
     private int _width;
     private int _height;
     private long _lastPreviewRenderTicks;
-    private bool _vsyncApplied;
+    // Null until a state is applied to the current context, so a new context is always told.
+    private bool? _vsyncApplied;
     private SwapIntervalDelegate? _swapInterval;
     /// <summary>
     /// A sentinel no real position matches. The dirty flag also forces the first paint.
@@ -82,7 +83,7 @@ internal sealed class MidiXGlControl : OpenGlControlBase
     private void InitializeSwapInterval()
     {
         _swapInterval = null;
-        _vsyncApplied = false;
+        _vsyncApplied = null;
 
         if (!OperatingSystem.IsWindows())
             return;
@@ -104,7 +105,7 @@ internal sealed class MidiXGlControl : OpenGlControlBase
     private void ReleaseSwapInterval()
     {
         _swapInterval = null;
-        _vsyncApplied = false;
+        _vsyncApplied = null;
     }
 
     private void ApplyVSync()
@@ -437,6 +438,8 @@ internal sealed class MidiXGlControl : OpenGlControlBase
         var positionUs = VisualPositionProvider?.Invoke() ?? _engine.PositionUs;
         if (!IsPreviewFrameDue(positionUs, width, height))
         {
+            // The window's framebuffer keeps no earlier frame, so the last preview is shown again.
+            _previewSurface?.Present(width, height, framebuffer);
             return;
         }
 

@@ -180,7 +180,8 @@ namespace TORLARIA.Core.MidiX.Rendering
             GL.Disable(EnableCap.CullFace);
             GL.DepthMask(false);
             GL.Enable(EnableCap.Blend);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            // The texture and the outside colour are premultiplied, so the source is taken as is.
+            GL.BlendFunc(BlendingFactor.One, BlendingFactor.OneMinusSrcAlpha);
 
             if (!_transparentBackground)
             {

@@ -182,7 +182,7 @@ public sealed class PfaOpenGlCaptureSurface : IDisposable
     /// Scales the surface into the window keeping its aspect ratio, centred, with black bars where
     /// the shapes differ. For example, 640x360 in a 1000x800 window fills 1000x562 at y 119.
     /// </summary>
-    private void Present(int presentWidth, int presentHeight, int framebuffer)
+    internal void Present(int presentWidth, int presentHeight, int framebuffer)
     {
         GL.BindFramebuffer(FramebufferTarget.ReadFramebuffer, _framebuffer);
         GL.BindFramebuffer(FramebufferTarget.DrawFramebuffer, framebuffer);

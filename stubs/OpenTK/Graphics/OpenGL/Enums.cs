@@ -69,6 +69,7 @@ public enum EnableCap
 
 public enum BlendingFactor
 {
+    One = 1,
     SrcAlpha = 0x0302,
     OneMinusSrcAlpha = 0x0303,
 }
