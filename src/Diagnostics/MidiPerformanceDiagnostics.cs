@@ -51,9 +51,10 @@ internal static class MidiPerformanceDiagnostics
             // Cleared so the next check sees only updates from the failing load.
             updates.Clear();
             string empty = Path.Combine(Path.GetDirectoryName(engine.SourcePath)!, "empty-progress.mid");
-            // Written beside the source file; this fixture must fail to load.
+            // Written beside the source file and deleted once loaded; this fixture must fail to load.
             File.WriteAllBytes(empty, new byte[]{ (byte)'M',(byte)'T',(byte)'h',(byte)'d',0,0,0,6,0,0,0,1,1,0xE0,(byte)'M',(byte)'T',(byte)'r',(byte)'k',0,0,0,4,0,0xFF,0x2F,0 });
             bool emptyLoaded = progressEngine.LoadFile(empty);
+            File.Delete(empty);
             // This engine already loaded a file, so null metrics prove the failed load cleared the
             // earlier ones.
             report.Check(!emptyLoaded && progressEngine.LastLoadMetrics is null && updates.All(p => p.Percent < 100), "Empty MIDI failure clears readiness metrics and never reports playback ready");

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Controls.Platform;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using System.Reflection;
@@ -102,6 +103,23 @@ public class StudioWindowTests
 
         Assert.Equal("MIDI loaded", studio.MidiStatusText.Text);
         Assert.Equal(MidiXAudioSettingsDialog.DescribeMode(MidiEngine.DefaultAudioSettings.Mode), studio.AudioStatusText.Text);
+        studio.Close();
+    }
+
+    [AvaloniaFact]
+    public void FailedLoadShowsTheEnginesError()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("midix-studio-").FullName, "broken.mid");
+        File.WriteAllText(path, "not a MIDI file");
+        Picker.Picked = path;
+        var studio = new MidiXStudioWindow();
+        studio.Show();
+
+        Click(studio.LoadMidiButton, () => studio.OwnedWindows.Count == 1);
+
+        Assert.Equal("Load failed", studio.MidiStatusText.Text);
+        Assert.Contains(studio.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>(), text => text.Text!.Contains("MThd"));
+        studio.OwnedWindows[0].Close();
         studio.Close();
     }
 
