@@ -206,7 +206,8 @@ internal sealed class MidiTrailDebugOverlay : IDisposable
         GL.Disable(EnableCap.CullFace);
         GL.DepthMask(false);
         GL.Enable(EnableCap.Blend);
-        GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+        // The panel's bitmap is premultiplied, so the source is taken as is.
+        GL.BlendFunc(BlendingFactor.One, BlendingFactor.OneMinusSrcAlpha);
 
         GL.UseProgram(_program);
         // Points the sampler at unit 0, which is where the texture was bound above.
