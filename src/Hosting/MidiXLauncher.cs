@@ -37,17 +37,17 @@ internal sealed class MidiXLauncher
         // child receives the raw arguments.
         if (remaining.Length != 0)
         {
-            var fileSpeed = ParseFileArg(remaining, out var commandSpeed, out var commandVolume, out var commandRenderer);
-            if (string.IsNullOrWhiteSpace(fileSpeed))
+            var filePath = ParseFileArg(remaining, out var commandSpeed, out var commandVolume, out var commandRenderer);
+            if (string.IsNullOrWhiteSpace(filePath))
             {
                 ShowUsage();
                 return;
             }
 
-            fileSpeed = ResolvePath(fileSpeed);
-            if (!File.Exists(fileSpeed))
+            filePath = ResolvePath(filePath);
+            if (!File.Exists(filePath))
             {
-                WriteError("File not found: " + fileSpeed);
+                WriteError("File not found: " + filePath);
                 return;
             }
         }
