@@ -144,8 +144,7 @@ internal sealed class MidiXPalette
 
     private static MidiXPalette? TryLoadEmbedded(string paletteName)
     {
-        Type owner = typeof(MidiXPalette);
-        System.Reflection.Assembly assembly = owner.Assembly;
+        System.Reflection.Assembly assembly = typeof(MidiXPalette).Assembly;
         string expectedName = EmbeddedResourcePrefix + paletteName + ".png";
         string? resourceName = assembly.GetManifestResourceNames()
             .FirstOrDefault(name =>
