@@ -44,7 +44,7 @@ internal static class MidiXGpuProbe
         catch (Exception ex)
         {
             Console.Error.WriteLine("MidiX GPU probe could not start: " + ex.Message);
-            return 2;
+            return MidiXGpuDiagnostics.ProbeUnavailableExitCode;
         }
     }
 
@@ -105,7 +105,7 @@ internal static class MidiXGpuProbe
                 TryKill(process);
                 // The "30 seconds" in this message is written out by hand. It must change together
                 // with ProbeTimeout.
-                return new MidiXGpuProbeResult(MidiXGpuProbeStatus.Unavailable, 3, "the probe did not finish within 30 seconds", string.Empty, string.Empty);
+                return new MidiXGpuProbeResult(MidiXGpuProbeStatus.Unavailable, MidiXGpuDiagnostics.ProbeStalledExitCode, "the probe did not finish within 30 seconds", string.Empty, string.Empty);
             }
 
             // Give the asynchronous readers a moment to drain the last lines.
@@ -222,7 +222,7 @@ internal sealed class MidiXProbeWindow : Window
         _watchdog = new DispatcherTimer { Interval = WatchdogTimeout };
         // If the control has not completed within 25 seconds of the window opening, the probe
         // exits with code 3.
-        _watchdog.Tick += (_, _) => Complete(3, $"no frame was rendered in {(int)WatchdogTimeout.TotalSeconds} seconds");
+        _watchdog.Tick += (_, _) => Complete(MidiXGpuDiagnostics.ProbeStalledExitCode, $"no frame was rendered in {(int)WatchdogTimeout.TotalSeconds} seconds");
         _control.Completed += Complete;
 
         // Starting the watchdog on Opened means window creation time does not count against it.

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using Avalonia.OpenGL;
 using Avalonia.OpenGL.Controls;
+using TORLARIA.Core.MidiX.Diagnostics;
 using TORLARIA.Core.MidiX.Rendering;
 using OpenTK.Graphics.OpenGL;
 
@@ -65,7 +66,7 @@ internal sealed class MidiXProbeGlControl : OpenGlControlBase
         }
         catch (Exception ex)
         {
-            Report(4, "the OpenGL context or shaders failed: " + ex.Message);
+            Report(MidiXGpuDiagnostics.ProbeShaderExitCode, "the OpenGL context or shaders failed: " + ex.Message);
         }
     }
 
@@ -89,7 +90,7 @@ internal sealed class MidiXProbeGlControl : OpenGlControlBase
         }
         catch (Exception ex)
         {
-            Report(2, "rendering failed: " + ex.Message);
+            Report(MidiXGpuDiagnostics.ProbeUnavailableExitCode, "rendering failed: " + ex.Message);
             return;
         }
         // A frame counts only if the draw did not throw. After 20 frames no new frame is
@@ -100,7 +101,7 @@ internal sealed class MidiXProbeGlControl : OpenGlControlBase
             RequestNextFrameRendering();
             return;
         }
-        Report(0, $"rendered {_frames} composited frames in {_clock.ElapsedMilliseconds} ms");
+        Report(MidiXGpuDiagnostics.ProbePassedExitCode, $"rendered {_frames} composited frames in {_clock.ElapsedMilliseconds} ms");
     }
 
     protected override void OnOpenGlDeinit(GlInterface gl)
