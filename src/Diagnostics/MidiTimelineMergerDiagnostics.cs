@@ -10,7 +10,7 @@ internal static class MidiTimelineMergerDiagnostics
         try
         {
             // A fixed seed keeps the generated streams identical on every run.
-            Random random = new(unchecked((int)0x434D4458));
+            Random random = new(0x434D4458);
             // Stream sizes are (streamIndex % 13) * 31, from 0 to 372, so every 13th stream is
             // empty; stream 14 holds 31 events.
             List<MidiTimedEvent>[] streams = new List<MidiTimedEvent>[257];
