@@ -290,9 +290,9 @@ internal static class MidiXGpuDiagnostics
     }
 
     /// <summary>Executable self-checks. Touches neither OpenGL nor the state file on disk beyond reading it.</summary>
-    internal static TORLARIA.Core.MidiX.Diagnostics.MidiDiagnostics.Report RunSelfCheck()
+    internal static MidiDiagnostics.Report RunSelfCheck()
     {
-        var report = new TORLARIA.Core.MidiX.Diagnostics.MidiDiagnostics.Report();
+        var report = new MidiDiagnostics.Report();
         report.Info("State file: " + MidiXGpuState.FilePath);
 
         // Real native fault exit codes, exactly as the OS reports them.
@@ -487,7 +487,7 @@ internal static class MidiXGpuDiagnostics
         }
     }
 
-    private static void CheckModes(TORLARIA.Core.MidiX.Diagnostics.MidiDiagnostics.Report report)
+    private static void CheckModes(MidiDiagnostics.Report report)
     {
         report.Check(TryParseMode("auto", out MidiXGpuMode auto) && auto == MidiXGpuMode.Auto, "'--gpu auto' selects the probe");
         // Case-insensitive, so uppercase "WGL" is accepted.
@@ -499,7 +499,7 @@ internal static class MidiXGpuDiagnostics
             "mode names round-trip through FormatMode");
     }
 
-    private static void CheckArgumentSplitting(TORLARIA.Core.MidiX.Diagnostics.MidiDiagnostics.Report report)
+    private static void CheckArgumentSplitting(MidiDiagnostics.Report report)
     {
         bool parsed = TryParseLaunchArguments(
             ["--gpu=software", "--speed", "1.5", "song.mid", SkipProbeArgument],
