@@ -45,12 +45,12 @@ internal static partial class MidiColourExportDiagnostics
 			byte[] nonZeroGap = new byte[] { 0xFF, 0xFF, 0xFF, 0x7F };
 			// Each gap is the VLQ FF FF FF 7F, the largest four-byte delta (268435455). Three gaps
 			// put the note-off at 3 × 268435455 = 805306365 ticks.
-			for (int offset = 0; offset < 2; offset++)
+			for (int index = 0; index < 2; index++)
 			{
 				track.Write(nonZeroGap);
 				// This is an 8-byte meta event of type 10 between the gaps. Once it is removed,
 				// the adjacent gaps merge into a delta that no longer fits in four VLQ bytes.
-				track.Write(new byte[] { 0xFF, 10, 8, 0, 15, 0, 0, (byte)offset, 2, 3, 0xFF });
+				track.Write(new byte[] { 0xFF, 10, 8, 0, 15, 0, 0, (byte)index, 2, 3, 0xFF });
 			}
 			track.Write(nonZeroGap);
 			track.Write(new byte[] { 0x80, 60, 0, 0, 255, 47, 0 });
@@ -165,13 +165,13 @@ internal static partial class MidiColourExportDiagnostics
 		spacers = 0;
 		while (offset < track.Length)
 		{
-			tick += Variable(track, ref offset);
+			tick += ReadVlq(track, ref offset);
 			// A byte below 0x80 is data, so the previous status repeats.
 			int status = track[offset] >= 0x80 ? track[offset++] : runningStatus;
 			if (status == 0xFF)
 			{
 				byte type = track[offset++];
-				int length = checked((int)Variable(track, ref offset));
+				int length = checked((int)ReadVlq(track, ref offset));
 				if (type == 0x7F && length == 0)
 					spacers++;
 				offset += length;
@@ -190,7 +190,7 @@ internal static partial class MidiColourExportDiagnostics
 		return messages;
 	}
 
-	private static long Variable(byte[] bytes, ref int offset)
+	private static long ReadVlq(byte[] bytes, ref int offset)
 	{
 		long value = 0;
 		// At most four bytes are read, so a value never exceeds 0x0FFFFFFF.
