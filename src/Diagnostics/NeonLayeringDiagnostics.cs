@@ -16,71 +16,71 @@ internal static class NeonLayeringDiagnostics
             TimeUs = 100,
             Sequence = 5
         };
-        var backgroundWhite = new MidiTimedEvent
+        var foregroundWhite = new MidiTimedEvent
         {
             TrackIndex = 1,
             Note = 60,
             TimeUs = 0,
             Sequence = 1
         };
-        ulong foregroundWhite = SynthesiaNeonRenderer.GetLayerKey(
+        ulong backgroundBlackLayer = SynthesiaNeonRenderer.GetLayerKey(
             in higherOrderBackgroundBlack,
             sourceIndex: 1,
             blackNotesAbove: true);
-        ulong backgroundWhiteLayer = SynthesiaNeonRenderer.GetLayerKey(
-            in backgroundWhite,
+        ulong foregroundWhiteLayer = SynthesiaNeonRenderer.GetLayerKey(
+            in foregroundWhite,
             sourceIndex: 0,
             blackNotesAbove: true);
         // The key built with sourceIndex 0 must outrank the one built with sourceIndex 1, even
         // though the latter has a later time and a higher sequence.
         report.Check(
-            backgroundWhiteLayer > foregroundWhite,
+            foregroundWhiteLayer > backgroundBlackLayer,
             "Synthesia Neon foreground-track white notes remain above background-track black notes");
 
-        var computedBlackNote = new MidiTimedEvent
+        var sameTrackWhite = new MidiTimedEvent
         {
             TrackIndex = 0,
             Note = 60,
             TimeUs = 200,
             Sequence = 8
         };
-        ulong trackComputedBlack = SynthesiaNeonRenderer.GetLayerKey(
-            in computedBlackNote,
+        ulong sameTrackWhiteLayer = SynthesiaNeonRenderer.GetLayerKey(
+            in sameTrackWhite,
             sourceIndex: 2,
             blackNotesAbove: true);
-        ulong authoredComputedBlack = SynthesiaNeonRenderer.GetLayerKey(
-            in computedBlackNote,
+        ulong authoredSameTrackWhite = SynthesiaNeonRenderer.GetLayerKey(
+            in sameTrackWhite,
             sourceIndex: 2,
             blackNotesAbove: false);
-        ulong authoredWhiteNote = SynthesiaNeonRenderer.GetLayerKey(
+        ulong authoredBackgroundBlack = SynthesiaNeonRenderer.GetLayerKey(
             in higherOrderBackgroundBlack,
             sourceIndex: 1,
             blackNotesAbove: false);
         // With blackNotesAbove on, sourceIndex 1 outranks sourceIndex 2. With it off, the later,
         // higher-sequence event wins instead. The source index read back from a key must equal the
         // sourceIndex it was built with.
-        report.Check(foregroundWhite > trackComputedBlack &&
-                     authoredComputedBlack > authoredWhiteNote &&
-                     SynthesiaNeonRenderer.GetLayerSourceIndex(backgroundWhiteLayer) == 0 &&
-                     SynthesiaNeonRenderer.GetLayerSourceIndex(trackComputedBlack) == 2,
+        report.Check(backgroundBlackLayer > sameTrackWhiteLayer &&
+                     authoredSameTrackWhite > authoredBackgroundBlack &&
+                     SynthesiaNeonRenderer.GetLayerSourceIndex(foregroundWhiteLayer) == 0 &&
+                     SynthesiaNeonRenderer.GetLayerSourceIndex(sameTrackWhiteLayer) == 2,
             "Synthesia Neon applies black-note priority only within a track and preserves authored order when disabled");
 
         var densityBins = new SynthesiaNeonLayerBins();
         densityBins.Reset(lanes: 2, bins: 7);
         // End is exclusive, so (2, 5) covers cells 2 to 4. Each cell keeps the largest key, e.g.
-        // cells 0-1 and 5-6 hold foregroundWhite, and cells 2-4 hold the larger
-        // backgroundWhiteLayer.
-        densityBins.Paint(0, 0, 7, foregroundWhite);
-        densityBins.Paint(0, 2, 5, backgroundWhiteLayer);
-        densityBins.Paint(0, 0, 7, trackComputedBlack);
+        // cells 0-1 and 5-6 hold backgroundBlackLayer, and cells 2-4 hold the larger
+        // foregroundWhiteLayer.
+        densityBins.Paint(0, 0, 7, backgroundBlackLayer);
+        densityBins.Paint(0, 2, 5, foregroundWhiteLayer);
+        densityBins.Paint(0, 0, 7, sameTrackWhiteLayer);
         ulong[] expectedDenseLane = [
-            foregroundWhite,
-            foregroundWhite,
-            backgroundWhiteLayer,
-            backgroundWhiteLayer,
-            backgroundWhiteLayer,
-            foregroundWhite,
-            foregroundWhite
+            backgroundBlackLayer,
+            backgroundBlackLayer,
+            foregroundWhiteLayer,
+            foregroundWhiteLayer,
+            foregroundWhiteLayer,
+            backgroundBlackLayer,
+            backgroundBlackLayer
         ];
         report.Check(densityBins.ResolveLane(0).SequenceEqual(expectedDenseLane) &&
                      densityBins.ResolveLane(1).ToArray().All(layer => layer == 0),
@@ -89,9 +89,9 @@ internal static class NeonLayeringDiagnostics
         densityBins.Reset(lanes: 2, bins: 7);
         // These are the same paints in reverse order, so equal output shows a max per cell rather
         // than last write wins.
-        densityBins.Paint(0, 0, 7, trackComputedBlack);
-        densityBins.Paint(0, 2, 5, backgroundWhiteLayer);
-        densityBins.Paint(0, 0, 7, foregroundWhite);
+        densityBins.Paint(0, 0, 7, sameTrackWhiteLayer);
+        densityBins.Paint(0, 2, 5, foregroundWhiteLayer);
+        densityBins.Paint(0, 0, 7, backgroundBlackLayer);
         report.Check(densityBins.ResolveLane(0).SequenceEqual(expectedDenseLane),
             "Synthesia Neon density layering is independent of note visitation order");
 
@@ -109,7 +109,7 @@ internal static class NeonLayeringDiagnostics
                 // serves as sourceIndex. The expected top key is tracked separately as a running
                 // max.
                 MidiTimedEvent note = noteIndex == noteCount / 2
-                    ? backgroundWhite
+                    ? foregroundWhite
                     : higherOrderBackgroundBlack;
                 ulong layer = SynthesiaNeonRenderer.GetLayerKey(
                     in note,
@@ -120,8 +120,8 @@ internal static class NeonLayeringDiagnostics
             }
 
             ReadOnlySpan<ulong> thresholdLane = densityBins.ResolveLane(0);
-            for (int lane = 0; lane < thresholdLane.Length; lane++)
-                cacheThresholdForegroundStable &= thresholdLane[lane] == expectedThresholdLayer;
+            for (int bin = 0; bin < thresholdLane.Length; bin++)
+                cacheThresholdForegroundStable &= thresholdLane[bin] == expectedThresholdLayer;
             // The winning key's bits from 33 up must be exactly 1.
             cacheThresholdForegroundStable &= (expectedThresholdLayer >> 33) == 1;
         }
