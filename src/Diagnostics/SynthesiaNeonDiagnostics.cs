@@ -199,16 +199,16 @@ internal static class SynthesiaNeonDiagnostics
             var candidate = new SynthesiaNeonKeyLayout(repeatedKeys, sourceKeys, sourceWhiteKeys, repeat, repeatCount, 0.6f, ReadOnlySpan<float>.Empty);
             // Starting from MaxValue makes a layout with no display keys fail the edge test
             // instead of passing.
-            float first2 = float.MaxValue, right = float.MinValue;
+            float left = float.MaxValue, right = float.MinValue;
             bool finite = true;
             for (int display = 0; display < candidate.DisplayKeyCount; display++)
             {
                 float x = candidate.X[display], width = candidate.Width[display];
                 finite &= float.IsFinite(x) && float.IsFinite(width) && width > 0 && x >= -0.000001f && x + width <= 1.000001f;
-                first2 = Math.Min(first2, x);
+                left = Math.Min(left, x);
                 right = Math.Max(right, x + width);
             }
-            report.Check(finite && Math.Abs(first2) < 0.000001f && Math.Abs(right - 1) < 0.000001f,
+            report.Check(finite && Math.Abs(left) < 0.000001f && Math.Abs(right - 1) < 0.000001f,
                 $"Synthesia Neon {label} fills the viewport with finite key geometry");
         }
 
@@ -244,7 +244,7 @@ internal static class SynthesiaNeonDiagnostics
         report.Check(countsOk && SynthesiaNeonRenderer.UpperBound(new List<long>(), 0) == 0,
             "Synthesia Neon keyboard polyphony handles simultaneous starts and exact release boundaries");
 
-        var latent = new MidiTimedEvent { TimeUs = long.MaxValue - 5, DurationUs = 10 };
+        var late = new MidiTimedEvent { TimeUs = long.MaxValue - 5, DurationUs = 10 };
         var unspecified = new MidiTimedEvent { TimeUs = 123, DurationUs = -1 };
         // Saturation only applies on overflow. Max plus Min is the exact sum -1. A note at Max - 5
         // lasting 10 clamps to Max, and a negative duration ends the note at its start.
@@ -252,7 +252,7 @@ internal static class SynthesiaNeonDiagnostics
                      SynthesiaNeonRenderer.SaturatingAdd(long.MinValue, -1) == long.MinValue &&
                      SynthesiaNeonRenderer.SaturatingAdd(long.MaxValue, long.MinValue) == -1 &&
                      SynthesiaNeonRenderer.SaturatingAdd(long.MinValue, long.MaxValue) == -1 &&
-                     SynthesiaNeonRenderer.NoteEnd(latent) == long.MaxValue &&
+                     SynthesiaNeonRenderer.NoteEnd(late) == long.MaxValue &&
                      SynthesiaNeonRenderer.NoteEnd(unspecified) == 123,
             "Synthesia Neon interval arithmetic saturates huge timestamps and rejects negative durations");
     }
@@ -398,15 +398,15 @@ internal static class SynthesiaNeonDiagnostics
 
     private static void CheckPitchBendLayout(MidiDiagnostics.Report report)
     {
-        double[] semititones = [.1, .18, .3, .38];
+        double[] semitones = [.1, .18, .3, .38];
         // Worked values: index 1 with bend 0.5 lands halfway between .18 and .3, which is .24, an
         // offset of .06. Index 2 with -1.5 reaches .14, an offset of -.16. Past either end the
         // nearest step (.08) is extrapolated. A NaN bend gives 0.
-        report.Check(Math.Abs(MidiPitchLayout.BendOffset(semititones, 1, 0.5) - .06) < 1e-9 &&
-                     Math.Abs(MidiPitchLayout.BendOffset(semititones, 2, -1.5) + .16) < 1e-9 &&
-                     Math.Abs(MidiPitchLayout.BendOffset(semititones, 0, -1) + .08) < 1e-9 &&
-                     Math.Abs(MidiPitchLayout.BendOffset(semititones, 3, 1) - .08) < 1e-9 &&
-                     MidiPitchLayout.BendOffset(semititones, 1, double.NaN) == 0,
+        report.Check(Math.Abs(MidiPitchLayout.BendOffset(semitones, 1, 0.5) - .06) < 1e-9 &&
+                     Math.Abs(MidiPitchLayout.BendOffset(semitones, 2, -1.5) + .16) < 1e-9 &&
+                     Math.Abs(MidiPitchLayout.BendOffset(semitones, 0, -1) + .08) < 1e-9 &&
+                     Math.Abs(MidiPitchLayout.BendOffset(semitones, 3, 1) - .08) < 1e-9 &&
+                     MidiPitchLayout.BendOffset(semitones, 1, double.NaN) == 0,
             "Visual pitch bends interpolate fractional piano pitches and extrapolate source edges safely");
 
         using var engine = new MidiEngine { SuppressMidiOutput = true };
@@ -417,8 +417,8 @@ internal static class SynthesiaNeonDiagnostics
             var shared = new MidiXVisualizerSettings { Renderer = kind, VisualizePitchBends = true }.Clone();
             var reloaded = JsonSerializer.Deserialize<MidiXVisualizerSettings>(JsonSerializer.Serialize(shared))!.Normalize();
             using var pfa = new PfaRenderer(engine, reloaded);
-            using var synthesia = new MidiTrailRenderer(engine, reloaded);
-            report.Check(reloaded.VisualizePitchBends && pfa.VisualizePitchBends && synthesia.VisualizePitchBends,
+            using var midiTrail = new MidiTrailRenderer(engine, reloaded);
+            report.Check(reloaded.VisualizePitchBends && pfa.VisualizePitchBends && midiTrail.VisualizePitchBends,
                 $"Shared pitch-bend preference survives renderer selection, cloning and JSON ({kind})");
         }
     }
