@@ -515,8 +515,8 @@ internal static class DominoDiagnostics
                     running = (byte)status;
                     // Program change and channel pressure carry one data byte; other channel
                     // messages carry two.
-                    var data1Bytes = (running & 0xF0) is 0xC0 or 0xD0 ? 1 : 2;
-                    for (var i = 0; i < data1Bytes; i++) data.Add(bytes[position++]);
+                    var dataBytes = (running & 0xF0) is 0xC0 or 0xD0 ? 1 : 2;
+                    for (var i = 0; i < dataBytes; i++) data.Add(bytes[position++]);
                 }
                 else
                 {
