@@ -66,20 +66,20 @@ namespace TORLARIA.Core.MidiX.Audio
 
             // The low 7 bits hold the note, the next 4 the channel, and the rest the track. A
             // track of -1 sets every upper bit.
-            long key2 = ((long)((uint)trackIndex) << 11) | ((long)channel << 7) | (uint)note;
+            long noteKey = ((long)((uint)trackIndex) << 11) | ((long)channel << 7) | (uint)note;
             if (isOn)
             {
                 bool allow = !suppressedAttack && _held < _threshold;
-                if (!_keys.TryGetValue(key2, out KeyHistory? history))
-                    _keys.Add(key2, history = _free.Count != 0 ? _free.Pop() : new KeyHistory());
+                if (!_keys.TryGetValue(noteKey, out KeyHistory? history))
+                    _keys.Add(noteKey, history = _free.Count != 0 ? _free.Pop() : new KeyHistory());
                 List<long> runs = history.Runs;
-                long age = allow ? 1 : -1;
+                long step = allow ? 1 : -1;
 
                 // Runs is a stack of signed counts of consecutive note starts, positive when
                 // admitted and negative when rejected. Admit, admit, reject gives [2, -1].
                 if (runs.Count != 0 && (runs[runs.Count - 1] > 0) == allow)
-                    runs[runs.Count - 1] += age;
-                else runs.Add(age);
+                    runs[runs.Count - 1] += step;
+                else runs.Add(step);
 
                 if (allow) { _held++; history.Admitted++; }
                 else if (!suppressedAttack) RejectedNoteOns++;
@@ -87,17 +87,17 @@ namespace TORLARIA.Core.MidiX.Audio
             }
 
             // Note ends with no recorded start are sent.
-            if (!_keys.TryGetValue(key2, out KeyHistory? cur)) return true;
-            var rr = cur.Runs;
+            if (!_keys.TryGetValue(noteKey, out KeyHistory? cur)) return true;
+            var keyRuns = cur.Runs;
             // A note end pairs with the latest start for its key. With [2, -1], the first end is
             // dropped and the next two are sent.
-            long old = rr[rr.Count - 1];
-            bool before = old > 0;
-            if (old == -1 || old == 1) rr.RemoveAt(rr.Count - 1);
-            else rr[rr.Count - 1] += before ? -1 : 1;
-            if (before) { _held--; cur.Admitted--; }
-            if (rr.Count == 0) { _keys.Remove(key2); Recycle(cur); }
-            return before;
+            long lastRun = keyRuns[keyRuns.Count - 1];
+            bool wasAdmitted = lastRun > 0;
+            if (lastRun == -1 || lastRun == 1) keyRuns.RemoveAt(keyRuns.Count - 1);
+            else keyRuns[keyRuns.Count - 1] += wasAdmitted ? -1 : 1;
+            if (wasAdmitted) { _held--; cur.Admitted--; }
+            if (keyRuns.Count == 0) { _keys.Remove(noteKey); Recycle(cur); }
+            return wasAdmitted;
         }
 
         private void Recycle(KeyHistory history)
