@@ -306,7 +306,7 @@ internal sealed class MidiAudioOutput : IDisposable
         ISynthesizerEngine? synth = null;
         IAudioFilePlayer? filePlayer = null;
         int configSeen = -1, panicSeen = -1, epochSeen = -1, transportSeen = -1, restoreSeen = -1, volumeSeen = -1;
-        bool filePlaying = false; long stopwatch = 0, fileBase = 0; bool waitingForFileStart = false, transportRunning = false; double transportSpeed = 1;
+        bool filePlaying = false; long fileBaseTimestamp = 0, fileBase = 0; bool waitingForFileStart = false, transportRunning = false; double transportSpeed = 1;
         MidiAudioSettings settings = new();
         MidiAudioNoteLimiter limiter = new(0);
         try
@@ -428,7 +428,7 @@ internal sealed class MidiAudioOutput : IDisposable
                         long fileTarget = scoreUs - (long)(settings.AudioOffsetMs * 1000);
                         filePlayer.Seek(Math.Max(0, fileTarget) / 1_000_000.0);
                         waitingForFileStart = fileTarget < 0 && transportRunning;
-                        stopwatch = Stopwatch.GetTimestamp(); fileBase = scoreUs;
+                        fileBaseTimestamp = Stopwatch.GetTimestamp(); fileBase = scoreUs;
                         if (transportRunning && !waitingForFileStart) { filePlayer.Play(); filePlaying = true; }
                         // When not playing, the file is stopped whatever the earlier steps did.
                         if (!playing) { filePlayer.Stop(); waitingForFileStart = false; }
@@ -451,7 +451,7 @@ internal sealed class MidiAudioOutput : IDisposable
                     {
                         // Score time is extrapolated from the wall clock since the last transport
                         // change.
-                        long scheduledUs = fileBase + (long)((Stopwatch.GetTimestamp() - stopwatch) * 1_000_000.0 / Stopwatch.Frequency * transportSpeed);
+                        long scheduledUs = fileBase + (long)((Stopwatch.GetTimestamp() - fileBaseTimestamp) * 1_000_000.0 / Stopwatch.Frequency * transportSpeed);
                         if (scheduledUs >= (long)(settings.AudioOffsetMs * 1000))
                         {
                             waitingForFileStart = false;
