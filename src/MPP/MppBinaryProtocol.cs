@@ -49,10 +49,10 @@ internal static class MppBinaryProtocol
 
         for (int offset = headerSize; offset < data.Length; offset += recordSize)
         {
-            int type = data[offset];
+            int key = data[offset];
             // Out-of-range keys skip only that record.
-            if (type >= (format == MppBinaryFormat.Owop ? 88 : 128)) continue;
-            int pitch = format == MppBinaryFormat.Owop ? type + 21 : type;
+            if (key >= (format == MppBinaryFormat.Owop ? 88 : 128)) continue;
+            int pitch = format == MppBinaryFormat.Owop ? key + 21 : key;
             int rawVelocity = data[offset + 1];
             // Scales 0–255 to 0–127 so nonzero never becomes 0: 1 gives 1, 255 gives 127.
             int velocity = rawVelocity == 0 ? 0 : Math.Max(1, (int)Math.Round(rawVelocity * (127.0 / 0xFF)));

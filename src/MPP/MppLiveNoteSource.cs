@@ -56,13 +56,13 @@ internal sealed class MppLiveNoteSource:IAsyncDisposable
  internal MppLiveNoteSource(bool startWorker=true)=>_worker=startWorker?Task.Run(RunAsync):Task.CompletedTask;internal long ElapsedUs=>_clock.ElapsedTicks*1_000_000/Stopwatch.Frequency;
  internal int Revision=>Volatile.Read(ref _revision);internal bool ShowParticipantNames{get{lock(_gate)return _showNames;}set{lock(_gate)_showNames=value;}}internal string? Failure{get{lock(_gate)return _failure;}}
  internal double Volume{set{lock(_gate)_volume=double.IsFinite(value)?Math.Clamp(value,0,1):1;}}
- internal void SetPalette(string name){var palette=MidiXPalette.Load(name);lock(_gate){_palette=palette;foreach(var id in _participants.Values)AssignColour(id.Slot);_revision++;}}
+ internal void SetPalette(string name){var palette=MidiXPalette.Load(name);lock(_gate){_palette=palette;foreach(var participant in _participants.Values)AssignColour(participant.Slot);_revision++;}}
  /// <summary>
  /// The palette supplies colours by row (slot/16) and column (slot%16). Groups beyond its height
  /// are retinted by 0.72 to under 1.27, so group 1 uses 0.893, clamped to 255.
  /// </summary>
- void AssignColour(int slot){var pair=_palette.GetGradient(slot/16,slot%16).Left;var group=slot/Math.Max(16,_palette.Height*16);var tone=group==0?1:.72+(group*.173%.55);
-  _colours[slot]=new((byte)Math.Clamp(pair.R*tone,0,255),(byte)Math.Clamp(pair.G*tone,0,255),(byte)Math.Clamp(pair.B*tone,0,255),255);}
+ void AssignColour(int slot){var colour=_palette.GetGradient(slot/16,slot%16).Left;var group=slot/Math.Max(16,_palette.Height*16);var tone=group==0?1:.72+(group*.173%.55);
+  _colours[slot]=new((byte)Math.Clamp(colour.R*tone,0,255),(byte)Math.Clamp(colour.G*tone,0,255),(byte)Math.Clamp(colour.B*tone,0,255),255);}
  internal bool TryColour(int slot,out MidiColour colour){lock(_gate){colour=(uint)slot<MaximumParticipants?_colours[slot]:default;return (uint)slot<MaximumParticipants;}}
  internal void UpdateParticipant(string id,string? name,string? serverColour=null){lock(_gate){if(_participants.TryGetValue(id,out var participant)){if(name!=null)participant.Name=name;if(serverColour!=null)participant.ServerColour=serverColour;return;}
    // Takes the lowest free slot, so a slot freed by a departure is reused first.
