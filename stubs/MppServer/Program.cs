@@ -1,6 +1,6 @@
 // Stand-in for the public multiplayer-piano (MPP) servers that MidiX's live client connects to
 // (multiplayerpiano.com and the others in MppServer's catalog, unreachable here). Written from
-// MidiX's client code (src/MPP/MppClient.cs, MPP.Session.cs, MPP.cs), not from any server's source.
+// MidiX's client code (src/MPP/MppClient.cs, MppSession.cs, MppProtocol.cs), not from any server's source.
 // Frames are text WebSocket messages holding a JSON array of objects, each with "m" naming the
 // message. Served: "hi", "t", "ch", "+ls"/"-ls", "n" and "userset" (used only by play mode to set
 // its name). Binary note formats (OWOP, C30) are only read for those built-in servers, so JSON only.
