@@ -858,20 +858,20 @@ public class MidiEngine : IDisposable
     private void BuildTimelineIndexes(int noteCount, int channelEventCount,
         CancellationToken cancellationToken = default)
     {
-        var withDurations = noteCount > 0
+        var noteTimelineIndexes = noteCount > 0
             ? GC.AllocateUninitializedArray<int>(noteCount) : [];
         var noteEndsUs = noteCount > 0 ? GC.AllocateUninitializedArray<long>(noteCount) : [];
         // Key end times are only allocated once a note's key duration differs
         // from its duration.
         long[]? noteKeyEndsUs = null;
-        var withChannelData = channelEventCount > 0
+        var channelEvents = channelEventCount > 0
             ? GC.AllocateUninitializedArray<MidiEvent>(channelEventCount) : [];
         var channelSourceIndexes = channelEventCount > 0
             ? GC.AllocateUninitializedArray<int>(channelEventCount) : [];
         int noteCursor = 0, channelCursor = 0;
         long maxNoteDurationUs = 0, maxKeyDurationUs = 0;
-        bool astronomyCandidate = true, keyStartsSorted = true;
-        long previousPhysicalStart = long.MinValue, previousKeyStart = long.MinValue;
+        bool noteEndsSorted = true, keyEndsSorted = true;
+        long previousNoteEndUs = long.MinValue, previousKeyEndUs = long.MinValue;
         int renderTrackLimit = -1;
         // The timeline is already in start order.
         var source = CollectionsMarshal.AsSpan(_timeline);
@@ -891,12 +891,12 @@ public class MidiEngine : IDisposable
                 long noteEndUs = NoteEndUs(midiEvent);
                 // Stays true while each note's end is at least the previous note's end. In that
                 // case the sorted-end copy needs no sort.
-                if (astronomyCandidate)
+                if (noteEndsSorted)
                 {
-                    if (noteEndUs < previousPhysicalStart) astronomyCandidate = false;
-                    previousPhysicalStart = noteEndUs;
+                    if (noteEndUs < previousNoteEndUs) noteEndsSorted = false;
+                    previousNoteEndUs = noteEndUs;
                 }
-                withDurations[noteCursor] = sourceIndex;
+                noteTimelineIndexes[noteCursor] = sourceIndex;
                 noteEndsUs[noteCursor++] = noteEndUs;
                 // The notes before this one had key duration equal to duration, so their key ends
                 // equal the note ends copied here. The current slot is overwritten just below.
@@ -904,8 +904,8 @@ public class MidiEngine : IDisposable
                 {
                     noteKeyEndsUs = GC.AllocateUninitializedArray<long>(noteCount);
                     Array.Copy(noteEndsUs, noteKeyEndsUs, noteCursor);
-                    keyStartsSorted = astronomyCandidate;
-                    previousKeyStart = noteCursor > 1 ? noteKeyEndsUs[noteCursor - 2] : long.MinValue;
+                    keyEndsSorted = noteEndsSorted;
+                    previousKeyEndUs = noteCursor > 1 ? noteKeyEndsUs[noteCursor - 2] : long.MinValue;
                 }
                 if (noteKeyEndsUs is not null)
                 {
@@ -913,10 +913,10 @@ public class MidiEngine : IDisposable
                         : long.MaxValue - midiEvent.TimeUs < keyDurationUs
                         ? long.MaxValue : midiEvent.TimeUs + keyDurationUs;
                     noteKeyEndsUs[noteCursor - 1] = noteKeyEndUs;
-                    if (keyStartsSorted)
+                    if (keyEndsSorted)
                     {
-                        if (noteKeyEndUs < previousKeyStart) keyStartsSorted = false;
-                        previousKeyStart = noteKeyEndUs;
+                        if (noteKeyEndUs < previousKeyEndUs) keyEndsSorted = false;
+                        previousKeyEndUs = noteKeyEndUs;
                     }
                 }
                 maxNoteDurationUs = Math.Max(maxNoteDurationUs, midiEvent.DurationUs);
@@ -924,22 +924,22 @@ public class MidiEngine : IDisposable
             }
             else if (midiEvent.IsChannelVoiceEvent)
             {
-                withChannelData[channelCursor] = midiEvent;
+                channelEvents[channelCursor] = midiEvent;
                 channelSourceIndexes[channelCursor++] = sourceIndex;
             }
         }
-        if (noteCursor != withDurations.Length)
+        if (noteCursor != noteTimelineIndexes.Length)
         {
-            Array.Resize(ref withDurations, noteCursor);
+            Array.Resize(ref noteTimelineIndexes, noteCursor);
             Array.Resize(ref noteEndsUs, noteCursor);
             if (noteKeyEndsUs is not null) Array.Resize(ref noteKeyEndsUs, noteCursor);
         }
-        if (channelCursor != withChannelData.Length)
+        if (channelCursor != channelEvents.Length)
         {
-            Array.Resize(ref withChannelData, channelCursor);
+            Array.Resize(ref channelEvents, channelCursor);
             Array.Resize(ref channelSourceIndexes, channelCursor);
         }
-        _renderNoteTimelineIndexes = withDurations;
+        _renderNoteTimelineIndexes = noteTimelineIndexes;
         // Shares the noteEndsUs array. It holds plain end times until BuildRenderNoteSubtree turns
         // them into subtree maxima.
         _renderNoteSubtreeMaxEndUs = noteEndsUs;
@@ -947,18 +947,18 @@ public class MidiEngine : IDisposable
         // The sorted copy covers every note, muted tracks included, and is
         // sorted only when the ends were not already in order.
         _renderNoteSortedEndUs = (long[])noteEndsUs.Clone();
-        if (!astronomyCandidate) Array.Sort(_renderNoteSortedEndUs);
+        if (!noteEndsSorted) Array.Sort(_renderNoteSortedEndUs);
         cancellationToken.ThrowIfCancellationRequested();
         if (noteKeyEndsUs is not null)
         {
             _renderKeySortedEndUs = (long[])noteKeyEndsUs.Clone();
-            if (!keyStartsSorted) Array.Sort(_renderKeySortedEndUs);
+            if (!keyEndsSorted) Array.Sort(_renderKeySortedEndUs);
         }
         else _renderKeySortedEndUs = _renderNoteSortedEndUs;
         // Published as one snapshot. Clearing _noteStatistics forces statistics to be rebuilt
         // against it.
         Volatile.Write(ref _noteTimingSource,
-            new NoteTimingSource(withDurations, _timeline, _renderNoteSortedEndUs, renderTrackLimit + 1));
+            new NoteTimingSource(noteTimelineIndexes, _timeline, _renderNoteSortedEndUs, renderTrackLimit + 1));
         _noteStatistics = null;
         _visibleNoteCacheValid = false;
         _renderQueryRevision++;
@@ -971,7 +971,7 @@ public class MidiEngine : IDisposable
             if (noteKeyEndsUs is not null)
                 BuildRenderNoteSubtree(0, noteCursor, noteKeyEndsUs, cancellationToken);
         }
-        _channelEvents = withChannelData;
+        _channelEvents = channelEvents;
         _channelEventTimelineIndexes = channelSourceIndexes;
         _renderNoteRevision++;
     }
