@@ -1702,9 +1702,8 @@ public class MidiEngine : IDisposable
                     }
                     long currentUs = PositionUs;
 
-                    if (_audioSettings.Mode == MidiAudioMode.MidiFile && _audioMidiTimeline is { } audibleTimeline)
+                    if (_audioSettings.Mode == MidiAudioMode.MidiFile && _audioMidiTimeline is { } audibleEvents)
                     {
-                        var audibleEvents = audibleTimeline;
                         // In Midi File mode the score cursor just follows the clock, so
                         // GetUpcomingNotes stays in step. Only the audio file's events are sent,
                         // with no track filtering.
@@ -2161,16 +2160,16 @@ public class MidiEngine : IDisposable
         _visibleNoteCacheEndRank = endTimeCandidateCount;
         _renderQueryRevision++;
         _visibleNoteBuffer.Clear();
-        long queryUs = keyDurations ? _maxKeyDurationUs : _maxNoteDurationUs;
+        long maxDurationUs = keyDurations ? _maxKeyDurationUs : _maxNoteDurationUs;
         // When the longest note fits inside the window, no visible note starts earlier than fromUs
         // minus that length. A linear scan from there up to toUs then replaces the tree walk. This
         // path does not take _lock.
-        if (queryUs >= 0 && queryUs <= toUs - fromUs)
+        if (maxDurationUs >= 0 && maxDurationUs <= toUs - fromUs)
         {
             // The longest note bounds how early a visible note can start, so
             // only that start range needs a linear scan.
-            long lowerBoundTimeUs = queryUs > 0 && fromUs < long.MinValue + queryUs
-                ? long.MinValue : fromUs - queryUs;
+            long lowerBoundTimeUs = maxDurationUs > 0 && fromUs < long.MinValue + maxDurationUs
+                ? long.MinValue : fromUs - maxDurationUs;
             // The subtraction saturates at long.MinValue. With fromUs 5,000,000 and a longest note
             // of 2,000,000, the scan starts at the first note at or after 3,000,000.
             int candidateStart = LowerBoundRenderNoteStart(lowerBoundTimeUs);
