@@ -169,9 +169,9 @@ namespace TORLARIA.Core.MidiX.Engine
                         return comparison;
                     // A zero-length release ranks like a NoteOn. It then ties with its own NoteOn
                     // on Sequence and Order, and the final flag comparison puts it after.
-                    int comparisonPriority = a.ReleaseAfterNoteOn ? MidiEventPriority.For(MidiEventType.NoteOn) : MidiEventPriority.For(a.Event.Type);
+                    int aPriority = a.ReleaseAfterNoteOn ? MidiEventPriority.For(MidiEventType.NoteOn) : MidiEventPriority.For(a.Event.Type);
                     int bPriority = b.ReleaseAfterNoteOn ? MidiEventPriority.For(MidiEventType.NoteOn) : MidiEventPriority.For(b.Event.Type);
-                    comparison = comparisonPriority.CompareTo(bPriority);
+                    comparison = aPriority.CompareTo(bPriority);
                     if (comparison != 0)
                         return comparison;
                     comparison = a.Event.Sequence.CompareTo(b.Event.Sequence);
@@ -232,15 +232,15 @@ namespace TORLARIA.Core.MidiX.Engine
                     buffer.Write((byte)(0x80 | channel), (byte)(midiEvent.Note & 0x7f), (byte)(midiEvent.Velocity & 0x7f));
                     break;
                 default:
-                    int state = midiEvent.Status & 0xf0;
-                    if (state is >= 0x80 and <= 0xe0)
+                    int status = midiEvent.Status & 0xf0;
+                    if (status is >= 0x80 and <= 0xe0)
                     {
                         // A data length of 1 matches the one-data-byte statuses (0xC0, 0xD0). All
                         // others take two.
                         if (midiEvent.ChannelDataLength == 1)
-                            buffer.Write((byte)(state | channel), (byte)(midiEvent.Data1 & 0x7f));
+                            buffer.Write((byte)(status | channel), (byte)(midiEvent.Data1 & 0x7f));
                         else
-                            buffer.Write((byte)(state | channel), (byte)(midiEvent.Data1 & 0x7f), (byte)(midiEvent.Data2 & 0x7f));
+                            buffer.Write((byte)(status | channel), (byte)(midiEvent.Data1 & 0x7f), (byte)(midiEvent.Data2 & 0x7f));
                     }
                     break;
             }
