@@ -263,40 +263,40 @@ public partial class MidiXStudioWindow : Window
                 // Parses on the thread pool into a separate engine. On success it becomes
                 // _loadedEngine. On failure or exception it is disposed, so only one engine
                 // survives.
-                MidiEngine? fallbackEngine = await Task.Run(() =>
+                MidiEngine? parsedEngine = await Task.Run(() =>
                 {
-                    var fallbackEngine = new MidiEngine();
-                    fallbackEngine.LoadProgressChanged += OnMidiLoadProgress;
+                    var engine = new MidiEngine();
+                    engine.LoadProgressChanged += OnMidiLoadProgress;
 
                     try
                     {
-                        bool fallbackLoaded = fallbackEngine.LoadFile(path, null, CancellationToken.None);
+                        bool engineLoaded = engine.LoadFile(path, null, CancellationToken.None);
 
-                        if (fallbackLoaded)
+                        if (engineLoaded)
                         {
-                            return fallbackEngine;
+                            return engine;
                         }
 
-                        if (!string.IsNullOrWhiteSpace(fallbackEngine.LastLoadError))
+                        if (!string.IsNullOrWhiteSpace(engine.LastLoadError))
                         {
                             // Written on the worker thread and read after the await; the
                             // closure carries it back.
-                            loadError = fallbackEngine.LastLoadError;
+                            loadError = engine.LastLoadError;
                         }
 
-                        fallbackEngine.Dispose();
+                        engine.Dispose();
                         return null;
                     }
                     catch
                     {
-                        fallbackEngine.Dispose();
+                        engine.Dispose();
                         throw;
                     }
                     finally
                     {
                         // Unsubscribes and closes the progress gate before the await resumes,
                         // so no progress text can land after the load result is handled.
-                        fallbackEngine.LoadProgressChanged -= OnMidiLoadProgress;
+                        engine.LoadProgressChanged -= OnMidiLoadProgress;
 
                         lock (progressSync)
                         {
@@ -305,19 +305,19 @@ public partial class MidiXStudioWindow : Window
                     }
                 });
 
-                loaded = fallbackEngine != null;
+                loaded = parsedEngine != null;
 
                 // The window may have closed during the parse; the parsed engine is then not
                 // kept.
                 if (_windowClosing)
                 {
-                    fallbackEngine?.Dispose();
+                    parsedEngine?.Dispose();
                     return;
                 }
 
                 if (loaded)
                 {
-                    _loadedEngine = fallbackEngine!;
+                    _loadedEngine = parsedEngine!;
                 }
 
                 if (!loaded && string.IsNullOrWhiteSpace(loadError))
