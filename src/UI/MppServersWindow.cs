@@ -243,10 +243,10 @@ internal sealed class MppServersWindow:Window
             ShowCustomMessage("This server is already listed.");
             return;
         }
-        if(_serverItems.Count>=32)
+        if(_serverItems.Count>=MppServerCatalog.MaximumServers)
         {
             ShowCustomMessage(
-                $"The server list is full ({32} servers).",true);
+                $"The server list is full ({MppServerCatalog.MaximumServers} servers).",true);
             return;
         }
         try
