@@ -64,17 +64,17 @@ internal sealed class MppParticipantOverlay:Control
         // Each tick gets a new generation; chips not stamped with it in the loop belong to
         // participants who left and are removed below.
         _generation++;
-        foreach(var p in _snapshot)
+        foreach(var participant in _snapshot)
         {
-            if(!_tags.TryGetValue(p.Id,out var tag))_tags.Add(p.Id,tag=new());
+            if(!_tags.TryGetValue(participant.Id,out var tag))_tags.Add(participant.Id,tag=new());
             // Packs the colour into 24 bits, e.g. (255,128,0) gives 0xFF8000; text and brush are
             // rebuilt only when this or the name changes.
-            var rgb=(uint)p.Colour.R<<16|(uint)p.Colour.G<<8|p.Colour.B;
-            var name=p.Name.Length==0?"Anonymous":p.Name;
-            if(tag.Text is null||tag.Name!=name||tag.Rgba!=rgb)
+            var rgb=(uint)participant.Colour.R<<16|(uint)participant.Colour.G<<8|participant.Colour.B;
+            var name=participant.Name.Length==0?"Anonymous":participant.Name;
+            if(tag.Text is null||tag.Name!=name||tag.Rgb!=rgb)
             {
                 tag.Name=name;
-                tag.Rgba=rgb;
+                tag.Rgb=rgb;
                 var sanitized=MppProtocol.SafeText(name,4096);
                 // C# strings are UTF-16, so cap the chip by rendered characters
                 // rather than code units. Emoji and ZWJ sequences remain whole.
@@ -87,8 +87,8 @@ internal sealed class MppParticipantOverlay:Control
                 }
                 // Rec. 709 luma: yellow (255,255,0) gives about 236.6, above 155, so it gets black
                 // text.
-                var lum=0.2126*p.Colour.R+0.7152*p.Colour.G+0.0722*p.Colour.B;
-                tag.Background=new SolidColorBrush(Color.FromRgb(p.Colour.R,p.Colour.G,p.Colour.B));
+                var lum=0.2126*participant.Colour.R+0.7152*participant.Colour.G+0.0722*participant.Colour.B;
+                tag.Background=new SolidColorBrush(Color.FromRgb(participant.Colour.R,participant.Colour.G,participant.Colour.B));
                 tag.Text=new(
                 sanitized,CultureInfo.CurrentCulture,FlowDirection.LeftToRight,
                 new Typeface("Segoe UI"),13,lum>155?Brushes.Black:Brushes.White)
@@ -109,7 +109,7 @@ internal sealed class MppParticipantOverlay:Control
             }
             tag.X=x;tag.Y=y;tag.Seen=_generation;
             // Chips only pop for notes seen while the names were already shown.
-            tag.LastAttack=_wasVisible?p.LastNoteUs:-1;
+            tag.LastAttack=_wasVisible?participant.LastNoteUs:-1;
             x+=tag.Width+gap;
         }
         _removed.Clear();
@@ -150,7 +150,7 @@ internal sealed class MppParticipantOverlay:Control
     private sealed class NameTag
     {
         internal string Name="";
-        internal uint Rgba;
+        internal uint Rgb;
         internal IBrush Background=Brushes.Purple;
         internal FormattedText? Text;
         internal double X,Y,Width;
