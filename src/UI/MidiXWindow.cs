@@ -144,10 +144,10 @@ public sealed partial class MidiXWindow : Window
             throw new InvalidOperationException("Frame capture is only available in export mode.");
         cancellationToken.ThrowIfCancellationRequested();
         // The flags are read on the UI thread because capture is driven from elsewhere.
-        var state = await Dispatcher.UIThread.InvokeAsync(() => (_isClosing, IsVisible, _uiInitFailed));
-        if (state.Item1 || !state.Item2)
+        var (closing, visible, initFailed) = await Dispatcher.UIThread.InvokeAsync(() => (_isClosing, IsVisible, _uiInitFailed));
+        if (closing || !visible)
             throw new OperationCanceledException("The render window was closed.", cancellationToken);
-        if (state.Item3)
+        if (initFailed)
             throw new InvalidOperationException("The OpenGL renderer failed during capture.");
         if (_glView is not { } gl)
             throw new InvalidOperationException(VisualiserDisabledMessage);
