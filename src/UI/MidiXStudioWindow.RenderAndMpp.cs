@@ -522,7 +522,7 @@ public partial class MidiXStudioWindow : Window
         _palettePreviewBitmap = null;
     }
 
-    private void OpenExportDialogButton_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private void OpenExportTabButton_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         for (var index = 0; index < StudioTabs.Items.Count; index++)
         {
@@ -767,17 +767,17 @@ public partial class MidiXStudioWindow : Window
             LoadMidiButton.IsEnabled = UnloadMidiButton.IsEnabled = EditMidiColoursButton.IsEnabled = false;
             StartPreviewButton.IsEnabled = ready && _previewWindow == null;
             StartPreviewButton.Content = "Start MPP Live Preview";
-            StartRenderButton.IsEnabled = OpenExportDialogButton.IsEnabled = false;
+            StartRenderButton.IsEnabled = OpenExportTabButton.IsEnabled = false;
         }
         else
         {
             StartPreviewButton.Content = "Start Preview";
-            OpenExportDialogButton.IsEnabled = ready;
+            OpenExportTabButton.IsEnabled = ready;
         }
         if (remote)
         {
             LoadMidiButton.IsEnabled = UnloadMidiButton.IsEnabled = EditMidiColoursButton.IsEnabled = false;
-            StartPreviewButton.IsEnabled = StartRenderButton.IsEnabled = OpenExportDialogButton.IsEnabled = false;
+            StartPreviewButton.IsEnabled = StartRenderButton.IsEnabled = OpenExportTabButton.IsEnabled = false;
             SelectMidiOutputButton.IsEnabled = MidiOutputDeviceBox.IsEnabled = false;
         }
         foreach (var tab in StudioTabs.Items.OfType<TabItem>())
