@@ -32,7 +32,7 @@ public sealed class PfaRenderer : IDisposable
     private readonly float[] _quadColors = new float[QuadBufferLength * 16];
     private readonly float[] _quadAttributes = new float[QuadBufferLength * 8];
     private readonly uint[] _quadIndices = new uint[QuadBufferLength * 6];
-    private readonly int _lastNote;
+    private readonly int _displayKeyCount;
     private readonly bool _duplicateSourceLayout;
     private readonly int _sourceNoteCount;
     private readonly int _sourceBlockSize;
@@ -109,23 +109,23 @@ public sealed class PfaRenderer : IDisposable
         settings ??= new MidiXVisualizerSettings();
         // Negative thresholds are treated as 0.
         _visibleNoteThreshold = Math.Max(0, settings.VisibleNoteThreshold);
-        _lastNote = settings.GetDisplayKeyCount();
+        _displayKeyCount = settings.GetDisplayKeyCount();
         _duplicateSourceLayout = settings.DuplicateSourceLayout;
         _sourceNoteCount = MidiXVisualizerSettings.GetSourceNoteCount(_engine.Info.MaxNote);
-        _duplicateCount = MidiXVisualizerSettings.GetDuplicateCount(_lastNote, _sourceNoteCount, _duplicateSourceLayout);
-        _sourceBlockSize = MidiXVisualizerSettings.GetSourceBlockSize(_lastNote, _sourceNoteCount);
+        _duplicateCount = MidiXVisualizerSettings.GetDuplicateCount(_displayKeyCount, _sourceNoteCount, _duplicateSourceLayout);
+        _sourceBlockSize = MidiXVisualizerSettings.GetSourceBlockSize(_displayKeyCount, _sourceNoteCount);
         _lastStagedNoteForSource = new int[_sourceBlockSize];
-        _blackKeys = new bool[_lastNote];
+        _blackKeys = new bool[_displayKeyCount];
         // One extra entry holds the edge key number.
-        _keyNumbers = new int[_lastNote + 1];
-        _keyX = new double[_lastNote];
-        _keyWidth = new double[_lastNote];
+        _keyNumbers = new int[_displayKeyCount + 1];
+        _keyX = new double[_displayKeyCount];
+        _keyWidth = new double[_displayKeyCount];
         // Bend offsets are looked up by source note, so duplicate mode needs centres for the first
         // block only.
-        _pitchCenters = new double[_duplicateSourceLayout ? _sourceBlockSize : _lastNote];
-        _keyPressed = new bool[_lastNote];
-        _keyColorsLeft = new Color4[_lastNote];
-        _keyColorsRight = new Color4[_lastNote];
+        _pitchCenters = new double[_duplicateSourceLayout ? _sourceBlockSize : _displayKeyCount];
+        _keyPressed = new bool[_displayKeyCount];
+        _keyColorsLeft = new Color4[_displayKeyCount];
+        _keyColorsRight = new Color4[_displayKeyCount];
         _paletteName = string.IsNullOrWhiteSpace(settings.PaletteName) ? "Gold" : settings.PaletteName.Trim();
         _palette = MidiXPalette.Load(_paletteName);
         NoteSpeedUs = settings.NoteFallUs;
@@ -383,7 +383,7 @@ public sealed class PfaRenderer : IDisposable
         _lastStagedNote = -1;
         Array.Fill(_lastStagedNoteForSource, -1);
         LastNoteCount = 0;
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             _keyPressed[note] = false;
             _keyColorsLeft[note] = Color4.Transparent;
@@ -431,7 +431,7 @@ public sealed class PfaRenderer : IDisposable
             {
                 // One note is stored per source key in the first duplicate lane;
                 // later duplicate lanes repeat it left to right.
-                LastNoteCount += Math.Min(_duplicateCount, (_lastNote - 1 - rawNote) / _sourceNoteCount + 1);
+                LastNoteCount += Math.Min(_duplicateCount, (_displayKeyCount - 1 - rawNote) / _sourceNoteCount + 1);
                 // The channel is masked to 0–15 so it always indexes the 16-entry pitch-bend
                 // array.
                 StageSourceNote(new StagedNote(rawNote, note.Channel & 0x0F, yStart, yEnd, left, right));
@@ -445,7 +445,7 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 1; copy < _duplicateCount; copy++)
             {
                 var sourceOffset = copy * _sourceNoteCount;
-                for (var note = 0; note < _sourceBlockSize && note + sourceOffset < _lastNote; note++)
+                for (var note = 0; note < _sourceBlockSize && note + sourceOffset < _displayKeyCount; note++)
                 {
                     var index = note + sourceOffset;
                     _keyPressed[index] = _keyPressed[note];
@@ -537,7 +537,7 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 0; copy < _duplicateCount; copy++)
             {
                 var rawNote = note.SourceNote + (copy * _sourceNoteCount);
-                if (rawNote >= _lastNote) break;
+                if (rawNote >= _displayKeyCount) break;
                 if (whiteOnly && _blackKeys[rawNote]) continue;
                 if (blackOnly && !_blackKeys[rawNote]) continue;
                 var x1 = _keyX[rawNote] + bend;
@@ -559,7 +559,7 @@ public sealed class PfaRenderer : IDisposable
         var laneColor = new Color4(0.075f, 0.075f, 0.075f, 1.0f);
         var borderWidth = Math.Max(1.0 / _width, 0.0005);
         var visibleLaneIndex = 0;
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             // The white-key count restarts at each block. A divider is drawn on every third white
             // key except the first key of a block, so in the first octave the lines fall on notes
@@ -596,7 +596,7 @@ public sealed class PfaRenderer : IDisposable
         var keyPressed = _keyPressed;
 
         // White keys come first; black keys then render on top of the seam.
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             if (black[note]) continue;
             var x1 = keyX[note];
@@ -623,7 +623,7 @@ public sealed class PfaRenderer : IDisposable
                 new Color4(0.18f, 0.18f, 0.18f, 1f), 1f, 1f);
         }
 
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             if (!black[note]) continue;
             var x1 = keyX[note];
@@ -715,7 +715,7 @@ public sealed class PfaRenderer : IDisposable
 
     private void BuildKeyLayout()
     {
-        var renderedKeys = _duplicateSourceLayout ? _sourceBlockSize : _lastNote;
+        var renderedKeys = _duplicateSourceLayout ? _sourceBlockSize : _displayKeyCount;
         var blackCount = 0;
         var whiteCount = 0;
         for (var note = 0; note < renderedKeys; note++)
@@ -774,7 +774,7 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 1; copy < _duplicateCount; copy++)
             {
                 var offset = copy * laneWidth;
-                for (var note = 0; note < renderedKeys && copy * _sourceNoteCount + note < _lastNote; note++)
+                for (var note = 0; note < renderedKeys && copy * _sourceNoteCount + note < _displayKeyCount; note++)
                 {
                     var index = copy * _sourceNoteCount + note;
                     _blackKeys[index] = _blackKeys[note];
