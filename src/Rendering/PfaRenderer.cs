@@ -212,18 +212,17 @@ public sealed class PfaRenderer : IDisposable
         GL.UseProgram(_shaderProgram);
         GL.Enable(EnableCap.Blend);
         GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
-        var nowUs = positionUs;
         if (VisualizePitchBends)
         {
             for (var channel = 0; channel < _pitchBends.Length; channel++)
-                _pitchBends[channel] = _engine.GetPitchBendSemitonesAt(channel, nowUs);
+                _pitchBends[channel] = _engine.GetPitchBendSemitonesAt(channel, positionUs);
         }
 
-        var effectiveNoteFallUs = ResolveEffectiveNoteFallUs(nowUs);
+        var effectiveNoteFallUs = ResolveEffectiveNoteFallUs(positionUs);
         LastEffectiveNoteFallUs = effectiveNoteFallUs;
         // Saturating add, so a position near long.MaxValue cannot wrap to a negative cutoff.
-        var renderCutoffUs = nowUs > long.MaxValue - effectiveNoteFallUs ? long.MaxValue : nowUs + effectiveNoteFallUs;
-        var visibleNotes = _engine.GetVisibleNotesForRender(nowUs, renderCutoffUs, false, _visibleNoteThreshold);
+        var renderCutoffUs = positionUs > long.MaxValue - effectiveNoteFallUs ? long.MaxValue : positionUs + effectiveNoteFallUs;
+        var visibleNotes = _engine.GetVisibleNotesForRender(positionUs, renderCutoffUs, false, _visibleNoteThreshold);
         var colours = _engine.Colours.CaptureLookup();
         var queryRevision = _engine.RenderQueryRevision;
         // Staged notes are reused only while the engine query revision, fall time, keyboard and
@@ -233,8 +232,8 @@ public sealed class PfaRenderer : IDisposable
         var canReuseStaging =
             _stagedQueryRevision == queryRevision &&
             _stagedFallUs == effectiveNoteFallUs &&
-            nowUs >= _stagedAtUs &&
-            nowUs < _nextKeyChangeUs &&
+            positionUs >= _stagedAtUs &&
+            positionUs < _nextKeyChangeUs &&
             renderCutoffUs != long.MaxValue &&
             _stagedShowKeyboard == ShowKeyboard &&
             _stagedVisualizePitchBends == VisualizePitchBends &&
@@ -257,14 +256,14 @@ public sealed class PfaRenderer : IDisposable
             // down at the same rate, so one shared offset keeps them in place. For example,
             // 100,000 µs after staging with a 2,600,000 µs fall, the offset is -100000 × 0.854 /
             // 2600000 ≈ -0.0328.
-            _stagedTimeOffsetY = ((double)_stagedAtUs - nowUs) * (0.854 / effectiveNoteFallUs);
+            _stagedTimeOffsetY = ((double)_stagedAtUs - positionUs) * (0.854 / effectiveNoteFallUs);
         }
         else
         {
             _stagedTimeOffsetY = 0;
-            StageNotes(visibleNotes, nowUs, renderCutoffUs, effectiveNoteFallUs, colours);
+            StageNotes(visibleNotes, positionUs, renderCutoffUs, effectiveNoteFallUs, colours);
             _stagedQueryRevision = queryRevision;
-            _stagedAtUs = nowUs;
+            _stagedAtUs = positionUs;
             _stagedFallUs = effectiveNoteFallUs;
             _stagedShowKeyboard = ShowKeyboard;
             _stagedVisualizePitchBends = VisualizePitchBends;
@@ -604,7 +603,7 @@ public sealed class PfaRenderer : IDisposable
             var pressed = keyPressed[note];
             var (left, right) = KeyboardColors(note);
             // A pressed white key lowers its front face by one bevel and darkens it slightly.
-            var bottom = pressed ? whiteBottom - 0.00365 : whiteBottom;
+            var bottom = pressed ? whiteBottom - bevel : whiteBottom;
             AddQuad(x1, 0, x2, bottom, left, right, 1f, 1f);
             AddQuad(x1, bottom, x2, whiteStart, left, right, pressed ? 0.92f : 0.93f, 1f);
             if (note == 60 || (_duplicateSourceLayout && note % _sourceNoteCount == 60))
@@ -825,7 +824,7 @@ public sealed class PfaRenderer : IDisposable
     {
         // Velocity scales brightness from 0.65 to 1.0. For example, velocity 64 gives 0.65 + (64 /
         // 127) × 0.35 ≈ 0.826.
-        var factor = 0.65f + ((float)Math.Clamp(note.Velocity, 0, 127) / 127f) * 0.35f;
+        var factor = 0.65f + (Math.Clamp(note.Velocity, 0, 127) / 127f) * 0.35f;
 
         // Live colours are consulted first, then the captured lookup, then the palette gradient.
         if (engine.TryGetLiveColour(in note, out var colour) || colours.TryGetColour(in note, out colour))
