@@ -109,17 +109,16 @@ internal sealed class SynthesiaNeonAssets : IDisposable
         ShadowUnpressed = Full("Keyboards/Synthesia 9/shadowUnpressed.png");
         ShadowPressed = Full("Keyboards/Synthesia 9/shadowPressed.png");
         ShadowLarge = Full("Keyboards/Synthesia 9/shadowLarge.png");
-        int sparkWarpGlsl = settings.SparkleStyle switch
+        Spark = settings.SparkleStyle switch
         {
             "Rounded" => Full("Particles/Custom/keySpark.png"),
             "Flame" => Full("Particles/Custom/flame.png"),
             _ => Full("Particles/Synthesia/keySpark.png")
         };
-        Spark = sparkWarpGlsl;
 
         // Shelf packing places images tallest first so rows waste less height. Each image keeps a
         // one-pixel border on every side, so placement starts at (1, 1).
-        int x = 1, y = 1, rowHeight = 0;
+        int x = Padding, y = Padding, rowHeight = 0;
         foreach (ImageData image in images.Values.OrderByDescending(image => image.Height).ThenByDescending(image => image.Width))
         {
             if (image.Width + Padding * 2 > AtlasWidth)

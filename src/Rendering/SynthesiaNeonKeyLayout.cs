@@ -45,9 +45,8 @@ internal sealed class SynthesiaNeonKeyLayout
             // pitch order.
             if (black && blackKeyOffsets.Length == 5)
             {
-                double basePosition = x;
                 int offsetIndex = (pitch % 12) switch { 1 => 0, 3 => 1, 6 => 2, 8 => 3, _ => 4 };
-                x = basePosition + blackKeyOffsets[offsetIndex];
+                x += blackKeyOffsets[offsetIndex];
             }
             if (!black) white++;
             worldX[pitch] = x;
