@@ -251,7 +251,7 @@ void main() {
             // The lookahead shrinks as speed rises, so the roll always shows two seconds of wall
             // time. At speed 2 it covers 1,000,000 µs of score. Math.Max keeps it at 1 or more, so
             // unitsPerUs always has a positive divisor.
-            long lookaheadUs = Math.Max(1L, (long)(2000000 / _engine.Settings.Speed));
+            long lookaheadUs = Math.Max(1L, (long)(LookaheadUs / _engine.Settings.Speed));
             // Saturates at long.MaxValue instead of adding, so a position near the end of the
             // range cannot wrap the window end negative.
             long visibleTimeEnd = checked(currentTime > long.MaxValue - lookaheadUs
@@ -318,13 +318,13 @@ void main() {
 
                     // pixelX and pixelY are one pixel in 0..1 units, so the inset loses a pixel on
                     // each side. Notes too small for that keep only the outline.
-                    float ix = x + pixelX;
-                    float iw = w - pixelX * 2;
-                    float itop = top + pixelY;
-                    float ibot = bottom - top - pixelY * 2;
-                    if (iw > 0 && ibot > 0)
+                    float insetX = x + pixelX;
+                    float insetWidth = w - pixelX * 2;
+                    float insetTop = top + pixelY;
+                    float insetHeight = bottom - top - pixelY * 2;
+                    if (insetWidth > 0 && insetHeight > 0)
                     {
-                        AddQuad(ix, itop, iw, ibot, r, g, b, 1f, 0f, 1f);
+                        AddQuad(insetX, insetTop, insetWidth, insetHeight, r, g, b, 1f, 0f, 1f);
                     }
                 }
             }
@@ -335,12 +335,12 @@ void main() {
 
             for (int n = 0; n < 128; n++)
             {
-                bool isBlack = n % 12 == 0 || n % 12 == 2 || n % 12 == 4 || n % 12 == 5 ||
+                bool isWhite = n % 12 == 0 || n % 12 == 2 || n % 12 == 4 || n % 12 == 5 ||
                                n % 12 == 7 || n % 12 == 9 || n % 12 == 11;
 
-                float r = isBlack ? 0.9f : 0.2f;
-                float g = isBlack ? 0.9f : 0.2f;
-                float b = isBlack ? 0.9f : 0.2f;
+                float r = isWhite ? 0.9f : 0.2f;
+                float g = isWhite ? 0.9f : 0.2f;
+                float b = isWhite ? 0.9f : 0.2f;
 
                 // Active keys blend 60% toward (0.5, 0.8, 1.0). A 0.2 red channel becomes 0.2 *
                 // 0.4 + 0.5 * 0.6 = 0.38.
@@ -359,12 +359,12 @@ void main() {
 
                 if (activeKeys[n])
                 {
-                    h -= isBlack ? 0.015f : 0.010f;
+                    h -= isWhite ? 0.015f : 0.010f;
                 }
 
-                // Keys outside the isBlack set start at 0.06 and take the middle 80% of their slot
+                // Keys outside the isWhite set start at 0.06 and take the middle 80% of their slot
                 // width.
-                if (!isBlack)
+                if (!isWhite)
                 {
                     top = 0.06f;
                     w *= 0.8f;
@@ -472,11 +472,11 @@ void main() {
         GL.BindBuffer(BufferTarget.ArrayBuffer, _vbo);
         // Byte counts are vertices × floats per vertex × 4, with 2, 4 and 2 floats. Each upload
         // replaces the store with just this batch.
-        GL.BufferData(BufferTarget.ArrayBuffer, _vertexCount * 2 * 4, _vertexData, BufferUsageHint.DynamicDraw);
+        GL.BufferData(BufferTarget.ArrayBuffer, _vertexCount * PositionComponents * sizeof(float), _vertexData, BufferUsageHint.DynamicDraw);
         GL.BindBuffer(BufferTarget.ArrayBuffer, _colorVbo);
-        GL.BufferData(BufferTarget.ArrayBuffer, _vertexCount * 4 * 4, _colorData, BufferUsageHint.DynamicDraw);
+        GL.BufferData(BufferTarget.ArrayBuffer, _vertexCount * ColorComponents * sizeof(float), _colorData, BufferUsageHint.DynamicDraw);
         GL.BindBuffer(BufferTarget.ArrayBuffer, _attribVbo);
-        GL.BufferData(BufferTarget.ArrayBuffer, _vertexCount * 2 * 4, _attribData, BufferUsageHint.DynamicDraw);
+        GL.BufferData(BufferTarget.ArrayBuffer, _vertexCount * AttributeComponents * sizeof(float), _attribData, BufferUsageHint.DynamicDraw);
 
         GL.DrawArrays(PrimitiveType.Triangles, 0, _vertexCount);
 
