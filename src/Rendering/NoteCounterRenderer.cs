@@ -319,11 +319,9 @@ namespace TORLARIA.Core.MidiX.Rendering
             float textWidth = 0;
             foreach (var line in lines)
             {
-                float measuredWidth = font.MeasureText(line);
-
                 textWidth = Math.Max(
                     textWidth,
-                    measuredWidth);
+                    font.MeasureText(line));
             }
 
             // The extra 2 px avoids clipping anti-aliased edges. The block is clamped to at least
