@@ -150,7 +150,7 @@ public sealed class SynthesiaNeonRenderer : IDisposable
 	                    start=bin;active=current;}}}
 	        // Sorting by layer draws higher tracks, and black keys when requested, over lower
 	        // ones. Each instance uploads as 64 bytes.
-	        _layeredNotes.Sort();foreach(var entry in _layeredNotes)AddNote(entry.Pitch,entry.Channel,entry.StartUs,entry.EndUs,entry.Left,entry.Right);Upload(_noteBuffer,_notes,_noteCount);LastUploadedNoteBytes=_noteCount*64L;LastWindowBuildMilliseconds=Stopwatch.GetElapsedTime(buildStart).TotalMilliseconds;_cacheValid=true;
+	        _layeredNotes.Sort();foreach(var entry in _layeredNotes)AddNote(entry.Pitch,entry.Channel,entry.StartUs,entry.EndUs,entry.Left,entry.Right);Upload(_noteBuffer,_notes,_noteCount);LastUploadedNoteBytes=(long)_noteCount*InstanceBytes;LastWindowBuildMilliseconds=Stopwatch.GetElapsedTime(buildStart).TotalMilliseconds;_cacheValid=true;
 	    }
 	    /// <summary>
 	    /// About one bin per two pixels of fall height, at least 64, and at most 2160 shared across
