@@ -32,7 +32,7 @@ public sealed class PfaRenderer : IDisposable
     private readonly float[] _quadColors = new float[QuadBufferLength * 16];
     private readonly float[] _quadAttributes = new float[QuadBufferLength * 8];
     private readonly uint[] _quadIndices = new uint[QuadBufferLength * 6];
-    private readonly int _lastNote;
+    private readonly int _displayKeyCount;
     private readonly bool _duplicateSourceLayout;
     private readonly int _sourceNoteCount;
     private readonly int _sourceBlockSize;
@@ -109,23 +109,23 @@ public sealed class PfaRenderer : IDisposable
         settings ??= new MidiXVisualizerSettings();
         // Negative thresholds are treated as 0.
         _visibleNoteThreshold = Math.Max(0, settings.VisibleNoteThreshold);
-        _lastNote = settings.GetDisplayKeyCount();
+        _displayKeyCount = settings.GetDisplayKeyCount();
         _duplicateSourceLayout = settings.DuplicateSourceLayout;
         _sourceNoteCount = MidiXVisualizerSettings.GetSourceNoteCount(_engine.Info.MaxNote);
-        _duplicateCount = MidiXVisualizerSettings.GetDuplicateCount(_lastNote, _sourceNoteCount, _duplicateSourceLayout);
-        _sourceBlockSize = MidiXVisualizerSettings.GetSourceBlockSize(_lastNote, _sourceNoteCount);
+        _duplicateCount = MidiXVisualizerSettings.GetDuplicateCount(_displayKeyCount, _sourceNoteCount, _duplicateSourceLayout);
+        _sourceBlockSize = MidiXVisualizerSettings.GetSourceBlockSize(_displayKeyCount, _sourceNoteCount);
         _lastStagedNoteForSource = new int[_sourceBlockSize];
-        _blackKeys = new bool[_lastNote];
+        _blackKeys = new bool[_displayKeyCount];
         // One extra entry holds the edge key number.
-        _keyNumbers = new int[_lastNote + 1];
-        _keyX = new double[_lastNote];
-        _keyWidth = new double[_lastNote];
+        _keyNumbers = new int[_displayKeyCount + 1];
+        _keyX = new double[_displayKeyCount];
+        _keyWidth = new double[_displayKeyCount];
         // Bend offsets are looked up by source note, so duplicate mode needs centres for the first
         // block only.
-        _pitchCenters = new double[_duplicateSourceLayout ? _sourceBlockSize : _lastNote];
-        _keyPressed = new bool[_lastNote];
-        _keyColorsLeft = new Color4[_lastNote];
-        _keyColorsRight = new Color4[_lastNote];
+        _pitchCenters = new double[_duplicateSourceLayout ? _sourceBlockSize : _displayKeyCount];
+        _keyPressed = new bool[_displayKeyCount];
+        _keyColorsLeft = new Color4[_displayKeyCount];
+        _keyColorsRight = new Color4[_displayKeyCount];
         _paletteName = string.IsNullOrWhiteSpace(settings.PaletteName) ? "Gold" : settings.PaletteName.Trim();
         _palette = MidiXPalette.Load(_paletteName);
         NoteSpeedUs = settings.NoteFallUs;
@@ -212,18 +212,17 @@ public sealed class PfaRenderer : IDisposable
         GL.UseProgram(_shaderProgram);
         GL.Enable(EnableCap.Blend);
         GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
-        var nowUs = positionUs;
         if (VisualizePitchBends)
         {
             for (var channel = 0; channel < _pitchBends.Length; channel++)
-                _pitchBends[channel] = _engine.GetPitchBendSemitonesAt(channel, nowUs);
+                _pitchBends[channel] = _engine.GetPitchBendSemitonesAt(channel, positionUs);
         }
 
-        var effectiveNoteFallUs = ResolveEffectiveNoteFallUs(nowUs);
+        var effectiveNoteFallUs = ResolveEffectiveNoteFallUs(positionUs);
         LastEffectiveNoteFallUs = effectiveNoteFallUs;
         // Saturating add, so a position near long.MaxValue cannot wrap to a negative cutoff.
-        var renderCutoffUs = nowUs > long.MaxValue - effectiveNoteFallUs ? long.MaxValue : nowUs + effectiveNoteFallUs;
-        var visibleNotes = _engine.GetVisibleNotesForRender(nowUs, renderCutoffUs, false, _visibleNoteThreshold);
+        var renderCutoffUs = positionUs > long.MaxValue - effectiveNoteFallUs ? long.MaxValue : positionUs + effectiveNoteFallUs;
+        var visibleNotes = _engine.GetVisibleNotesForRender(positionUs, renderCutoffUs, false, _visibleNoteThreshold);
         var colours = _engine.Colours.CaptureLookup();
         var queryRevision = _engine.RenderQueryRevision;
         // Staged notes are reused only while the engine query revision, fall time, keyboard and
@@ -233,8 +232,8 @@ public sealed class PfaRenderer : IDisposable
         var canReuseStaging =
             _stagedQueryRevision == queryRevision &&
             _stagedFallUs == effectiveNoteFallUs &&
-            nowUs >= _stagedAtUs &&
-            nowUs < _nextKeyChangeUs &&
+            positionUs >= _stagedAtUs &&
+            positionUs < _nextKeyChangeUs &&
             renderCutoffUs != long.MaxValue &&
             _stagedShowKeyboard == ShowKeyboard &&
             _stagedVisualizePitchBends == VisualizePitchBends &&
@@ -257,14 +256,14 @@ public sealed class PfaRenderer : IDisposable
             // down at the same rate, so one shared offset keeps them in place. For example,
             // 100,000 µs after staging with a 2,600,000 µs fall, the offset is -100000 × 0.854 /
             // 2600000 ≈ -0.0328.
-            _stagedTimeOffsetY = ((double)_stagedAtUs - nowUs) * (0.854 / effectiveNoteFallUs);
+            _stagedTimeOffsetY = ((double)_stagedAtUs - positionUs) * (0.854 / effectiveNoteFallUs);
         }
         else
         {
             _stagedTimeOffsetY = 0;
-            StageNotes(visibleNotes, nowUs, renderCutoffUs, effectiveNoteFallUs, colours);
+            StageNotes(visibleNotes, positionUs, renderCutoffUs, effectiveNoteFallUs, colours);
             _stagedQueryRevision = queryRevision;
-            _stagedAtUs = nowUs;
+            _stagedAtUs = positionUs;
             _stagedFallUs = effectiveNoteFallUs;
             _stagedShowKeyboard = ShowKeyboard;
             _stagedVisualizePitchBends = VisualizePitchBends;
@@ -383,7 +382,7 @@ public sealed class PfaRenderer : IDisposable
         _lastStagedNote = -1;
         Array.Fill(_lastStagedNoteForSource, -1);
         LastNoteCount = 0;
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             _keyPressed[note] = false;
             _keyColorsLeft[note] = Color4.Transparent;
@@ -431,7 +430,7 @@ public sealed class PfaRenderer : IDisposable
             {
                 // One note is stored per source key in the first duplicate lane;
                 // later duplicate lanes repeat it left to right.
-                LastNoteCount += Math.Min(_duplicateCount, (_lastNote - 1 - rawNote) / _sourceNoteCount + 1);
+                LastNoteCount += Math.Min(_duplicateCount, (_displayKeyCount - 1 - rawNote) / _sourceNoteCount + 1);
                 // The channel is masked to 0–15 so it always indexes the 16-entry pitch-bend
                 // array.
                 StageSourceNote(new StagedNote(rawNote, note.Channel & 0x0F, yStart, yEnd, left, right));
@@ -445,7 +444,7 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 1; copy < _duplicateCount; copy++)
             {
                 var sourceOffset = copy * _sourceNoteCount;
-                for (var note = 0; note < _sourceBlockSize && note + sourceOffset < _lastNote; note++)
+                for (var note = 0; note < _sourceBlockSize && note + sourceOffset < _displayKeyCount; note++)
                 {
                     var index = note + sourceOffset;
                     _keyPressed[index] = _keyPressed[note];
@@ -537,7 +536,7 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 0; copy < _duplicateCount; copy++)
             {
                 var rawNote = note.SourceNote + (copy * _sourceNoteCount);
-                if (rawNote >= _lastNote) break;
+                if (rawNote >= _displayKeyCount) break;
                 if (whiteOnly && _blackKeys[rawNote]) continue;
                 if (blackOnly && !_blackKeys[rawNote]) continue;
                 var x1 = _keyX[rawNote] + bend;
@@ -559,7 +558,7 @@ public sealed class PfaRenderer : IDisposable
         var laneColor = new Color4(0.075f, 0.075f, 0.075f, 1.0f);
         var borderWidth = Math.Max(1.0 / _width, 0.0005);
         var visibleLaneIndex = 0;
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             // The white-key count restarts at each block. A divider is drawn on every third white
             // key except the first key of a block, so in the first octave the lines fall on notes
@@ -596,7 +595,7 @@ public sealed class PfaRenderer : IDisposable
         var keyPressed = _keyPressed;
 
         // White keys come first; black keys then render on top of the seam.
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             if (black[note]) continue;
             var x1 = keyX[note];
@@ -604,7 +603,7 @@ public sealed class PfaRenderer : IDisposable
             var pressed = keyPressed[note];
             var (left, right) = KeyboardColors(note);
             // A pressed white key lowers its front face by one bevel and darkens it slightly.
-            var bottom = pressed ? whiteBottom - 0.00365 : whiteBottom;
+            var bottom = pressed ? whiteBottom - bevel : whiteBottom;
             AddQuad(x1, 0, x2, bottom, left, right, 1f, 1f);
             AddQuad(x1, bottom, x2, whiteStart, left, right, pressed ? 0.92f : 0.93f, 1f);
             if (note == 60 || (_duplicateSourceLayout && note % _sourceNoteCount == 60))
@@ -623,7 +622,7 @@ public sealed class PfaRenderer : IDisposable
                 new Color4(0.18f, 0.18f, 0.18f, 1f), 1f, 1f);
         }
 
-        for (var note = 0; note < _lastNote; note++)
+        for (var note = 0; note < _displayKeyCount; note++)
         {
             if (!black[note]) continue;
             var x1 = keyX[note];
@@ -715,7 +714,7 @@ public sealed class PfaRenderer : IDisposable
 
     private void BuildKeyLayout()
     {
-        var renderedKeys = _duplicateSourceLayout ? _sourceBlockSize : _lastNote;
+        var renderedKeys = _duplicateSourceLayout ? _sourceBlockSize : _displayKeyCount;
         var blackCount = 0;
         var whiteCount = 0;
         for (var note = 0; note < renderedKeys; note++)
@@ -774,7 +773,7 @@ public sealed class PfaRenderer : IDisposable
             for (var copy = 1; copy < _duplicateCount; copy++)
             {
                 var offset = copy * laneWidth;
-                for (var note = 0; note < renderedKeys && copy * _sourceNoteCount + note < _lastNote; note++)
+                for (var note = 0; note < renderedKeys && copy * _sourceNoteCount + note < _displayKeyCount; note++)
                 {
                     var index = copy * _sourceNoteCount + note;
                     _blackKeys[index] = _blackKeys[note];
@@ -825,7 +824,7 @@ public sealed class PfaRenderer : IDisposable
     {
         // Velocity scales brightness from 0.65 to 1.0. For example, velocity 64 gives 0.65 + (64 /
         // 127) × 0.35 ≈ 0.826.
-        var factor = 0.65f + ((float)Math.Clamp(note.Velocity, 0, 127) / 127f) * 0.35f;
+        var factor = 0.65f + (Math.Clamp(note.Velocity, 0, 127) / 127f) * 0.35f;
 
         // Live colours are consulted first, then the captured lookup, then the palette gradient.
         if (engine.TryGetLiveColour(in note, out var colour) || colours.TryGetColour(in note, out colour))
